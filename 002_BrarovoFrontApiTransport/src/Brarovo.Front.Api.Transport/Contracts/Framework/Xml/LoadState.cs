@@ -1,0 +1,7 @@
+namespace Brarovo.Framework.Xml {
+    public enum LoadState {
+        Normal = 0,
+        IsNew = 1,
+        Corrupt = 2
+    }
+}

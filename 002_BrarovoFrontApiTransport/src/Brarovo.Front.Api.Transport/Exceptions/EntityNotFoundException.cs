@@ -1,0 +1,17 @@
+using System;
+
+namespace Brarovo.Front.Api.Transport.Exceptions
+{
+    public sealed class EntityNotFoundException : ApplicationException
+    {
+        public Guid Id { get; private set; }
+        public ErrorCode Code { get; private set; }
+
+        public EntityNotFoundException(Type targeType, Guid id, ErrorCode code)
+            : base(string.Format("Entity not found: id={0}, targetType={1}.", id, targeType.Name))
+        {
+            Id = id;
+            Code = code;
+        }
+    }
+}

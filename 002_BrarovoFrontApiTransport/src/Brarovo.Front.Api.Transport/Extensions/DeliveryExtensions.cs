@@ -1,0 +1,52 @@
+using System;
+using Brarovo.Front.Api.Data.Brd;
+using Brarovo.Front.Api.Data.Orders;
+
+namespace Brarovo.Front.Api.Transport.Extensions
+{
+    internal static class DeliveryExtensions
+    {
+        public static DeliverySmsSendingEventType GetDeliverySmsSendingEventType(this IDeliveryOrder delivery)
+        {
+            if (delivery == null)
+            {
+                throw new ArgumentNullException(nameof(delivery));
+            }
+            
+            switch (delivery.DeliveryStatus)
+            {
+                case DeliveryStatus.Unconfirmed:
+                    return DeliverySmsSendingEventType.Unprocessed;
+                case DeliveryStatus.Confirmed:
+                    return DeliverySmsSendingEventType.ConfirmedOnServer;
+                case DeliveryStatus.Waiting:
+                    return DeliverySmsSendingEventType.ConfirmedOnFront;
+                case DeliveryStatus.Cooking:
+                    return DeliverySmsSendingEventType.CookingOnFront;
+                case DeliveryStatus.CookingCompleted:
+                case DeliveryStatus.ReadyForSending:
+                    return DeliverySmsSendingEventType.CookingCompletedOnFront;
+                case DeliveryStatus.OnWay:
+                    return DeliverySmsSendingEventType.OnWayOnFront;
+                case DeliveryStatus.Delivered:
+                    return DeliverySmsSendingEventType.DeliveredOnFront;
+                case DeliveryStatus.Closed:
+                    return DeliverySmsSendingEventType.ClosedOnFront;
+                case DeliveryStatus.Deleted:
+                    return DeliverySmsSendingEventType.DeletedOnFront;
+                default:
+                    throw new ArgumentOutOfRangeException("Unexpected delivery status: " + delivery.Status);
+            }
+        }
+        
+        public static bool IsFrontNewStatus(DeliveryStatus deliveryStatus)
+        {
+            return deliveryStatus == DeliveryStatus.Confirmed || deliveryStatus == DeliveryStatus.Waiting || deliveryStatus == DeliveryStatus.Cooking;
+        }
+
+        public static bool IsFrontWaitingStatus(DeliveryStatus deliveryStatus)
+        {
+            return deliveryStatus == DeliveryStatus.CookingCompleted || deliveryStatus == DeliveryStatus.ReadyForSending;
+        }
+    }
+}

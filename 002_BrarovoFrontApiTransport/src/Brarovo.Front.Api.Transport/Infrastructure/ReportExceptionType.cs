@@ -1,0 +1,31 @@
+namespace Brarovo.Front.Api.Transport.Infrastructure
+{
+    /// <summary>
+    /// Тип Exception'а, который мы собираемся отправит в отчете.
+    /// </summary>
+    public enum ReportExceptionType
+    {
+        Unknown = 0,
+        Handshake = 1,
+        RegisterFailed = 2,
+        Rpc = 3,
+        DeserializeFailed = 4,
+        FailedProcessedRequest = 5,
+        SendingResponseFailed = 6,
+        SendingErrorResponseFailed = 7,
+        FailedSyncAllMenu = 8,
+        FailedSyncProductGroup = 9,
+        FailedSyncProduct = 10,
+        FailedSyncParentGroup = 11,
+        FailedSyncProductCategory = 12,
+        FailedSyncModifierSchema = 13,
+        FailedSyncModifier = 14,
+        FailedSyncMenuCategory = 15,
+        FailedSyncAllOrders = 16,
+        FailedSyncOrder = 17,
+        Connection = 18,
+        OnAsyncMessageReceivedError = 19,
+        FailedSyncPriceCategories = 20,
+        FailedSyncOrderTypes = 21
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Brarovo.Front.Api.Transport.DeliverySms.Extensions
+{
+    public static class CryptographyUtils
+    {
+        private static readonly Lazy<MD5> md5 = new Lazy<MD5>(MD5.Create);
+
+        /// <summary>
+        /// Возвращает Md5-хеш от входной строки
+        /// </summary>
+        public static string CalculateMd5Hash(string input)
+        {
+            byte[] inputBytes = Encoding.UTF8.GetBytes(input);
+            byte[] hash = md5.Value.ComputeHash(inputBytes);
+ 
+            StringBuilder stringBuilder = new StringBuilder();
+            for (int i = 0; i < hash.Length; i++)
+            {
+                stringBuilder.Append(hash[i].ToString("X2"));
+            }
+
+            return stringBuilder.ToString();
+        }
+    }
+}
