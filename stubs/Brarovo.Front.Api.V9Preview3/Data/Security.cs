@@ -1,0 +1,10 @@
+// Stand-in for the Front API contract: users and roles.
+using Brarovo.Front.Api.Data.Common;
+
+namespace Brarovo.Front.Api.Data.Security
+{
+    public interface IUser : IEntity
+    {
+        string Name { get; }
+    }
+}
