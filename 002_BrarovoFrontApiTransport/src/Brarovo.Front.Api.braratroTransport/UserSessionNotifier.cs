@@ -8,7 +8,7 @@ using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Transport.ContextWrappers;
 using Brarovo.Front.Api.Transport.Extensions;
 using Brarovo.Front.Api.Transport.Infrastructure;
-using braratroTransport.Utils;
+using iikoTransport.Utils;
 using Brarovo.Front.Api.Transport.MessagesQueue;
 
 namespace Brarovo.Front.Api.Transport.Users

@@ -6,5 +6,12 @@ namespace Brarovo.Front.Api.Data.Security
     public interface IUser : IEntity
     {
         string Name { get; }
+        string CellPhone { get; }
+        bool IsSessionOpen { get; }
+    }
+
+    public interface IRole : IEntity
+    {
+        string Name { get; }
     }
 }

@@ -34,11 +34,11 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
             return new Delivery(
                 id: delivery.Id,
                 order: order,
-                client: client,
-                orderNumber: delivery.Number,
+                customer: client,
+                number: delivery.Number,
                 courier: couriar,
                 deliveryOperator: deliveryOperator,
-                deliveryStatus: status,
+                status: status,
                 phone: delivery.Phone,
                 email: delivery.Email,
                 comment: delivery.Comment,
@@ -50,15 +50,15 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
                 printTime: delivery.PrintTime,
                 sendTime: delivery.SendTime,
                 actualDeliverTime: delivery.ActualDeliverTime,
-                estimatedCreateTime: delivery.ConfirmTime,
+                closeTime: delivery.CloseTime,
                 predictedCookingCompleteTime: delivery.PredictedCookingCompleteTime,
                 predictedDeliveryTime: delivery.PredictedDeliveryTime,
                 duration: delivery.Duration,
-                originName: delivery.OriginName,
+                sourceKey: delivery.OriginName,
                 hasProblem: delivery.HasProblem,
                 problemComment: delivery.ProblemComment,
                 splitBetweenPersons: delivery.SplitBetweenPersons,
-                estimatedGuestsCount: delivery.EstimatedGuestsCount,
+                personsCount: delivery.EstimatedGuestsCount,
                 marketingSourceName: marketingSourceName,
                 indexInCourierRoute: delivery.IndexInCourierRoute
             );
@@ -115,15 +115,15 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
                 id: order.Id,
                 fullSum: fullSum,
                 resultSum: resultSum,
-                remainingSum: remainingSum,
+                changeSum: remainingSum,
                 status: status,
                 openTime: order.OpenTime,
                 billTime: order.BillTime,
                 closeTime: order.CloseTime,
                 number: order.Number,
-                processedPaymentsSize: order.ProcessedPaymentsSum,
+                processedPaymentsSum: order.ProcessedPaymentsSum,
                 items: items,
-                payments: payments
+                paymentItems: payments
             );
         }
 
@@ -245,7 +245,7 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
 
             return new OrderItemModifier(
                 id: item.Id,
-                name: item.Product.Name,
+                productName: item.Product.Name,
                 amount: amount,
                 price: item.Price,
                 cost: item.Cost,
@@ -295,9 +295,9 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
                 foodValueFat: product.FoodValue.Fat,
                 foodValueProtein: product.FoodValue.Protein,
                 foodValueCarbohydrate: product.FoodValue.Carbohydrate,
-                calories: product.FoodValue.Caloricity,
+                foodValueCaloricity: product.FoodValue.Caloricity,
                 price: product.Price,
-                productNumber: product.Number,
+                number: product.Number,
                 categoryName: categoryName
             );
         }
@@ -313,11 +313,11 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
             return new PaymentItem(
                 id: paymentItem.Id,
                 sum: paymentItem.Sum,
-                paymentType: paymentType,
+                type: paymentType,
                 status: status,
-                preliminary: paymentItem.IsPreliminary,
-                external: paymentItem.IsExternal,
-                processedExternally: paymentItem.IsProcessedExternally,
+                isPreliminary: paymentItem.IsPreliminary,
+                isExternal: paymentItem.IsExternal,
+                isProcessedExternally: paymentItem.IsProcessedExternally,
                 isPrepay: paymentItem.IsPrepay);
         }
         
@@ -329,7 +329,7 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
             return new PaymentType(
                 id: paymentType.Id,
                 name: paymentType.Name,
-                credit: paymentType.Kind == PaymentTypeKind.Credit
+                isCash: paymentType.Kind == PaymentTypeKind.Cash
             );
         }
 

@@ -39,12 +39,12 @@ namespace Brarovo.Front.Api.Transport.Extensions
             }
         }
         
-        public static bool IsFrontNewStatus(DeliveryStatus deliveryStatus)
+        public static bool IsFrontNewStatus(this DeliveryStatus deliveryStatus)
         {
             return deliveryStatus == DeliveryStatus.Confirmed || deliveryStatus == DeliveryStatus.Waiting || deliveryStatus == DeliveryStatus.Cooking;
         }
 
-        public static bool IsFrontWaitingStatus(DeliveryStatus deliveryStatus)
+        public static bool IsFrontWaitingStatus(this DeliveryStatus deliveryStatus)
         {
             return deliveryStatus == DeliveryStatus.CookingCompleted || deliveryStatus == DeliveryStatus.ReadyForSending;
         }

@@ -6,14 +6,14 @@ namespace Brarovo.Front.Api.Transport.Framework
 {
     public static class WithRetry
     {
-        public static void Do(Action action, int maxAttemptCount, TimeSpan? retryInterval, Type acceptableExceptionType)
+        public static void Do(Action action, int maxAttemptCount, TimeSpan? retryInterval = null, params Type[] exceptionTypes)
         {
-            Do<object>(() => { action(); return null; }, maxAttemptCount, retryInterval, acceptableExceptionType);
+            Do<object>(() => { action(); return null; }, maxAttemptCount, retryInterval, exceptionTypes);
         }
 
-        public static T Do<T>(Func<T> action, int maxAttemptCount, TimeSpan? retryInterval, Type acceptableExceptionType)
+        public static T Do<T>(Func<T> action, int maxAttemptCount, TimeSpan? retryInterval = null, params Type[] exceptionTypes)
         {
-            if (!typeof (Exception).IsAssignableFrom(acceptableExceptionType))
+            if (exceptionTypes != null && !Array.TrueForAll(exceptionTypes, typeof(Exception).IsAssignableFrom))
             {
                 throw new ArgumentException("Type of acceptableExceptionType must be Exception type");
             }
@@ -32,9 +32,9 @@ namespace Brarovo.Front.Api.Transport.Framework
                 }
                 catch (Exception ex)
                 {
-                    if (acceptableExceptionType != null)
+                    if (exceptionTypes != null && exceptionTypes.Length > 0)
                     {
-                        if (ex.GetType() == acceptableExceptionType)
+                        if (Array.IndexOf(exceptionTypes, ex.GetType()) >= 0)
                         {
                             exceptions.Add(ex);
                         }

@@ -26,6 +26,8 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
         Connection = 18,
         OnAsyncMessageReceivedError = 19,
         FailedSyncPriceCategories = 20,
-        FailedSyncOrderTypes = 21
+        FailedSyncOrderTypes = 21,
+        LaunchingException = 22,
+        UnhandledException = 23
     }
 }

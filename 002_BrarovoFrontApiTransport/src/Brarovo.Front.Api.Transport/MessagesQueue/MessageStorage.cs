@@ -8,8 +8,8 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
     using System.Data.SqlServerCe;
     using System.Linq;
 
-    using iikoTransport.RabbitMqClient;
-    using iikoTransport.Utils;
+    using global::iikoTransport.RabbitMqClient;
+    using global::iikoTransport.Utils;
 
     using Infrastructure;
 
@@ -62,7 +62,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
             string data,
             string route,
             Guid correlationId,
-            iikoTransport.SyncService.Contracts.Front.FrontSyncEntityType? revisionEntityType = null,
+            global::iikoTransport.SyncService.Contracts.Front.FrontSyncEntityType? revisionEntityType = null,
             string replyTo = "")
         {
             Id = Guid.NewGuid();

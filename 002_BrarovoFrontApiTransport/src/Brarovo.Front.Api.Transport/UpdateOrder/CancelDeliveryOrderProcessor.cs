@@ -13,13 +13,13 @@ using Brarovo.Front.Api.Extensions;
 using Brarovo.Front.Api.Transport.CreateDeliveryOrder;
 using Brarovo.Front.Api.Transport.Infrastructure;
 using Brarovo.Front.Api.Transport.Infrastructure.Commands;
-using Brarovo.Front.Api.Transport.Infrastructure.PluginContextEx;
+using static Brarovo.Front.Api.Transport.Infrastructure.PluginContextEx;
 using Brarovo.Front.Api.Transport.MessagesQueue;
 using Brarovo.Front.Api.Transport.OrderProcessing;
 using Brarovo.Front.Api.Transport.Extensions;
-using braratroTransport.Common.Contracts;
-using braratroTransport.OrdersService.Contracts.Front.Incoming;
-using braratroTransport.OrdersService.Contracts.Front.Outcoming.Exceptions;
+using iikoTransport.Common.Contracts;
+using iikoTransport.OrdersService.Contracts.Front.Incoming;
+using iikoTransport.OrdersService.Contracts.Front.Outcoming.Exceptions;
 
 namespace Brarovo.Front.Api.Transport.UpdateOrder
 {
@@ -132,7 +132,7 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 				              : null);
 			PluginContext.Operations.CancelNewDelivery(order, deliveryCancelCause, comment_, credentials);
 
-			OrderOperationsNotifier.PostCancelDeliveryOrderNotificationToFront(order.Number, order.ExpectedDeliverTime);
+			PluginContextEx.OrderOperationsNotifier.PostCancelDeliveryOrderNotificationToFront(order.Number, order.ExpectedDeliverTime);
 			MessagesQueueManager.UploadDeliveryOrderUpdate(orderId, log.CorrelationId);
 		}
 
@@ -159,7 +159,7 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 		private IDeliveryOrder DeletePayments(IDeliveryOrder order, ICredentials credentials, CommandContextLogger log)
 		{
 			var editSession = PluginContext.Operations.CreateEditSession();
-			order = orderConverter.DeletePayments(PluginContext.Operations, editSession, order, credentials);
+			order = orderConverter.DeletePayments<IDeliveryOrder>(PluginContext.Operations, editSession, order, credentials);
 			if (editSession.HasChanges)
 			{
 				PluginContext.Operations.SubmitChanges(editSession, credentials);

@@ -11,13 +11,13 @@ using Brarovo.Front.Api.Transport.CreateDeliveryOrder;
 using Brarovo.Front.Api.Transport.Exceptions;
 using Brarovo.Front.Api.Transport.Infrastructure;
 using Brarovo.Front.Api.Transport.Infrastructure.Commands;
-using Brarovo.Front.Api.Transport.Infrastructure.PluginContextEx;
+using static Brarovo.Front.Api.Transport.Infrastructure.PluginContextEx;
 using Brarovo.Front.Api.Transport.MessagesQueue;
 using Brarovo.Front.Api.Transport.OrderProcessing;
 using Brarovo.Front.Api.Transport.Extensions;
-using braratroTransport.Common.Contracts;
-using braratroTransport.OrdersService.Contracts.Front.Incoming;
-using braratroTransport.OrdersService.Contracts.Front.Outcoming.Exceptions;
+using iikoTransport.Common.Contracts;
+using iikoTransport.OrdersService.Contracts.Front.Incoming;
+using iikoTransport.OrdersService.Contracts.Front.Outcoming.Exceptions;
 
 namespace Brarovo.Front.Api.Transport.UpdateOrder
 {
@@ -104,14 +104,14 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 
 			var tableNumbers = order.Tables.Select(table => table.Number).ToArray();
 
-			OrderOperationsNotifier.PostCancelOrderNotificationToFront(order.Number, tableNumbers);
+			PluginContextEx.OrderOperationsNotifier.PostCancelOrderNotificationToFront(order.Number, tableNumbers);
 			MessagesQueueManager.UploadTableOrderUpdate(order, log.CorrelationId);
 		}
 
 		private IOrder DeletePayments(IOrder order, ICredentials credentials, CommandContextLogger log)
 		{
 			var editSession = PluginContext.Operations.CreateEditSession();
-			order = orderConverter.DeletePayments(PluginContext.Operations, editSession, order, credentials);
+			order = orderConverter.DeletePayments<IOrder>(PluginContext.Operations, editSession, order, credentials);
 			if (editSession.HasChanges)
 			{
 				PluginContext.Operations.SubmitChanges(editSession, credentials);

@@ -2,7 +2,7 @@ using System;
 using Brarovo.Front.Api.Transport.Extensions;
 using Brarovo.Front.Api.Transport.Infrastructure.Commands;
 using Brarovo.Front.Api.Transport.MessagesQueue;
-using braratroTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder;
+using iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder;
 
 namespace Brarovo.Front.Api.Transport.UpdateOrder
 {

@@ -4,11 +4,11 @@ using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Transport.Extensions;
 using Brarovo.Front.Api.Transport.Infrastructure;
 using Brarovo.Front.Api.Transport.Infrastructure.Commands;
-using Brarovo.Front.Api.Transport.Infrastructure.PluginContextEx;
+using static Brarovo.Front.Api.Transport.Infrastructure.PluginContextEx;
 using Brarovo.Front.Api.Transport.MessagesQueue;
 using Brarovo.Front.Localization.Resources;
-using braratroTransport.OrdersService.Contracts.Front.Incoming;
-using braratroTransport.Utils;
+using iikoTransport.OrdersService.Contracts.Front.Incoming;
+using iikoTransport.Utils;
 
 namespace Brarovo.Front.Api.Transport.UpdateOrder
 {
@@ -72,7 +72,7 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 
 			if (driverChanged)
 			{
-				OrderOperationsNotifier.PostChangeDeliveryOrderNotificationToFront(order.Number, order.ExpectedDeliverTime);
+				PluginContextEx.OrderOperationsNotifier.PostChangeDeliveryOrderNotificationToFront(order.Number, order.ExpectedDeliverTime);
 			}
 
 			MessagesQueueManager.UploadDeliveryOrderUpdate(request.OrderId, log.CorrelationId);

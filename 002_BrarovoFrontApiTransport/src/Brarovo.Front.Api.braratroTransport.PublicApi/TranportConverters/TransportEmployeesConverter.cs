@@ -1,7 +1,7 @@
 using System;
 using Brarovo.Front.Api.Data.Organization;
 using Brarovo.Front.Api.Data.Security;
-using braratroTransport.EmployeesService.Contracts.Front;
+using iikoTransport.EmployeesService.Contracts.Front;
 
 namespace Brarovo.Front.Api.Transport.TranportConverters
 {

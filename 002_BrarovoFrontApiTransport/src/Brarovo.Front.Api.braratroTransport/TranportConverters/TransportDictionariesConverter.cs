@@ -1,6 +1,6 @@
 using System;
 using Brarovo.Front.Api.Data.Organization;
-using braratroTransport.TransportService.Contracts.Front;
+using iikoTransport.TransportService.Contracts.Front;
 
 namespace Brarovo.Front.Api.Transport.TranportConverters
 {

@@ -1,5 +1,5 @@
 using System;
-using braratroTransport.OrdersService.Contracts.Front.Common;
+using iikoTransport.OrdersService.Contracts.Front.Common;
 using Brarovo.Front.Api.Data.Organization;
 
 namespace Brarovo.Front.Api.Transport.TranportConverters

@@ -1,6 +1,6 @@
 using System;
 using Brarovo.Front.Api.Data.Assortment;
-using braratroTransport.ProductsUpdateService.Contracts.Front;
+using iikoTransport.ProductsUpdateService.Contracts.Front;
 
 namespace Brarovo.Front.Api.Transport.TranportConverters
 {

@@ -22,7 +22,7 @@ namespace Brarovo.Front.Api.Transport.Common
 {
 	public static class PaymentProccessing
 	{
-		public static List<INewPaymentItemStub> AddExternalPrepayments(IEditSession editSession, IOrder order, List<OrderPaymentItem> paymentItems)
+		public static List<INewPaymentItemStub> AddExternalPrepayments(this IEditSession editSession, IOrder order, List<OrderPaymentItem> paymentItems)
 		{
 			List<INewPaymentItemStub> externalPayments = new List<INewPaymentItemStub>();
 			if (paymentItems == null)
@@ -30,7 +30,7 @@ namespace Brarovo.Front.Api.Transport.Common
 				return externalPayments;
 			}
 			OrderPaymentItem paymentItemWithUnsupportedType = paymentItems.FirstOrDefault(pi =>
-				CashServerEntityHelper.GetPaymentType(pi.PaymentTypeId).Kind == default(PaymentTypeKind));
+				CashServerEntityHelper.GetPaymentType(pi.PaymentTypeId).Kind == default(Data.Payments.PaymentTypeKind));
 			if (paymentItemWithUnsupportedType != null)
 			{
 				throw new InvalidOperationException($"Unsupported payment type id - {paymentItemWithUnsupportedType.PaymentTypeId}");

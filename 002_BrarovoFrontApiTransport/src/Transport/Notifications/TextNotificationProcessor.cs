@@ -5,7 +5,7 @@ namespace Brarovo.Front.Api.Transport.Notifications
 	using Brarovo.Front.Api.Transport.Infrastructure.Commands;
 	using Brarovo.Front.Api.Transport.MessagesQueue;
 
-	using iikoTransport.NotificationsService.Contracts.Front;
+	using global::iikoTransport.NotificationsService.Contracts.Front;
 
 	public class TextNotificationProcessor : CommandProcessor<TextNotificationRequest>
 	{

@@ -21,7 +21,7 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder.FullOrderUpdate
     {
         public static bool EqualsTo(this OIikoCard5Info outIikoCardInfo, IIikoCard5Info inIikoCardInfo)
         {
-            var inManualConditions = inIikoCardInfo.ApplicableManualConditions ?? new System.Guid[0];
+            var inManualConditions = inIikoCardInfo.ApplicableManualConditions?.ToArray() ?? new System.Guid[0];
             var outManualConditions = outIikoCardInfo.AppliedManualConditions ?? new System.Guid[0];
 
             return inIikoCardInfo.Coupon == outIikoCardInfo.Coupon &&

@@ -14,6 +14,7 @@ using iikoTransport.CommandsService.Contracts.Front;
 using iikoTransport.EmployeesService.Contracts.Front;
 using iikoTransport.EmployeesService.Contracts.Front.FromFront;
 using iikoTransport.OrdersService.Contracts.Front.Outcoming;
+using Order = iikoTransport.OrdersService.Contracts.Front.Outcoming.Order;
 using iikoTransport.ProductsUpdateService.Contracts.Front;
 using iikoTransport.PublicApi.Contracts.Front;
 using iikoTransport.SyncService.Contracts.Front;
@@ -515,7 +516,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue {
                     externalOrderId = baseOrder.DeliveryId;
                     stornedOrderId = baseOrder.StornedOrderId;
                 }
-            } catch (EntityNotFoundException) {
+            } catch (Brarovo.Front.Api.Exceptions.EntityNotFoundException) {
                 PluginContextEx.Log.Info("Kitchen order base order not found. Skip retrieving base order data.");
             }
 

@@ -2,7 +2,7 @@ using System;
 using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Transport.Extensions;
 using Brarovo.Front.Api.Transport.Infrastructure.Commands;
-using braratroTransport.EmployeesService.Contracts.Front.ToFront;
+using iikoTransport.EmployeesService.Contracts.Front.ToFront;
 using Brarovo.Front.Api.Transport.MessagesQueue;
 
 namespace Brarovo.Front.Api.Transport.Users

@@ -10,6 +10,7 @@ using Brarovo.Front.Api.Data.Security;
 using Brarovo.Front.Api.Transport.Exceptions;
 using iikoTransport.CommandsService.Contracts.Front;
 using iikoTransport.OrdersService.Contracts.Front.Outcoming;
+using Order = iikoTransport.OrdersService.Contracts.Front.Outcoming.Order;
 using iikoTransport.PublicApi.Contracts.Front;
 using iikoTransport.SyncService.Contracts.Front;
 using iikoTransport.TransportService.Contracts.Front;
@@ -146,7 +147,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue {
         /// <param name="remainingAmounts">Актуальные позиции, которые доступны для покупки.</param>
         void UploadStopListUpdateFull(
             IDictionary<ProductAndSize, 
-            (decimal amount, DateTime? date)> remainingAmounts);
+            (decimal remainingAmount, DateTime? changeDateTime)> remainingAmounts);
 
         /// <summary>
         /// Загружает частичное обновление информации о доступных блюдах в Облако.
@@ -155,9 +156,9 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue {
         /// <param name="removedProducts">Позиции, которые были удалены из стоп-листа.</param>
         /// <param name="allProducts">Всё актуальное состояние стоп-листа.</param>
         void UploadStopListUpdateInc(
-            IDictionary<ProductAndSize, (decimal amount, DateTime? date)> addedOrChangedProducts,
+            IDictionary<ProductAndSize, (decimal remainingAmount, DateTime? changeDateTime)> addedOrChangedProducts,
             IDictionary<ProductAndSize, DateTime?> removedProducts,
-            IDictionary<ProductAndSize, (decimal amount, DateTime? date)> allProducts);
+            IDictionary<ProductAndSize, (decimal remainingAmount, DateTime? changeDateTime)> allProducts);
         
         /// <summary>
         /// Загружает проверку жизнеспособности терминальной группы в Облако.

@@ -746,7 +746,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					throw new ArgumentNullException("source");
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Errors.FullOrderUpdateError(
 					source.InconsistentEntities?.Select<UpdateOrder.FullOrderUpdate.UpdatingEntity,
-						iikoTransport.OrdersService.Contracts.Front.Outcoming.Errors.UpdatingEntity>(e => e).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Errors.UpdatingEntity>(),
+						iikoTransport.OrdersService.Contracts.Front.Outcoming.Errors.UpdatingEntity>(e => (iikoTransport.OrdersService.Contracts.Front.Outcoming.Errors.UpdatingEntity)e).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Errors.UpdatingEntity>(),
 					TransportOrdersConverter.FrontOut.Convert(source.Code),
 					source.Message,
 					source.Description);

@@ -11,7 +11,7 @@ namespace Brarovo.Front.Api.Transport.DeliverySms.Extensions
         /// <summary>
         /// Возвращает Md5-хеш от входной строки
         /// </summary>
-        public static string CalculateMd5Hash(string input)
+        public static string CalculateMd5Hash(this string input)
         {
             byte[] inputBytes = Encoding.UTF8.GetBytes(input);
             byte[] hash = md5.Value.ComputeHash(inputBytes);

@@ -2,8 +2,8 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder;
 
 using System;
 
-using iikoTransport.OrdersService.Contracts.Front.Incoming;
-using iikoTransport.Utils;
+using global::iikoTransport.OrdersService.Contracts.Front.Incoming;
+using global::iikoTransport.Utils;
 
 using Extensions;
 using Infrastructure;

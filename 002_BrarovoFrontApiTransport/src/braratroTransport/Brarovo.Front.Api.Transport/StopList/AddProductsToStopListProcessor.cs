@@ -9,7 +9,7 @@ using Brarovo.Front.Api.Editors.Stubs;
 using Brarovo.Front.Api.Transport.Extensions;
 using Brarovo.Front.Api.Transport.Infrastructure.Commands;
 using Brarovo.Front.Api.Transport.MessagesQueue;
-using braratroTransport.ProductsService.Contracts.Front;
+using iikoTransport.ProductsService.Contracts.Front;
 
 namespace Brarovo.Front.Api.Transport.StopList
 {

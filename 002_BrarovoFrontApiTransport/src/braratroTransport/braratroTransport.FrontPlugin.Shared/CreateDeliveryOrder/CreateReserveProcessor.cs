@@ -2,12 +2,12 @@
 
 using System;
 using System.Linq;
-using braratroTransport.OrdersService.Contracts.Front.Incoming;
+using iikoTransport.OrdersService.Contracts.Front.Incoming;
 using Brarovo.Front.Api.Data.Organization.Sections;
 using Brarovo.Front.Api.Transport.CreateDeliveryOrder.Validation;
 using Brarovo.Front.Api.Transport.Exceptions;
 using Brarovo.Front.Api.Transport.Infrastructure.Commands;
-using Brarovo.Front.Api.Transport.Infrastructure.PluginContextEx;
+using static Brarovo.Front.Api.Transport.Infrastructure.PluginContextEx;
 using Brarovo.Front.Api.Transport.MessagesQueue;
 
 #endregion

@@ -2,7 +2,7 @@
 
 using System;
 using System.Linq;
-using braratroTransport.OrdersService.Contracts.Front.Incoming;
+using iikoTransport.OrdersService.Contracts.Front.Incoming;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Organization;
@@ -10,7 +10,7 @@ using Brarovo.Front.Api.Data.Organization.Sections;
 using Brarovo.Front.Api.Transport.CreateDeliveryOrder.Validation;
 using Brarovo.Front.Api.Transport.Exceptions;
 using Brarovo.Front.Api.Transport.Infrastructure.Commands;
-using Brarovo.Front.Api.Transport.Infrastructure.PluginContextEx;
+using static Brarovo.Front.Api.Transport.Infrastructure.PluginContextEx;
 using Brarovo.Front.Api.Transport.MessagesQueue;
 
 #endregion

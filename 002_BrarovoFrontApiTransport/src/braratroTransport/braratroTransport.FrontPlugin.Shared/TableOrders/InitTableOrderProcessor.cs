@@ -2,7 +2,7 @@
 
 using System;
 using System.Linq;
-using braratroTransport.OrdersService.Contracts.Front.Incoming;
+using iikoTransport.OrdersService.Contracts.Front.Incoming;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Transport.Infrastructure.Commands;
 using Brarovo.Front.Api.Transport.MessagesQueue;

@@ -1,13 +1,13 @@
 using System;
 using System.Text;
-using braratroTransport.Utils;
-using braratroTransport.OrdersService.Contracts.Front.Incoming.CreateOrder;
+using iikoTransport.Utils;
+using iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder;
 using Brarovo.Framework.Common;
 using Brarovo.Front.Api.Attributes.JetBrains;
 using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Transport.CreateDeliveryOrder.Wrappers;
 using Brarovo.Front.Api.Transport.Infrastructure;
-using AddressDto = braratroTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.Address;
+using AddressDto = iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.Address;
 
 namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder {
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Brarovo.Framework.Common;
 using Brarovo.Front.Api.Attributes.JetBrains;
-using braratroTransport.OrdersService.Contracts.Front.Common;
+using iikoTransport.OrdersService.Contracts.Front.Common;
 using Brarovo.Front.Api.Data.Brd;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Search;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
-using braratroTransport.Utils;
-using braratroTransport.OrdersService.Contracts.Front.Incoming.CreateOrder;
+using iikoTransport.Utils;
+using iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder;
 using Brarovo.Framework.Common;
 using Brarovo.Front.Api.Attributes.JetBrains;
 using Brarovo.Front.Api.Data.Brd;
@@ -27,7 +27,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder {
         /// <param name="autoCreateStreet">Флаг автосоздания улицы, если улица не найдена.</param>
         /// <returns>Найденная улица из Front API или <c>Null</c>, если улица не найдена по переданным данным.</returns>
         [CanBeNull]
-        public IStreet SearchOrCreate([NotNull] braratroTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.Street street, bool autoCreateStreet) {
+        public IStreet SearchOrCreate([NotNull] global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.Street street, bool autoCreateStreet) {
 
             if (street == null) {
                 throw new ArgumentNullException(nameof(street));

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
-using braratroTransport.OrdersService.Contracts.Front.Common;
-using braratroTransport.OrdersService.Contracts.Front.Incoming.CreateOrder;
+using iikoTransport.OrdersService.Contracts.Front.Common;
+using iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder;
 using Brarovo.Front.Api.Attributes.JetBrains;
 using Brarovo.Front.Api.Transport.CreateDeliveryOrder.Wrappers;
 using Gender = Brarovo.Front.Api.Data.Brd.Gender;
@@ -35,13 +35,13 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder {
         }
 
 
-        private static Gender Convert(this braratroTransport.OrdersService.Contracts.Front.Common.Gender gender) {
+        private static Gender Convert(this global::iikoTransport.OrdersService.Contracts.Front.Common.Gender gender) {
 
             switch (gender) {
-                case braratroTransport.OrdersService.Contracts.Front.Common.Gender.Unspecified: return Gender.Unspecified;
-                case braratroTransport.OrdersService.Contracts.Front.Common.Gender.Male: return Gender.Male;
-                case braratroTransport.OrdersService.Contracts.Front.Common.Gender.Female: return Gender.Female;
-                default: throw new InvalidEnumArgumentException(nameof(gender), (int)gender, typeof(braratroTransport.OrdersService.Contracts.Front.Common.Gender));
+                case global::iikoTransport.OrdersService.Contracts.Front.Common.Gender.Unspecified: return Gender.Unspecified;
+                case global::iikoTransport.OrdersService.Contracts.Front.Common.Gender.Male: return Gender.Male;
+                case global::iikoTransport.OrdersService.Contracts.Front.Common.Gender.Female: return Gender.Female;
+                default: throw new InvalidEnumArgumentException(nameof(gender), (int)gender, typeof(global::iikoTransport.OrdersService.Contracts.Front.Common.Gender));
             }
         }
     }

@@ -295,7 +295,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure.CloudConnector
                     PluginContext.Log.Error(message);
                 }
 
-                var httpException = response.GetHttpException();
+                var httpException = GetHttpException(new contracts_Response(response.Body, response.ExceptionType));
                 var body = httpException == null
                     ? response.Body
                     : $"{(int)httpException.StatusCode} {httpException.StatusCode} {httpException.ResponseBody}";

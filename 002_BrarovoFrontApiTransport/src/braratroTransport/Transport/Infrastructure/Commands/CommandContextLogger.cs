@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using braratroTransport.Logging;
+using iikoTransport.Logging;
 
 namespace Brarovo.Front.Api.Transport.Infrastructure.Commands
 {

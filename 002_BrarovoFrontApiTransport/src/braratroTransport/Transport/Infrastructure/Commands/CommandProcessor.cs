@@ -5,8 +5,8 @@ using Brarovo.Front.Api.Transport.DuplicateCheck;
 using Brarovo.Front.Api.Transport.Exceptions;
 using Brarovo.Front.Api.Transport.Extensions;
 using Brarovo.Front.Api.Transport.MessagesQueue;
-using braratroTransport.CommandsService.Contracts.Front;
-using braratroTransport.Common.Contracts;
+using iikoTransport.CommandsService.Contracts.Front;
+using iikoTransport.Common.Contracts;
 using Brarovo.Front.Api.CloudApi.Client;
 
 namespace Brarovo.Front.Api.Transport.Infrastructure.Commands

@@ -8,7 +8,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure.Notifications
 {
 	public class RideEntitySync : BaseRevisionEntitySync
 	{
-		public RideEntitySync() : base(global::braratroTransport.TransportService.Contracts.SyncSystem.FrontSyncEntityType.DeliveryOrderTransportRide)
+		public RideEntitySync() : base(global::iikoTransport.TransportService.Contracts.SyncSystem.FrontSyncEntityType.DeliveryOrderTransportRide)
 		{
 		}
 

@@ -8,8 +8,8 @@ using Brarovo.Front.Api.Transport.DeliveryOrders;
 using Brarovo.Front.Api.Transport.MessagesQueue;
 using Brarovo.Front.Api.Transport.Rides;
 
-using braratroTransport.Logging;
-using braratroTransport.SyncService.Contracts.Front.Incoming;
+using iikoTransport.Logging;
+using iikoTransport.SyncService.Contracts.Front.Incoming;
 
 namespace Brarovo.Front.Api.Transport.Infrastructure.Notifications
 {
@@ -37,10 +37,10 @@ namespace Brarovo.Front.Api.Transport.Infrastructure.Notifications
 			PluginContext.Log.Info(string.Format("[{0}:{1}]. Request to send {2} updates starting from revision {3} to cloud.", route, correlationId, request.EntityType, request.StartRevision));
 			switch (request.EntityType)
 			{
-				case global::braratroTransport.SyncService.Contracts.Front.FrontSyncEntityType.DeliveryOrder:
+				case global::iikoTransport.SyncService.Contracts.Front.FrontSyncEntityType.DeliveryOrder:
 					SendDeliveryOrderUpdates(messagesQueueManager, request.StartRevision, correlationId);
 					break;
-				case global::braratroTransport.SyncService.Contracts.Front.FrontSyncEntityType.DeliveryOrderTransportRide:
+				case global::iikoTransport.SyncService.Contracts.Front.FrontSyncEntityType.DeliveryOrderTransportRide:
 					SendRideUpdates(messagesQueueManager, request.StartRevision, correlationId);
 					break;
 

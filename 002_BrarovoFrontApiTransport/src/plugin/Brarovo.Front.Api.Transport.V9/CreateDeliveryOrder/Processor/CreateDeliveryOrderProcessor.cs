@@ -1,6 +1,6 @@
 using System;
-using braratroTransport.OrdersService.Contracts.Front.Incoming;
-using braratroTransport.OrdersService.Contracts.Front.Outcoming.Order;
+using iikoTransport.OrdersService.Contracts.Front.Incoming;
+using iikoTransport.OrdersService.Contracts.Front.Outcoming.Order;
 using Brarovo.Framework.Common;
 using Brarovo.Front.Api.Attributes.JetBrains;
 using Brarovo.Front.Api.Data.Orders;

@@ -106,7 +106,7 @@ namespace Brarovo.Front.Api.Transport.Reserves
 
             if (order.Payments.Any())
             {
-                order = converter.DeletePayments(operationService, edit, order, credentials);
+                order = converter.DeletePayments<IOrder>(operationService, edit, order, credentials);
             }
 
             converter.DeleteOrderItemsNonCommited(order, edit);

@@ -1,0 +1,96 @@
+// Stand-in for the Front API contract: kitchen orders and their items.
+using System;
+using System.Collections.Generic;
+using Brarovo.Front.Api.Data.Assortment;
+using Brarovo.Front.Api.Data.Common;
+using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Data.Organization;
+using Brarovo.Front.Api.Data.Organization.Sections;
+using Brarovo.Front.Api.Data.Security;
+
+namespace Brarovo.Front.Api.Data.Kitchen
+{
+    public interface IKitchenOrder : IVersionedEntity
+    {
+        int Number { get; }
+        Guid BaseOrderId { get; }
+        ITable Table { get; }
+        IUser Waiter { get; }
+        IOrderType OrderType { get; }
+        bool IsTopCookingPriority { get; }
+        int CookingPriority { get; }
+        IReadOnlyList<IKitchenOrderCookingItem> Items { get; }
+    }
+
+    public interface IKitchen : IEntity
+    {
+    }
+
+    public interface IKitchenOrderItem : IEntity
+    {
+        IKitchen Kitchen { get; }
+        bool Deleted { get; }
+        TimeSpan? CookingTime { get; }
+        KitchenOrderItemProcessingStatus ProcessingStatus { get; }
+        DateTime? EstimatedCookingBeginTime { get; }
+        DateTime? Processing1BeginTime { get; }
+        DateTime? Processing2BeginTime { get; }
+        DateTime? Processing3BeginTime { get; }
+        DateTime? Processing4BeginTime { get; }
+        DateTime? ProcessingCompleteTime { get; }
+        DateTime? ServeTime { get; }
+    }
+
+    public interface IKitchenOrderCookingItem : IKitchenOrderItem
+    {
+        Guid BaseOrderItemId { get; }
+        IOrderItemComment Comment { get; }
+        IProductSize Size { get; }
+        OrderItemCourse Course { get; }
+        bool IsCookingStarted { get; }
+        DateTime PrintTime { get; }
+        int ServeGroupNumber { get; }
+    }
+
+    public interface IKitchenOrderProductItem : IKitchenOrderCookingItem
+    {
+        IProduct Product { get; }
+        decimal Amount { get; }
+        IReadOnlyList<IKitchenOrderModifierItem> Modifiers { get; }
+    }
+
+    public interface IKitchenOrderCompoundItem : IKitchenOrderCookingItem
+    {
+        ICompoundItemTemplate Template { get; }
+        IKitchenOrderCompoundItemComponent PrimaryComponent { get; }
+        IKitchenOrderCompoundItemComponent SecondaryComponent { get; }
+        IReadOnlyList<IKitchenOrderModifierItem> CommonModifiers { get; }
+    }
+
+    public interface IKitchenOrderCompoundItemComponent : IEntity
+    {
+        IProduct Product { get; }
+        decimal Amount { get; }
+        IReadOnlyList<IKitchenOrderModifierItem> Modifiers { get; }
+    }
+
+    public interface IKitchenOrderModifierItem : IKitchenOrderItem
+    {
+        IProduct Product { get; }
+        decimal Amount { get; }
+        Guid BaseOrderModifierId { get; }
+        bool AmountIndependentOfParentAmount { get; }
+        bool IsSeparate { get; }
+    }
+
+    public enum KitchenOrderItemProcessingStatus
+    {
+        NotStarted,
+        InProgressStage1,
+        InProgressStage2,
+        InProgressStage3,
+        InProgressStage4,
+        Complete,
+        Served
+    }
+}
