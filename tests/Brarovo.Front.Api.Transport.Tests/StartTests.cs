@@ -1,0 +1,114 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Brarovo.Front.Localization.Resources;
+using Xunit;
+
+namespace Brarovo.Front.Api.Transport.Tests
+{
+    [Collection(WholePathCollection.Name)]
+    public sealed class StartTests
+    {
+        private readonly WholePath path;
+
+        public StartTests(WholePath path) => this.path = path;
+
+        [Fact]
+        public void ShakesHandsConnectsAndShowsItOnTheMenuButton()
+        {
+            Eventually(() =>
+            {
+                path.Front.ClickPluginButton(TransportLocalResources.TransportButton);
+                return path.Front.Messages.Last().Text;
+            }, text => text.Contains("Handshake was successful"));
+        }
+
+        [Fact]
+        public void LogsItsVersion()
+        {
+            Eventually(path.LogText, log => log.Contains("Plugin [") && log.Contains("Api [Brarovo.Front.Api.V9Preview3] version"));
+        }
+
+        [Fact]
+        public void CarriesOutTextNotificationAndReportsItsStatus()
+        {
+            var status = path.Command("Notifications/Text", "{\"LogLevel\":1,\"Text\":\"Hello from the cloud\"}");
+
+            Assert.Equal("Commands/ChangeCommandStatus", status.Route);
+            Assert.Contains("SuccessCommandStatus", status.Body);
+            Assert.Contains("Hello from the cloud", path.LogText());
+        }
+
+        [Fact]
+        public void RejectsARouteItDoesNotKnow()
+        {
+            path.Cloud.Publish("Orders/NoSuchCommand", "{}");
+
+            Eventually(path.LogText, log => log.Contains("Route \"Orders/NoSuchCommand\" is not supported."));
+        }
+
+        [Fact]
+        public void KeepsOutgoingMessagesWhileRabbitMqIsDownAndSendsThemOnceItIsBack()
+        {
+            const string scheduled = "Route: Products/UpdateStopLists.";
+            var product = path.Front.Restaurant.Products.First();
+            path.Cloud.WaitFor(r => r.Route == "Products/UpdateStopLists", WholePath.Timeout);
+            Rabbit("stop_app");
+            try
+            {
+                path.Front.Operations.SetStopListProductRemainingAmount(product, null, 7m, path.Front.Operations.GetDefaultCredentials());
+                Eventually(path.LogText, log => log.Split('\n').Count(l => l.Contains("Schedule new message") && l.Contains(scheduled)) > 1);
+                Assert.True(File.Exists(Path.Combine(path.DataDirectory, "Messages.sdf")));
+                Thread.Sleep(1000);
+                Assert.DoesNotContain(path.Cloud.Received, r => r.Route == "Products/UpdateStopLists" && r.Body.Contains("7.0"));
+            }
+            finally
+            {
+                Rabbit("start_app");
+            }
+
+            path.Cloud.WaitFor(r => r.Route == "Products/UpdateStopLists" && r.Body.Contains("7.0"), TimeSpan.FromSeconds(90));
+        }
+
+        [Fact]
+        public void FrontHostDisposesThePluginOnQuit()
+        {
+            var directory = AppDomain.CurrentDomain.BaseDirectory;
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(directory, "FrontHost.exe")}\" \"{typeof(TransportPlugin).Assembly.Location}\"")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            start.EnvironmentVariables["FRONTHOST_DATA"] = path.DataDirectory + "-quit";
+            using (var process = Process.Start(start))
+            {
+                process.StandardInput.WriteLine("quit");
+                var output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(60000));
+
+                Assert.Equal(0, process.ExitCode);
+                Assert.Contains("Unloading plug-in Brarovo.Front.Api.Transport.TransportPlugin", output);
+                Assert.DoesNotContain("Exception", output + process.StandardError.ReadToEnd());
+            }
+        }
+
+        private static void Rabbit(string command)
+        {
+            using (var process = Process.Start(new ProcessStartInfo("rabbitmqctl", "-q " + command) { UseShellExecute = false }))
+                process.WaitForExit();
+        }
+
+        private static void Eventually(Func<string> read, Func<string, bool> done)
+        {
+            var watch = Stopwatch.StartNew();
+            string last;
+            while (!done(last = read()))
+            {
+                if (watch.Elapsed > WholePath.Timeout)
+                    Assert.Fail("Not reached in time; last seen: " + last);
+                Thread.Sleep(200);
+            }
+        }
+    }
+}
