@@ -33,6 +33,9 @@ namespace Cloud
         public string RabbitPassword { get; set; } = "guest";
         public FrontExchangeOptions ExchangeOptions { get; set; } = FrontExchangeOptions.None;
         public bool ExchangeDisabled { get; set; }
+        public bool BugReportsDisabled { get; set; } = true;
+        public int? CheckUpdatesStatusFrequencySeconds { get; set; }
+        public string CheckUpdatesUrl { get; set; }
         public TimeSpan HandshakeInterval { get; set; } = TimeSpan.FromSeconds(30);
         public TimeSpan? ReportAliveInterval { get; set; } = TimeSpan.FromSeconds(60);
         public LogLevel LogLevel { get; set; } = LogLevel.Debug;
@@ -55,6 +58,10 @@ namespace Cloud
         public const string ReplyPrefix = "brarovo.front.reply";
         public const string Reply = ReplyPrefix + ".cloud";
         public const string CheckUpdatesRoute = "Transport/CheckUpdates";
+        public const string StorageRoute = "Storage";
+        public const string BugReportRoute = "crash.php";
+        public const string SentryRoute = "sentry";
+        public const string SentryKey = "brarovo";
 
         // The out queue, its "<Out>.<suffix>" queues (used with UseMultipleQueues) and the reply queue: what the cloud consumes.
         public static readonly string[] Consumed = new[] { Out }.Concat(FrontConsts.QueueSuffixes.Values.Select(suffix => $"{Out}.{suffix}")).Concat(new[] { Reply }).ToArray();
@@ -93,6 +100,7 @@ namespace Cloud
         private readonly object publishSync = new object();
         private readonly List<Received> received = new List<Received>();
         private readonly List<JObject> httpQueue = new List<JObject>();
+        private readonly Dictionary<string, byte[]> uploads = new Dictionary<string, byte[]>();
         private readonly Dictionary<SyncEntityType, long> revisions = new Dictionary<SyncEntityType, long>();
         private readonly TextWriter output;
         private long httpRevision;
@@ -118,6 +126,13 @@ namespace Cloud
                 lock (sync)
                     return received.ToArray();
             }
+        }
+
+        // The files uploaded to the storage, by route ("Storage/...").
+        public byte[] Upload(string route)
+        {
+            lock (sync)
+                return uploads.TryGetValue(route, out var bytes) ? bytes : null;
         }
 
         // Declares the queues, consumes the out and reply queues (dropping what a previous run left there) and serves HTTP.
@@ -150,7 +165,8 @@ namespace Cloud
                 throw new ArgumentNullException(nameof(route));
             var id = correlationId ?? Guid.NewGuid();
             var allHeaders = CommandHeaders(Options, headers);
-            if (Options.ExchangeOptions.HasFlag(FrontExchangeOptions.SendIncomeMessagesCounters))
+            // Counted are the commands sent through the queue: only the plug-in's queue processor counts what it takes (TrnNeedCount).
+            if (Options.ExchangeOptions.HasFlag(FrontExchangeOptions.SendIncomeMessagesCounters) && !Options.ExchangeOptions.HasFlag(FrontExchangeOptions.ReceiveIncomingMessages))
             {
                 allHeaders["TrnNeedCount"] = "true";
                 Interlocked.Increment(ref sentMessagesCounter);
@@ -177,7 +193,7 @@ namespace Cloud
         }
 
         // One-shot send into the plug-in's in queue, without a serving cloud (e.g. from another terminal).
-        public static Guid Send(CloudOptions options, string route, string jsonBody, Guid? correlationId = null)
+        public static Guid Send(CloudOptions options, string route, string jsonBody, Guid? correlationId = null, IDictionary<string, string> headers = null)
         {
             options = options ?? new CloudOptions();
             var id = correlationId ?? Guid.NewGuid();
@@ -186,7 +202,7 @@ namespace Cloud
             {
                 channel.ConfirmSelect();
                 DeclareQueues(channel);
-                PublishCommand(channel, route, jsonBody, id, CloudQueues.Reply, CommandHeaders(options, null));
+                PublishCommand(channel, route, jsonBody, id, CloudQueues.Reply, CommandHeaders(options, headers));
                 channel.Close();
             }
 
@@ -371,9 +387,16 @@ namespace Cloud
             try
             {
                 string body;
-                using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
-                    body = reader.ReadToEnd();
-                (status, answer) = Answer(request, route, body);
+                if (route.StartsWith(CloudQueues.StorageRoute + "/"))
+                    (status, answer) = Store(request, route);
+                else if (route.StartsWith(CloudQueues.SentryRoute + "/"))
+                    (status, answer) = SentryEnvelope(request, route);
+                else
+                {
+                    using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
+                        body = reader.ReadToEnd();
+                    (status, answer) = Answer(request, route, body);
+                }
             }
             catch (Exception e)
             {
@@ -409,12 +432,66 @@ namespace Cloud
 
             if (route == TransportServiceClient.HandshakeFrontRoute)
                 return Handshake(body.FromJson<HandshakeRequest>());
+            if (route == CloudQueues.BugReportRoute)
+                return System.Xml.Linq.XDocument.Parse(body).Root?.Name == "bugreport" ? (200, "OK") : (400, Error("TransportException", "Not a bug report."));
             if (!headers.TryGetValue("TrnAppId", out var appId) || appId != Options.RabbitUser ||
                 !headers.TryGetValue("TrnPassword", out var password) || password != Options.RabbitPassword)
                 return (401, Error("TransportException", "TrnAppId/TrnPassword are not the credentials the handshake gave."));
             if (route == TransportServiceClient.GetFrontUpdatesRoute)
                 return (200, GetFrontUpdates(body.FromJson<GetFrontUpdatesRequest>()));
             return (200, Handle(route, body));
+        }
+
+        // The file storage the cloud hands out upload addresses of (e.g. for collected logs): keeps each file and records its zip entries.
+        private (int, string) Store(HttpListenerRequest request, string route)
+        {
+            if (request.HttpMethod != "PUT" && request.HttpMethod != "POST")
+                return (405, Error("TransportException", $"Storage takes PUT or POST, not {request.HttpMethod}."));
+            var bytes = new MemoryStream();
+            request.InputStream.CopyTo(bytes);
+            var entries = ZipEntries(bytes.ToArray());
+            if (entries == null)
+                return (400, Error("TransportException", "Not a zip file."));
+
+            lock (sync)
+                uploads[route] = bytes.ToArray();
+            var headers = request.Headers.AllKeys.ToDictionary(key => key, key => request.Headers[key], StringComparer.OrdinalIgnoreCase);
+            Record(new Received("HTTP", null, route, Guid.Empty, $"{request.HttpMethod} {bytes.Length} bytes, zip of [{entries}]", headers));
+            return (200, "{}");
+        }
+
+        // Sentry's envelope endpoint (<dsn path>/api/<project>/envelope): records the envelope (gzip or plain JSON lines) of a client with the key.
+        private (int, string) SentryEnvelope(HttpListenerRequest request, string route)
+        {
+            if (!(request.Headers["X-Sentry-Auth"] ?? string.Empty).Contains("sentry_key=" + CloudQueues.SentryKey))
+                return (401, Error("TransportException", "Unknown sentry key."));
+            var input = request.Headers["Content-Encoding"] == "gzip" ? new System.IO.Compression.GZipStream(request.InputStream, System.IO.Compression.CompressionMode.Decompress) : request.InputStream;
+            string envelope;
+            using (var reader = new StreamReader(input, Encoding.UTF8))
+                envelope = reader.ReadToEnd();
+            Record(new Received("HTTP", null, route, Guid.Empty, envelope, new Dictionary<string, string>()));
+            return (200, "{}");
+        }
+
+        // The entries of a zip file, read from its central directory ("name (size bytes)"); null if it is not a zip file.
+        private static string ZipEntries(byte[] zip)
+        {
+            var end = zip.Length - 22;
+            while (end >= 0 && BitConverter.ToUInt32(zip, end) != 0x06054b50)
+                end--;
+            if (end < 0)
+                return null;
+            var entries = new List<string>();
+            for (int i = 0, at = (int)BitConverter.ToUInt32(zip, end + 16); i < BitConverter.ToUInt16(zip, end + 10); i++)
+            {
+                if (at + 46 > zip.Length || BitConverter.ToUInt32(zip, at) != 0x02014b50)
+                    return null;
+                int nameLength = BitConverter.ToUInt16(zip, at + 28);
+                entries.Add($"{Encoding.UTF8.GetString(zip, at + 46, nameLength)} ({BitConverter.ToUInt32(zip, at + 24)} bytes)");
+                at += 46 + nameLength + BitConverter.ToUInt16(zip, at + 30) + BitConverter.ToUInt16(zip, at + 32);
+            }
+
+            return string.Join(", ", entries);
         }
 
         private (int, string) Handshake(HandshakeRequest request)
@@ -444,8 +521,12 @@ namespace Cloud
                 AllowedRequestModules = Options.AllowedRequestModules,
                 EventSubscriptions = Options.EventSubscriptions,
                 ReportAliveInterval = Options.ReportAliveInterval,
-                UpdateParams = new FrontUpdateParams { Url = Options.HttpPrefix + CloudQueues.CheckUpdatesRoute + "?appId={0}", PageSize = 0 },
-                BugReportParams = new BugReportParams { Disabled = true },
+                UpdateParams = new FrontUpdateParams { Url = Options.CheckUpdatesUrl ?? Options.HttpPrefix + CloudQueues.CheckUpdatesRoute + "?appId={0}", PageSize = 0, SendStatusFrequency = Options.CheckUpdatesStatusFrequencySeconds },
+                BugReportParams = new BugReportParams
+                {
+                    Disabled = Options.BugReportsDisabled,
+                    Url = Options.BugReportsDisabled ? null : new UriBuilder(Options.HttpPrefix + CloudQueues.SentryRoute + "/1") { UserName = CloudQueues.SentryKey }.Uri.ToString()
+                },
                 SentMessagesCounter = Interlocked.Read(ref sentMessagesCounter)
             }.ToJson());
         }

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using iikoTransport.TransportService.Contracts;
 
@@ -11,9 +12,10 @@ namespace Cloud
     {
         private const string Usage =
             "Usage: Cloud.exe [--exchange <FrontExchangeOptions, e.g. EnableUseHttp,ReceiveIncomingMessages>] [--prefix <http prefix>]\n" +
+            "         [--allow <route or module>=<plug-in module ids, e.g. Sync=2,3>]... [--bug-reports (hands out a Sentry address)]\n" +
             "         serves the cloud API and the front's queues until \"quit\", end of input or Ctrl+C;\n" +
-            "         input lines \"send <route> <jsonFile> [correlationId]\" send a command to the plug-in.\n" +
-            "       Cloud.exe send <route> <jsonFile> [correlationId]   sends one command into the plug-in's queue and exits.";
+            "         input lines \"send <route> <jsonFile> [correlationId]\" send a command to the plug-in, \"exchange on|off\" enables or disables it.\n" +
+            "       Cloud.exe send <route> <jsonFile> [correlationId] [<header>=<value>]...   sends one command into the plug-in's queue and exits.";
 
         private static int Main(string[] args)
         {
@@ -27,6 +29,13 @@ namespace Cloud
                         options.ExchangeOptions = (FrontExchangeOptions)Enum.Parse(typeof(FrontExchangeOptions), args[++i]);
                     else if (args[i] == "--prefix" && i + 1 < args.Length)
                         options.HttpPrefix = args[++i];
+                    else if (args[i] == "--bug-reports")
+                        options.BugReportsDisabled = false;
+                    else if (args[i] == "--allow" && i + 1 < args.Length)
+                    {
+                        var allowed = args[++i].Split('=');
+                        (options.AllowedRequestModules = options.AllowedRequestModules ?? new Dictionary<string, int[]>())[allowed[0]] = allowed[1].Split(',').Select(int.Parse).ToArray();
+                    }
                     else
                         rest.Add(args[i]);
                 }
@@ -35,7 +44,8 @@ namespace Cloud
                 {
                     if (rest.Count < 3)
                         throw new ArgumentException(Usage);
-                    var id = CloudService.Send(options, rest[1], File.ReadAllText(rest[2]), rest.Count > 3 ? Guid.Parse(rest[3]) : (Guid?)null);
+                    var headers = rest.Skip(3).Where(word => word.Contains('=')).ToDictionary(word => word.Split('=')[0], word => word.Substring(word.IndexOf('=') + 1));
+                    var id = CloudService.Send(options, rest[1], File.ReadAllText(rest[2]), rest.Count > 3 && !rest[3].Contains('=') ? Guid.Parse(rest[3]) : (Guid?)null, headers);
                     Console.WriteLine($"SENT {rest[1]} {id} to {CloudQueues.In}");
                     return 0;
                 }
@@ -84,8 +94,14 @@ namespace Cloud
                 return;
             try
             {
+                if (words[0] == "exchange" && words.Length == 2 && (words[1] == "on" || words[1] == "off"))
+                {
+                    cloud.Options.ExchangeDisabled = words[1] == "off";
+                    Console.WriteLine($"Exchange {words[1]} from the next handshake.");
+                    return;
+                }
                 if (words[0] != "send" || words.Length < 3)
-                    throw new ArgumentException("Commands: send <route> <jsonFile> [correlationId], quit.");
+                    throw new ArgumentException("Commands: send <route> <jsonFile> [correlationId], exchange on|off, quit.");
                 cloud.Publish(words[1], File.ReadAllText(words[2]), words.Length > 3 ? Guid.Parse(words[3]) : (Guid?)null);
             }
             catch (Exception e)

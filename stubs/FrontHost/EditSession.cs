@@ -441,7 +441,10 @@ namespace FrontHost
 
         public void ChangeDeliveryCourier(bool isCourierDelivery, IDeliveryOrderStub deliveryOrder, IUser courier) => OnDelivery(deliveryOrder, o =>
         {
-            o.Courier = courier == null ? null : front.GetUserById(courier.Id);
+            var user = courier == null ? null : (User)front.GetUserById(courier.Id);
+            if (user != null && !user.RoleIds.Any(id => RestaurantData.Find(front.Data.Roles, id)?.Courier == true))
+                throw new InvalidOperationException($"{user.Name} has no courier role.");
+            o.Courier = user;
             o.IsCourierSelectedManually = courier != null;
         });
 

@@ -106,7 +106,7 @@ namespace FrontHost
         public string GetDataStorageDirectoryPath() => dataDirectory;
     }
 
-    public sealed class Front : IDisposable
+    public sealed partial class Front : IDisposable
     {
         private readonly OperationService operations;
         private readonly List<IFrontPlugin> plugins = new List<IFrontPlugin>();

@@ -48,7 +48,7 @@ namespace FrontHost
         public override string ToString() => $"{Kind} '{Caption}': {Text}";
     }
 
-    internal sealed class OperationService : IOperationService
+    internal sealed partial class OperationService : IOperationService
     {
         internal static readonly object Sync = new object();
         internal readonly RestaurantData Data;
@@ -117,6 +117,7 @@ namespace FrontHost
                             if (order is DeliveryOrder delivery)
                                 events.Add(() => Notifications.DeliveryOrderChanged.OnNext(new EntityChangedEventArgs<IDeliveryOrder>(delivery, deleted ? EntityEventType.Removed : EntityEventType.Updated)));
                             events.Add(() => Notifications.OrderChanged.OnNext(new EntityChangedEventArgs<IOrder>(order, deleted ? EntityEventType.Deleted : EntityEventType.Updated)));
+                            SyncKitchenOrder(order, events);
                             break;
                         case Reserve reserve:
                             reserve.Revision = revision;
@@ -197,7 +198,10 @@ namespace FrontHost
             Locked(() => externalOperations.Select(o => (o.Value.moduleId, o.Key.service, o.Key.operation)));
 
         // Plug-ins live in other processes in the Front, so a request or response of another type goes over as JSON.
-        public TResponse CallExternalOperation<TRequest, TResponse>(int moduleId, string serviceName, string operationName, TRequest request, ITerminal terminal)
+        public TResponse CallExternalOperation<TRequest, TResponse>(int moduleId, string serviceName, string operationName, TRequest request, ITerminal terminal) =>
+            CallExternalOperation<TRequest, TResponse>(moduleId, serviceName, operationName, request, terminal, "FrontHost", 0);
+
+        internal TResponse CallExternalOperation<TRequest, TResponse>(int moduleId, string serviceName, string operationName, TRequest request, ITerminal terminal, string callerName, int callerModuleId)
         {
             (int moduleId, Delegate handler) registration;
             lock (Sync)
@@ -208,7 +212,7 @@ namespace FrontHost
             var argumentType = registration.handler.GetType().GetGenericArguments()[0];
             var requestType = argumentType.GetGenericArguments()[0];
             var typedRequest = request is object r && requestType.IsInstanceOfType(r) ? r : JsonConvert.DeserializeObject(JsonConvert.SerializeObject(request), requestType);
-            var argument = Activator.CreateInstance(argumentType, typedRequest, "FrontHost", 0, terminal?.Id ?? Data.Terminals[0].Id);
+            var argument = Activator.CreateInstance(argumentType, typedRequest, callerName, callerModuleId, terminal?.Id ?? Data.Terminals[0].Id);
             object response;
             try
             {
@@ -475,13 +479,19 @@ namespace FrontHost
                     item.Status = OrderItemStatus.PrintedNotCooking;
                 }
             });
-            log.Info($"Printed {ids.Count} item(s) of order {order.Number}.");
+            Print("Kitchen ticket", order.Id, i => ids.Contains(i.Id));
         }
 
         public void PrintDeliveryBill(IDeliveryOrder deliveryOrder, ICredentials credentials)
         {
-            ChangeDelivery(deliveryOrder, o => { o.Status = OrderStatus.Bill; o.BillTime = o.BillTime ?? DateTime.Now; });
-            log.Info($"Printed the bill of delivery {deliveryOrder.Number}.");
+            ChangeDelivery(deliveryOrder, o =>
+            {
+                if (o.Status == OrderStatus.Closed || o.Status == OrderStatus.Deleted || o.DeliveryStatus == DeliveryStatus.Cancelled)
+                    throw new InvalidOperationException($"Delivery {o.Number} is {o.Status}, {o.DeliveryStatus}: no bill can be printed.");
+                o.Status = OrderStatus.Bill;
+                o.BillTime = o.BillTime ?? DateTime.Now;
+            });
+            Print("Bill", deliveryOrder.Id, i => true);
         }
 
         public void DeletePrintedOrderItems(string comment, WriteoffOptions writeoffOptions, IOrder order, IEnumerable<IOrderRootItem> orderItems, ICredentials credentials)
@@ -530,7 +540,32 @@ namespace FrontHost
             o.BillTime = null;
         });
 
-        public IOrder StornoOrder(IOrder order, ICredentials credentials) => throw NotSimulated(nameof(StornoOrder));
+        // Storno reverses a closed order: a copy with a new id takes its place with the bill printed and the payments back to be processed.
+        public IOrder StornoOrder(IOrder order, ICredentials credentials)
+        {
+            var source = (Order)GetOrderById(order.Id);
+            var copy = source is DeliveryOrder delivery ? StornoCopy(delivery) : new Order();
+            copy.Id = Guid.NewGuid(); copy.StornedOrderId = source.Id; copy.Status = OrderStatus.Bill;
+            var session = new EditSession(this);
+            session.OnOrder(copy, o =>
+            {
+                if (source.Status != OrderStatus.Closed)
+                    throw new InvalidOperationException($"Order {source.Number} is not closed.");
+                o.Number = source.Number; o.OrderType = source.OrderType; o.OriginName = source.OriginName; o.TabName = source.TabName; o.OpenTime = source.OpenTime;
+                o.BillTime = source.BillTime; o.EstimatedGuestsCount = source.EstimatedGuestsCount; o.Waiter = source.Waiter; o.PriceCategory = source.PriceCategory; o.ExternalNumber = source.ExternalNumber;
+                o.CustomerIdList.AddRange(source.CustomerIdList);
+                o.TableList.AddRange(source.TableList);
+                o.GuestList.AddRange(source.GuestList);
+                o.ItemList.AddRange(source.ItemList.Where(i => !i.Deleted).Select(i => i.CopyWithAmount(i.Amount)));
+                o.PaymentList.AddRange(source.PaymentList.Select(p => new PaymentItem { Id = Guid.NewGuid(), Type = p.Type, Sum = p.Sum, AdditionalData = p.AdditionalData, IsExternal = p.IsExternal,
+                    IsProcessedExternally = p.IsProcessedExternally, IsFiscalizedExternally = p.IsFiscalizedExternally, IsPrepay = p.IsPrepay, IsPreliminary = true, Status = PaymentStatus.New }));
+                o.DiscountList.AddRange(source.DiscountList);
+                foreach (var data in source.ExternalData)
+                    o.ExternalData[data.Key] = data.Value;
+            });
+            SubmitChanges(session, credentials);
+            return copy;
+        }
 
         public void DeleteOrder(IOrder order, ICredentials credentials) => Change(order, o => { o.Status = OrderStatus.Deleted; if (o is DeliveryOrder d) d.DeliveryStatus = DeliveryStatus.Deleted; });
 
@@ -580,37 +615,32 @@ namespace FrontHost
 
         public void CancelNewDelivery(IDeliveryOrder deliveryOrder, IDeliveryCancelCause cancelCause, string comment, ICredentials credentials) => ChangeDelivery(deliveryOrder, o =>
         {
-            if (o.DeliveryStatus != DeliveryStatus.New && o.DeliveryStatus != DeliveryStatus.Unconfirmed)
-                throw new CannotCancelNotNewDeliveryException(o.Id);
+            // Only a delivery whose order is still being cooked or billed (not paid) can be cancelled.
+            if (o.Status != OrderStatus.New && o.Status != OrderStatus.Bill || o.DeliveryStatus == DeliveryStatus.Cancelled || o.DeliveryStatus == DeliveryStatus.Closed)
+                throw new CannotCancelNotNewDeliveryException(o.Id, $"Delivery {o.Number} is {o.Status}, {o.DeliveryStatus}: only a delivery not yet paid can be cancelled.");
             o.DeliveryStatus = DeliveryStatus.Cancelled;
             o.CancelCause = cancelCause;
             o.CancelComment = comment;
             o.CancelTime = DateTime.Now;
         });
 
-        private void ChangeRide(Guid rideId, Func<Ride, int, Ride> change)
-        {
-            Ride changed;
-            lock (Sync)
-            {
-                var current = ridesByOrderId.Values.FirstOrDefault(r => r.Id == rideId) ?? throw new EntityNotFoundException(rideId, typeof(Ride));
-                changed = change(current, ++revision);
-                ridesByOrderId[changed.OrderId] = changed;
-            }
-            Notifications.DeliveryRideChanged.OnNext(new EntityChangedEventArgs<Ride>(changed, EntityEventType.Updated));
-        }
-
         public void ChangeRideStatus(Guid rideId, RideStatus status, string details, ICredentials credentials) =>
             ChangeRide(rideId, (r, rev) => new Ride(r.Id, rev, r.OrderId, r.EcsId, r.ExternalId, status, details));
         public void ChangeRideExternalId(Guid rideId, string externalId) =>
             ChangeRide(rideId, (r, rev) => new Ride(r.Id, rev, r.OrderId, r.EcsId, externalId, r.Status, r.StatusDetails));
-        public void ChangeRideExternalCourier(Guid rideId, string courierName, string courierPhone, string carInfo, ICredentials credentials) =>
-            throw NotSimulated(nameof(ChangeRideExternalCourier));
 
         public void CancelReserve(IReserve reserve, ReserveCancelReason cancelReason, ICredentials credentials)
         {
             var session = new EditSession(this);
-            session.OnReserve(reserve, r => { r.Status = ReserveStatus.Closed; r.CancelReason = cancelReason; });
+            // The Front keeps the old reasons NotCome and Unknown under their current names.
+            var reason = cancelReason == ReserveCancelReason.NotCome ? ReserveCancelReason.ClientNotAppeared : cancelReason == ReserveCancelReason.Unknown ? ReserveCancelReason.Other : cancelReason;
+            session.OnReserve(reserve, r =>
+            {
+                if (r.Status == ReserveStatus.Closed)
+                    throw new InvalidOperationException($"Reserve {r.Id} is already closed.");
+                r.Status = ReserveStatus.Closed;
+                r.CancelReason = reason;
+            });
             SubmitChanges(session, credentials);
         }
 

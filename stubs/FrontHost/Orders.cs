@@ -78,6 +78,16 @@ namespace FrontHost.Entities
             var positions = Positions.ToList();
             var discountByPosition = new Dictionary<Guid, decimal>();
             applied = new List<AppliedDiscount>();
+            // A combo costs its price: the difference from its items' own cost is spread over the items.
+            var comboDifference = 0m;
+            foreach (var combo in ComboList)
+            {
+                var items = positions.Where(p => combo.Items.ContainsValue(p.Id)).ToList();
+                var difference = items.Sum(p => p.Cost) - combo.Price * combo.Amount;
+                comboDifference += difference;
+                foreach (var sum in Spread(difference, items))
+                    discountByPosition[sum.Key] = (discountByPosition.TryGetValue(sum.Key, out var s) ? s : 0m) + sum.Value;
+            }
             foreach (var discount in DiscountList)
             {
                 var basis = discount.Positions == null ? positions : positions.Where(p => discount.Positions.Contains(p.Id)).ToList();
@@ -91,7 +101,7 @@ namespace FrontHost.Entities
             foreach (var position in positions)
                 position.SetResultSum(position.Cost - (discountByPosition.TryGetValue(position.Id, out var d) ? d : 0m));
             FullSum = positions.Sum(p => p.Cost);
-            ResultSum = Math.Max(0m, FullSum - applied.Sum(a => a.DiscountSum));
+            ResultSum = Math.Max(0m, FullSum - comboDifference - applied.Sum(a => a.DiscountSum));
         }
 
         private static Dictionary<Guid, decimal> Spread(decimal sum, List<Position> basis)
@@ -239,7 +249,15 @@ namespace FrontHost.Entities
         internal override IEnumerable<Position> Positions => new[] { PrimaryComponent, SecondaryComponent }.Where(c => c != null).SelectMany(c => c.Positions)
             .Concat(CommonModifiers.Where(m => !m.Deleted).Select(m => m.Position));
 
-        internal override CookingItem CopyWithAmount(decimal amount) => throw new NotSupportedException("FrontHost: splitting compound items is not simulated yet");
+        internal override CookingItem CopyWithAmount(decimal amount)
+        {
+            var copy = new CompoundItem { Id = Guid.NewGuid(), Template = Template, Amount = amount, Size = Size, Status = Status, Course = Course, Guest = Guest,
+                PrintTime = PrintTime, Comment = Comment };
+            copy.PrimaryComponent = PrimaryComponent?.CopyFor(copy);
+            copy.SecondaryComponent = SecondaryComponent?.CopyFor(copy);
+            copy.CommonModifiers.AddRange(CommonModifiers.Select(m => m.CopyFor(() => copy.Amount)));
+            return copy;
+        }
     }
 
     public sealed class CompoundComponent : Entity, IOrderCompoundItemComponent, INewOrderCompoundItemComponentStub
@@ -257,6 +275,13 @@ namespace FrontHost.Entities
 
         internal IEnumerable<Position> Positions =>
             new[] { new Position { Id = Id, Cost = Cost, SetResultSum = s => ResultSum = s } }.Concat(Modifiers.Where(m => !m.Deleted).Select(m => m.Position));
+
+        internal CompoundComponent CopyFor(CompoundItem parent)
+        {
+            var copy = new CompoundComponent { Id = Guid.NewGuid(), Parent = parent, Product = Product, Price = Price, IsPricePredefined = IsPricePredefined, TaxPercent = TaxPercent };
+            copy.Modifiers.AddRange(Modifiers.Select(m => m.CopyFor(() => parent.Amount)));
+            return copy;
+        }
     }
 
     public sealed class ModifierItem : Entity, IOrderModifierItem, INewOrderModifierItemStub
@@ -268,6 +293,8 @@ namespace FrontHost.Entities
         public bool AmountIndependentOfParentAmount { get; set; }
         public decimal Price { get; set; }
         public decimal Cost => Price * Amount * (AmountIndependentOfParentAmount ? 1m : ParentAmount());
+        // The Front shows a modifier's amount for all of its parent's amount (it is edited per one parent).
+        decimal IOrderModifierItem.Amount => Amount * (AmountIndependentOfParentAmount ? 1m : ParentAmount());
         public bool IsPricePredefined { get; set; }
         public decimal ResultSum { get; set; }
         public double TaxPercent { get; set; }

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace FrontHost
 {
-    internal static class Program
+    internal static partial class Program
     {
         private static readonly object StopSync = new object();
         private static Front front;
@@ -47,6 +47,20 @@ namespace FrontHost
                         return 0;
                     case "status":
                         ShowStatus();
+                        break;
+                    case var _ when TablesCommand(front, command):
+                        break;
+                    case var _ when PluginsCommand(front, command):
+                        break;
+                    case var _ when DeliverySmsCommand(front, command):
+                        break;
+                    case var _ when DeliveryEditCommand(front, command):
+                        break;
+                    case var _ when KitchenAndRidesCommand(front, command):
+                        break;
+                    case var _ when CourierCommand(front, command):
+                        break;
+                    case var _ when DeliveryFieldsCommand(front, command):
                         break;
                     default:
                         Console.WriteLine($"Unknown command '{command}'. Commands: status, quit.");

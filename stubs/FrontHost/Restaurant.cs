@@ -160,7 +160,7 @@ namespace FrontHost.Entities
     }
 
     // The JSON root: everything the Front knows about its restaurant before any order exists.
-    public sealed class RestaurantData
+    public sealed partial class RestaurantData
     {
         public Restaurant Restaurant { get; set; }
         public Conception Conception { get; set; }

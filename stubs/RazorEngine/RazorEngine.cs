@@ -15,7 +15,8 @@ namespace RazorEngine.Configuration
 
     public sealed class TemplateServiceConfiguration
     {
-        public ISet<string> Namespaces { get; } = new HashSet<string>();
+        // RazorEngine imports these into every template by default.
+        public ISet<string> Namespaces { get; } = new HashSet<string> { "System", "System.Collections.Generic", "System.Linq" };
     }
 }
 
@@ -73,7 +74,15 @@ namespace RazorEngine.Templating
             }
             string key = Key(name, modelType);
             project.Templates[key] = $"{usings}@model {modelType.FullName.Replace('+', '.')}\n{templateSource}";
-            Task.Run(() => GetEngine(modelType).CompileTemplateAsync(key)).GetAwaiter().GetResult();
+            try
+            {
+                Task.Run(() => GetEngine(modelType).CompileTemplateAsync(key)).GetAwaiter().GetResult();
+            }
+            catch (RazorLight.Compilation.TemplateCompilationException e)
+            {
+                // As RazorEngine does, the message lists the compilation errors.
+                throw new InvalidOperationException($"Errors while compiling a Template: {string.Join("; ", e.CompilationErrors)}", e);
+            }
         }
 
         public string Run(string name, Type modelType, object model)

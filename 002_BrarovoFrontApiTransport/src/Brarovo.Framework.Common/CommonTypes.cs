@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Reactive.Concurrency;
 using System.Reactive;
+using System.Reactive.Disposables;
 
 namespace Brarovo.Framework.Common {
     public sealed class EqualityComparerByKey<T> : IEqualityComparer<T> {
@@ -101,18 +102,34 @@ namespace Brarovo.Framework.Common.Helpers {
                 throw new ArgumentNullException(nameof(observer));
             var gate = new object();
             var windowEnd = DateTimeOffset.MinValue;
-            return source.Subscribe(Observer.Create<T>(
+            var pending = false;
+            var last = default(T);
+            var timer = new SerialDisposable();
+            // The first value goes at once; the last of those that came within its window goes when the window ends.
+            void Emit(T value) {
+                windowEnd = scheduler.Now + dueTime;
+                observer.OnNext(value);
+                timer.Disposable = scheduler.Schedule(dueTime, () => {
+                    lock (gate) {
+                        if (pending) {
+                            pending = false;
+                            Emit(last);
+                        }
+                    }
+                });
+            }
+            return new CompositeDisposable(source.Subscribe(Observer.Create<T>(
                 value => {
                     lock (gate) {
-                        var now = scheduler.Now;
-                        if (now < windowEnd)
+                        if (scheduler.Now < windowEnd) {
+                            (pending, last) = (true, value);
                             return;
-                        windowEnd = now + dueTime;
-                        observer.OnNext(value);
+                        }
+                        Emit(value);
                     }
                 },
                 error => { lock (gate) observer.OnError(error); },
-                () => { lock (gate) observer.OnCompleted(); }));
+                () => { lock (gate) observer.OnCompleted(); })), timer);
         }
     }
 }

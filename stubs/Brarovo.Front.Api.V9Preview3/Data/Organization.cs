@@ -51,12 +51,13 @@ namespace Brarovo.Front.Api.Data.Organization
     public enum OrderServiceTypes
     {
         Common,
-        CommonOrder,
-        DeliveryOrder,
         DeliveryByCourier,
         DeliveryByClient,
-        DeliveryPickUp,
-        DeliveryByRestaurant
+        // Other names of the same types, used by other parts of the plug-in.
+        CommonOrder = Common,
+        DeliveryOrder = DeliveryByCourier,
+        DeliveryByRestaurant = DeliveryByCourier,
+        DeliveryPickUp = DeliveryByClient
     }
 }
 

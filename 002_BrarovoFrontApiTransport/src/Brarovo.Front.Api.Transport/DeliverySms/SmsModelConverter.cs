@@ -69,14 +69,20 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
             switch (status)
             {
                 case DeliveryStatus.NotConfirmed:
+                case DeliveryStatus.Unconfirmed:
                     return Delivery.DeliveryStatus.Unconfirmed;
 
                 case DeliveryStatus.NoCourier:
+                case DeliveryStatus.New:
+                case DeliveryStatus.CookingStarted:
+                case DeliveryStatus.CookingCompleted:
                 case DeliveryStatus.AssignedToOperator:
                 case DeliveryStatus.AssignedToCourier:
                     return Delivery.DeliveryStatus.New;
 
                 case DeliveryStatus.ReadyForCooking:
+                case DeliveryStatus.Waiting:
+                case DeliveryStatus.ReadyForDispatch:
                 case DeliveryStatus.ReadyForDelivery:
                     return Delivery.DeliveryStatus.Waiting;
 

@@ -18,10 +18,13 @@ namespace Brarovo.Front.Api.Transport.Extensions
                 case DeliveryStatus.Unconfirmed:
                     return DeliverySmsSendingEventType.Unprocessed;
                 case DeliveryStatus.Confirmed:
+                case DeliveryStatus.New:
                     return DeliverySmsSendingEventType.ConfirmedOnServer;
                 case DeliveryStatus.Waiting:
+                case DeliveryStatus.ReadyForDispatch:
                     return DeliverySmsSendingEventType.ConfirmedOnFront;
                 case DeliveryStatus.Cooking:
+                case DeliveryStatus.CookingStarted:
                     return DeliverySmsSendingEventType.CookingOnFront;
                 case DeliveryStatus.CookingCompleted:
                 case DeliveryStatus.ReadyForSending:
@@ -33,6 +36,7 @@ namespace Brarovo.Front.Api.Transport.Extensions
                 case DeliveryStatus.Closed:
                     return DeliverySmsSendingEventType.ClosedOnFront;
                 case DeliveryStatus.Deleted:
+                case DeliveryStatus.Cancelled:
                     return DeliverySmsSendingEventType.DeletedOnFront;
                 default:
                     throw new ArgumentOutOfRangeException("Unexpected delivery status: " + delivery.Status);
@@ -41,7 +45,7 @@ namespace Brarovo.Front.Api.Transport.Extensions
         
         public static bool IsFrontNewStatus(this DeliveryStatus deliveryStatus)
         {
-            return deliveryStatus == DeliveryStatus.Confirmed || deliveryStatus == DeliveryStatus.Waiting || deliveryStatus == DeliveryStatus.Cooking;
+            return deliveryStatus == DeliveryStatus.Confirmed || deliveryStatus == DeliveryStatus.New || deliveryStatus == DeliveryStatus.Waiting || deliveryStatus == DeliveryStatus.Cooking || deliveryStatus == DeliveryStatus.CookingStarted;
         }
 
         public static bool IsFrontWaitingStatus(this DeliveryStatus deliveryStatus)

@@ -69,6 +69,7 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 
 			var orderId = request.OrderId;
 			var order = PluginContext.Operations.GetRequiredDeliveryOrder(orderId);
+			GetDeliveryCancelCause(request); // an unknown cause must fail before payments or items are touched
 			var credentials = PluginContext.Operations.GetCredentials();
 			if (IsCancelSendAllowed(order))
 			{

@@ -23,14 +23,16 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder.FullOrderUpdate
         {
             if (request == null) throw new ArgumentNullException(nameof(request));
 
-            log.Info($"Start processing {route} [CorrelationId: {correlationId}, OrderId: {request.Order.Id}].");
+            log.Info($"Start processing {route} [CorrelationId: {correlationId}, OrderId: {request.Order?.Id}].");
             FullOrderUpdateResult result = null;
             FullOrderUpdateError error = null;
             try
             {
                 PluginContext.Operations.ExecuteContinuousOperationWithCorrectErrorHandling(operationService =>
                 {
-                    var order = operationService.GetRequiredDeliveryOrder(request.Order.Id);
+                    var order = operationService.TryGetDeliveryOrderById(request.Order.Id)
+                        ?? throw new OrderValidationException(request.Order.Id, ErrorCode.OrderNotFound, $"Order was not found: {request.Order.Id}.",
+                            Localization.Resources.TransportLocalResources.OrderNotFound);
                     result = updateService.FullOrderUpdate(operationService, request, order);
                 });
                 if (result.ErrorCode.HasValue)

@@ -94,12 +94,12 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder.Validation
             var compoundItems = request.Items.OfType<CompoundOrderItem>().ToList();
 
             var itemPositions = productItems.Select(p => p.PositionId)
-                .Union(productItems.Where(p => p.Modifiers != null).SelectMany(p => p.Modifiers.Select(mi => mi.PositionId)))
-                .Union(compoundItems.Where(p => p.CommonModifiers != null).SelectMany(p => p.CommonModifiers.Select(mi => mi.PositionId)))
-                .Union(compoundItems.Select(p => p.PrimaryComponent).Select(p => p.PositionId))
-                .Union(compoundItems.Where(p => p.PrimaryComponent.Modifiers != null).Select(p => p.PrimaryComponent).SelectMany(p => p.Modifiers.Select(mi => mi.PositionId)))
-                .Union(compoundItems.Select(p => p.SecondaryComponent).Where(p => p != null).Select(p => p.PositionId))
-                .Union(compoundItems.Select(p => p.SecondaryComponent).Where(p => p != null && p.Modifiers != null).SelectMany(p => p.Modifiers.Select(mi => mi.PositionId)))
+                .Concat(productItems.Where(p => p.Modifiers != null).SelectMany(p => p.Modifiers.Select(mi => mi.PositionId)))
+                .Concat(compoundItems.Where(p => p.CommonModifiers != null).SelectMany(p => p.CommonModifiers.Select(mi => mi.PositionId)))
+                .Concat(compoundItems.Select(p => p.PrimaryComponent).Select(p => p.PositionId))
+                .Concat(compoundItems.Where(p => p.PrimaryComponent.Modifiers != null).Select(p => p.PrimaryComponent).SelectMany(p => p.Modifiers.Select(mi => mi.PositionId)))
+                .Concat(compoundItems.Select(p => p.SecondaryComponent).Where(p => p != null).Select(p => p.PositionId))
+                .Concat(compoundItems.Select(p => p.SecondaryComponent).Where(p => p != null && p.Modifiers != null).SelectMany(p => p.Modifiers.Select(mi => mi.PositionId)))
                 .OfType<Guid>().ToArray();
 
             var duplicatedPositions = itemPositions.GroupBy(id => id).Where(gr => gr.Count() > 1).Select(gr => gr.Key).ToList();

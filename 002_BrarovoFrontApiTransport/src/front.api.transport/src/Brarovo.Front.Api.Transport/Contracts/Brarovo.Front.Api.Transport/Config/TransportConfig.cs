@@ -13,7 +13,7 @@ namespace Brarovo.Front.Api.Transport.Config {
     public sealed class TransportConfig : ITransportConfig {
         private const string FileName = "TransportConfig.xml";
         private const string DefaultTransportServiceUri = "http://127.0.0.1:8080/";
-        private const string DefaultBugReportUrl = "http://127.0.0.1/crash.php";
+        private const string DefaultBugReportUrl = "http://127.0.0.1:8080/crash.php";
 
         private readonly object syncRoot = new object();
         private XElement values;
