@@ -139,40 +139,48 @@ namespace Brarovo.Front.Api.Transport.Tests
             Assert.True(IsAvailable());
         }
 
-        [Theory]
-        [InlineData("iikoTransport", "Call")]
-        [InlineData("CloudApiOut", "CloudApiCall")]
-        public void CloudCallOfAPlugin_IsProxiedToTheCloudWithItsIdentityAndAnswered(string service, string operation)
+        // Both the older iikoTransport/Call and CloudApiOut/CloudApiCall, under one change of what the cloud allows.
+        [Fact]
+        public void CloudCallOfAPlugin_IsProxiedToTheCloudWithItsIdentityAndAnswered()
         {
-            var id = Guid.NewGuid();
             WithCloud(AllowSync, options => options.AllowedRequestModules = null, () =>
             {
-                var response = path.Front.CallPluginOperation<JObject, JObject>(OtherPlugin, service, operation, ProxyRequest(id, "{\"ChangedEntity\":\"Ride\",\"FrontRevision\":0,\"ResponseExpected\":true}"));
+                foreach (var (service, operation) in new[] { ("iikoTransport", "Call"), ("CloudApiOut", "CloudApiCall") })
+                {
+                    var id = Guid.NewGuid();
+                    var response = path.Front.CallPluginOperation<JObject, JObject>(OtherPlugin, service, operation, ProxyRequest(id, "{\"ChangedEntity\":\"Ride\",\"FrontRevision\":0,\"ResponseExpected\":true}"));
 
-                Assert.Equal(JTokenType.Null, response["ExceptionType"].Type);
-                Assert.Equal(0, (int)JObject.Parse((string)response["Body"])["StartRevision"]);
-                var call = path.Cloud.Received.Single(r => r.Route == "Sync/NotifyEntityChanged" && r.CorrelationId == id);
-                Assert.Equal((OtherPlugin.ToString(), TerminalId.ToString(), path.Cloud.Options.RabbitUser),
-                    (call.Headers["TrnLicenseModuleId"], call.Headers["TrnTerminalId"], call.Headers["TrnAppId"]));
+                    Assert.Equal(JTokenType.Null, response["ExceptionType"].Type);
+                    Assert.Equal(0, (int)JObject.Parse((string)response["Body"])["StartRevision"]);
+                    var call = path.Cloud.Received.Single(r => r.Route == "Sync/NotifyEntityChanged" && r.CorrelationId == id);
+                    Assert.Equal((OtherPlugin.ToString(), TerminalId.ToString(), path.Cloud.Options.RabbitUser),
+                        (call.Headers["TrnLicenseModuleId"], call.Headers["TrnTerminalId"], call.Headers["TrnAppId"]));
+                }
             });
         }
 
-        [Theory]
-        [InlineData("iikoTransport", "Call", OtherPlugin + 1, null, "Method Sync/NotifyEntityChanged is not allowed for plugin Plug-in 8")]
-        [InlineData("CloudApiOut", "CloudApiCall", OtherPlugin + 1, null, "Method Sync/NotifyEntityChanged is not allowed for plugin Plug-in 8")]
-        [InlineData("CloudApiOut", "CloudApiCall", OtherPlugin, "AppId", "CloudApi system headers couldn't be added manually.")]
-        public void CloudCallOfAPlugin_ThatIsNotAllowedIsRefused(string service, string operation, int caller, string header, string error)
+        [Fact]
+        public void CloudCallOfAPlugin_ThatIsNotAllowedIsRefused()
         {
-            var id = Guid.NewGuid();
+            var cases = new[]
+            {
+                ("iikoTransport", "Call", OtherPlugin + 1, (string)null, "Method Sync/NotifyEntityChanged is not allowed for plugin Plug-in 8"),
+                ("CloudApiOut", "CloudApiCall", OtherPlugin + 1, null, "Method Sync/NotifyEntityChanged is not allowed for plugin Plug-in 8"),
+                ("CloudApiOut", "CloudApiCall", OtherPlugin, "AppId", "CloudApi system headers couldn't be added manually.")
+            };
             WithCloud(AllowSync, options => options.AllowedRequestModules = null, () =>
             {
-                var request = ProxyRequest(id, "{}");
-                if (header != null)
-                    request["CallSettings"]["Headers"] = new JObject { [header] = "mine" };
+                foreach (var (service, operation, caller, header, error) in cases)
+                {
+                    var id = Guid.NewGuid();
+                    var request = ProxyRequest(id, "{}");
+                    if (header != null)
+                        request["CallSettings"]["Headers"] = new JObject { [header] = "mine" };
 
-                var e = Assert.Throws<ExternalOperationCallingException>(() => path.Front.CallPluginOperation<JObject, JObject>(caller, service, operation, request));
-                Assert.Equal(error, e.Message);
-                Assert.DoesNotContain(path.Cloud.Received, r => r.CorrelationId == id);
+                    var e = Assert.Throws<ExternalOperationCallingException>(() => path.Front.CallPluginOperation<JObject, JObject>(caller, service, operation, request));
+                    Assert.Equal(error, e.Message);
+                    Assert.DoesNotContain(path.Cloud.Received, r => r.CorrelationId == id);
+                }
             });
         }
 
