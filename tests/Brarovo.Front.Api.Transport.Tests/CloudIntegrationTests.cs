@@ -104,7 +104,7 @@ namespace Brarovo.Front.Api.Transport.Tests
             {
                 path.Cloud.Publish(route, "{\"Items\":[101,201]}", headers: CloudCallHeaders(OtherPlugin.ToString(), TerminalId.ToString()));
 
-                var call = Until(() => path.Front.ExternalCalls.SingleOrDefault(c => c.Operation == route), c => c != null);
+                var call = WholePath.Until(() => path.Front.ExternalCalls.SingleOrDefault(c => c.Operation == route), c => c != null);
                 Assert.Equal((service, "{\"Items\":[101,201]}", TerminalId), (call.Service, call.Request, call.TerminalId));
             }
         }
@@ -122,7 +122,7 @@ namespace Brarovo.Front.Api.Transport.Tests
             {
                 path.Cloud.Publish(route, "{}", headers: CloudCallHeaders(module, terminal));
 
-                Until(path.LogText, log => log.Contains(string.Format(logged, route)) && log.Contains(route));
+                WholePath.Until(path.LogText, log => log.Contains(string.Format(logged, route)) && log.Contains(route));
                 Assert.DoesNotContain(path.Front.ExternalCalls, c => c.Operation == route);
             }
         }
@@ -338,7 +338,7 @@ namespace Brarovo.Front.Api.Transport.Tests
                 path.Command("Notifications/Text", "{\"LogLevel\":1,\"Text\":\"Counted 1\"}");
                 path.Command("Notifications/Text", "{\"LogLevel\":1,\"Text\":\"Counted 2\"}");
 
-                Until(() => path.Cloud.Received.Where(r => r.Route == "Plugins/SentMessagesInfo" && r.Time > since).Select(r => JObject.Parse(r.Body)).ToList(),
+                WholePath.Until(() => path.Cloud.Received.Where(r => r.Route == "Plugins/SentMessagesInfo" && r.Time > since).Select(r => JObject.Parse(r.Body)).ToList(),
                     infos => infos.Sum(i => (long)i["LocalCount"]) >= 2 && infos.Sum(i => (long)i["LocalCount"]) == infos.Sum(i => (long)i["ServerCount"]));
             });
         }
@@ -428,19 +428,6 @@ namespace Brarovo.Front.Api.Transport.Tests
             Thread.Sleep(500);
         }
 
-        private static T Until<T>(Func<T> read, Func<T, bool> done)
-        {
-            var watch = Stopwatch.StartNew();
-            T last;
-            while (!done(last = read()))
-            {
-                if (watch.Elapsed > WholePath.Timeout)
-                    Assert.Fail("Not reached in time; last seen: " + last);
-                Thread.Sleep(200);
-            }
-
-            return last;
-        }
 
         #endregion
     }

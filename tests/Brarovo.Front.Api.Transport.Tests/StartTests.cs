@@ -18,7 +18,7 @@ namespace Brarovo.Front.Api.Transport.Tests
         [Fact]
         public void ShakesHandsConnectsAndShowsItOnTheMenuButton()
         {
-            Eventually(() =>
+            WholePath.Until(() =>
             {
                 path.Front.ClickPluginButton(TransportLocalResources.TransportButton);
                 return path.Front.Messages.Last().Text;
@@ -28,7 +28,7 @@ namespace Brarovo.Front.Api.Transport.Tests
         [Fact]
         public void LogsItsVersion()
         {
-            Eventually(path.LogText, log => log.Contains("Plugin [") && log.Contains("Api [Brarovo.Front.Api.V9Preview3] version"));
+            WholePath.Until(path.LogText, log => log.Contains("Plugin [") && log.Contains("Api [Brarovo.Front.Api.V9Preview3] version"));
         }
 
         [Fact]
@@ -46,7 +46,7 @@ namespace Brarovo.Front.Api.Transport.Tests
         {
             path.Cloud.Publish("Orders/NoSuchCommand", "{}");
 
-            Eventually(path.LogText, log => log.Contains("Route \"Orders/NoSuchCommand\" is not supported."));
+            WholePath.Until(path.LogText, log => log.Contains("Route \"Orders/NoSuchCommand\" is not supported."));
         }
 
         [Fact]
@@ -55,18 +55,18 @@ namespace Brarovo.Front.Api.Transport.Tests
             const string scheduled = "Route: Products/UpdateStopLists.";
             var product = path.Front.Restaurant.Products.First();
             path.Cloud.WaitFor(r => r.Route == "Products/UpdateStopLists", WholePath.Timeout);
-            Rabbit("stop_app");
+            WholePath.Rabbit("stop_app");
             try
             {
                 path.Front.Operations.SetStopListProductRemainingAmount(product, null, 7m, path.Front.Operations.GetDefaultCredentials());
-                Eventually(path.LogText, log => log.Split('\n').Count(l => l.Contains("Schedule new message") && l.Contains(scheduled)) > 1);
+                WholePath.Until(path.LogText, log => log.Split('\n').Count(l => l.Contains("Schedule new message") && l.Contains(scheduled)) > 1);
                 Assert.True(File.Exists(Path.Combine(path.DataDirectory, "Messages.sdf")));
                 Thread.Sleep(1000);
                 Assert.DoesNotContain(path.Cloud.Received, r => r.Route == "Products/UpdateStopLists" && r.Body.Contains("7.0"));
             }
             finally
             {
-                Rabbit("start_app");
+                WholePath.Rabbit("start_app");
             }
 
             path.Cloud.WaitFor(r => r.Route == "Products/UpdateStopLists" && r.Body.Contains("7.0"), TimeSpan.FromSeconds(90));
@@ -90,24 +90,6 @@ namespace Brarovo.Front.Api.Transport.Tests
                 Assert.Equal(0, process.ExitCode);
                 Assert.Contains("Unloading plug-in Brarovo.Front.Api.Transport.TransportPlugin", output);
                 Assert.DoesNotContain("Exception", output + process.StandardError.ReadToEnd());
-            }
-        }
-
-        private static void Rabbit(string command)
-        {
-            using (var process = Process.Start(new ProcessStartInfo("rabbitmqctl", "-q " + command) { UseShellExecute = false }))
-                process.WaitForExit();
-        }
-
-        private static void Eventually(Func<string> read, Func<string, bool> done)
-        {
-            var watch = Stopwatch.StartNew();
-            string last;
-            while (!done(last = read()))
-            {
-                if (watch.Elapsed > WholePath.Timeout)
-                    Assert.Fail("Not reached in time; last seen: " + last);
-                Thread.Sleep(200);
             }
         }
     }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Brarovo.Front.Api.Data.Assortment;
@@ -22,7 +21,6 @@ namespace Brarovo.Front.Api.Transport.Tests
 
         private IOperationService Front => path.Front.Operations;
 
-        private static void Succeeded(Received status) => Assert.True(status.Body.Contains("SuccessCommandStatus"), status.Body);
 
         private Received Upload(DateTime since, string route, params string[] parts) =>
             path.Cloud.WaitFor(r => r.Time >= since && r.Route == route && parts.All(r.Body.Contains), WholePath.Timeout);
@@ -35,7 +33,7 @@ namespace Brarovo.Front.Api.Transport.Tests
         {
             var since = DateTime.UtcNow;
             var journal = path.Front.JournalEvents.Count;
-            Succeeded(path.Command("Products/AddProductsToStopList", "{\"ApiLoginName\":\"Website\",\"Items\":[" +
+            WholePath.Succeeded(path.Command("Products/AddProductsToStopList", "{\"ApiLoginName\":\"Website\",\"Items\":[" +
                                    $"{{\"ProductId\":\"{Pepperoni}\",\"SizeId\":\"{Large}\",\"Balance\":0}},{{\"ProductId\":\"{Cola}\",\"Balance\":4}}]}}"));
 
             var stopList = Front.GetStopListProductsRemainingAmounts();
@@ -46,7 +44,7 @@ namespace Brarovo.Front.Api.Transport.Tests
             Upload(since, "Products/UpdateStopLists", "\"IsFull\":false", Cola, "\"RemainingAmount\":4.0");
 
             since = DateTime.UtcNow;
-            Succeeded(path.Command("Products/RemoveProductsFromStopList", $"{{\"ApiLoginName\":\"Website\",\"Items\":[{{\"ProductId\":\"{Pepperoni}\",\"SizeId\":\"{Large}\"}},{{\"ProductId\":\"{Cola}\"}}]}}"));
+            WholePath.Succeeded(path.Command("Products/RemoveProductsFromStopList", $"{{\"ApiLoginName\":\"Website\",\"Items\":[{{\"ProductId\":\"{Pepperoni}\",\"SizeId\":\"{Large}\"}},{{\"ProductId\":\"{Cola}\"}}]}}"));
             Assert.False(Front.GetStopListProductsRemainingAmounts().ContainsKey(Product(Pepperoni, Large)));
             Upload(since, "Products/UpdateStopLists", Cola, "\"IsExcluded\":true");
 
@@ -54,7 +52,7 @@ namespace Brarovo.Front.Api.Transport.Tests
             Front.SetStopListProductRemainingAmount(Product(Cola).Product, null, 2m, Front.GetDefaultCredentials());
             Upload(since, "Products/UpdateStopLists", Cola, "\"RemainingAmount\":2.0");
             since = DateTime.UtcNow;
-            Succeeded(path.Command("Products/ClearStopList", "{\"ApiLoginName\":\"Website\"}"));
+            WholePath.Succeeded(path.Command("Products/ClearStopList", "{\"ApiLoginName\":\"Website\"}"));
             Assert.Empty(Front.GetStopListProductsRemainingAmounts());
             Assert.Contains(path.Front.JournalEvents, e => e.Text == "Stop-list clear by ApiLogin: Website");
             Upload(since, "Products/UpdateStopLists", Cola, "\"IsExcluded\":true");
@@ -65,7 +63,7 @@ namespace Brarovo.Front.Api.Transport.Tests
         {
             var (credentials, cola, ivan) = (Front.GetDefaultCredentials(), Product(Cola).Product, Front.GetUserById(new Guid(Ivan)));
             var since = DateTime.UtcNow;
-            Rabbit("stop_app");
+            WholePath.Rabbit("stop_app");
             try
             {
                 foreach (var amount in new[] { 11m, 12m, 13m })
@@ -82,28 +80,22 @@ namespace Brarovo.Front.Api.Transport.Tests
                 path.Cloud.Options.ExchangeDisabled = true;
                 try
                 {
-                    Eventually(() => path.LogText().Contains("Exchange with the cloud is disabled"));
+                    WholePath.Until(() => path.LogText().Contains("Exchange with the cloud is disabled"), done => done);
                 }
                 finally
                 {
                     path.Cloud.Options.ExchangeDisabled = false;
                 }
-                Eventually(() => path.LogText().Split('\n').Count(l => l.Contains("Squashing messages:")) > squashed);
+                WholePath.Until(() => path.LogText().Split('\n').Count(l => l.Contains("Squashing messages:")) > squashed, done => done);
             }
             finally
             {
-                Rabbit("start_app");
+                WholePath.Rabbit("start_app");
             }
 
             var full = path.Cloud.WaitFor(r => r.Time >= since && r.Route == "Products/UpdateStopLists" && r.Body.Contains("\"RemainingAmount\":13.0"), TimeSpan.FromSeconds(90));
             Assert.Contains("\"IsFull\":true", full.Body);
             Assert.DoesNotContain(path.Cloud.Received, r => r.Time >= since && r.Route == "Products/UpdateStopLists" && r.Body.Contains("\"RemainingAmount\":11.0"));
-        }
-
-        private static void Rabbit(string command)
-        {
-            using (var process = Process.Start(new ProcessStartInfo("rabbitmqctl", "-q " + command) { UseShellExecute = false }))
-                process.WaitForExit();
         }
 
         [Theory]
@@ -128,13 +120,13 @@ namespace Brarovo.Front.Api.Transport.Tests
             Front.ClosePersonalSession(Front.GetDefaultCredentials(), anna);
             var since = DateTime.UtcNow;
 
-            Succeeded(path.Command("Employees/OpenPersonalSession", $"{{\"EmployeeId\":\"{Anna}\",\"RoleId\":\"{CourierRole}\"}}"));
+            WholePath.Succeeded(path.Command("Employees/OpenPersonalSession", $"{{\"EmployeeId\":\"{Anna}\",\"RoleId\":\"{CourierRole}\"}}"));
             Assert.True(anna.IsSessionOpen);
             Assert.Equal(new Guid(CourierRole), Front.GetStrictAccordanceToScheduleUserRole(anna).Id);
             Upload(since, "Employees/UpdateEmployeeSession", Anna, "\"IsCurrentlyInSession\":true", $"\"RoleId\":\"{CourierRole}\"");
 
             since = DateTime.UtcNow;
-            Succeeded(path.Command("Employees/ClosePersonalSession", $"{{\"EmployeeId\":\"{Anna}\"}}"));
+            WholePath.Succeeded(path.Command("Employees/ClosePersonalSession", $"{{\"EmployeeId\":\"{Anna}\"}}"));
             Assert.False(anna.IsSessionOpen);
             Upload(since, "Employees/UpdateEmployeeSession", Anna, "\"IsCurrentlyInSession\":false", $"\"RoleId\":\"{CourierRole}\"");
         }
@@ -190,7 +182,7 @@ namespace Brarovo.Front.Api.Transport.Tests
             Upload(since, "Rides/SaveRides", two.Id.ToString(), second.DeliveryId.ToString());
 
             since = DateTime.UtcNow;
-            Succeeded(path.Command("Rides/UpdateRides", "{\"Changes\":[" +
+            WholePath.Succeeded(path.Command("Rides/UpdateRides", "{\"Changes\":[" +
                 $"{{\"Id\":\"{one.Id}\",\"ExternalId\":\"ext-1\",\"Status\":\"AssignedToExternalCourier\",\"DriverInfo\":{{\"Name\":\"Petr\",\"Phone\":\"+79990000001 (call)\",\"CarModel\":\"Kia\",\"CarNumber\":\"A123BC\"}}}}," +
                 $"{{\"Id\":\"{two.Id}\",\"Status\":\"CancelledByService\",\"StatusDetails\":\"HTTP_ERROR\"}}]}}"));
 
@@ -223,7 +215,7 @@ namespace Brarovo.Front.Api.Transport.Tests
             var delivery = NewDelivery();
             var ride = path.Front.CreateRide(delivery.Id, "fast-couriers");
 
-            Succeeded(path.Command("Rides/UpdateRides", $"{{\"Changes\":[{{\"Id\":\"{ride.Id}\",\"Status\":\"CourierHeadingToRestaurant\",\"OrderIds\":[\"{delivery.Id}\"]}}]}}"));
+            WholePath.Succeeded(path.Command("Rides/UpdateRides", $"{{\"Changes\":[{{\"Id\":\"{ride.Id}\",\"Status\":\"CourierHeadingToRestaurant\",\"OrderIds\":[\"{delivery.Id}\"]}}]}}"));
 
             Assert.Equal(DeliveryStatus.Delivered, Front.GetDeliveryOrderById(delivery.Id).DeliveryStatus);
             Assert.NotNull(Front.GetDeliveryOrderById(delivery.Id).ActualDeliverTime);
@@ -268,7 +260,7 @@ namespace Brarovo.Front.Api.Transport.Tests
             IOrder order;
             try
             {
-                Eventually(() => path.LogText().Contains("OptionalNotifiers: unsubscribe from KitchenOrder."));
+                WholePath.Until(() => path.LogText().Contains("OptionalNotifiers: unsubscribe from KitchenOrder."), done => done);
                 var since = DateTime.UtcNow;
                 order = PrintedTableOrder();
                 Thread.Sleep(7000);
@@ -280,7 +272,7 @@ namespace Brarovo.Front.Api.Transport.Tests
             }
 
             var subscribed = path.LogText().Split('\n').Count(l => l.Contains("OptionalNotifiers: subscribe to KitchenOrder."));
-            Eventually(() => path.LogText().Split('\n').Count(l => l.Contains("OptionalNotifiers: subscribe to KitchenOrder.")) > subscribed);
+            WholePath.Until(() => path.LogText().Split('\n').Count(l => l.Contains("OptionalNotifiers: subscribe to KitchenOrder.")) > subscribed, done => done);
             var cooked = DateTime.UtcNow;
             path.Front.CookKitchenOrder(order.Id);
             Upload(cooked, "Orders/SaveKitchenOrder", path.Front.KitchenOrders.Single(k => k.BaseOrderId == order.Id).Id.ToString());
@@ -292,7 +284,7 @@ namespace Brarovo.Front.Api.Transport.Tests
             path.Cloud.Options.ReportAliveInterval = TimeSpan.FromSeconds(1);
             try
             {
-                Eventually(() => path.LogText().Contains("change ReportAlive frequency from 00:01:00 to 00:00:01"));
+                WholePath.Until(() => path.LogText().Contains("change ReportAlive frequency from 00:01:00 to 00:00:01"), done => done);
                 var since = DateTime.UtcNow;
                 var first = Upload(since, "Dictionaries/ReportTerminalGroupAlive", path.Front.Restaurant.TerminalGroup.Id.ToString());
                 var second = path.Cloud.WaitFor(r => r.Time > first.Time && r.Route == first.Route, WholePath.Timeout);
@@ -302,16 +294,6 @@ namespace Brarovo.Front.Api.Transport.Tests
             finally
             {
                 path.Cloud.Options.ReportAliveInterval = TimeSpan.FromSeconds(60);
-            }
-        }
-
-        private static void Eventually(Func<bool> done)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(watch.Elapsed < WholePath.Timeout, "Not reached in time.");
-                Thread.Sleep(200);
             }
         }
     }

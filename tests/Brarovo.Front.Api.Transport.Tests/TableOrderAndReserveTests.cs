@@ -41,7 +41,6 @@ namespace Brarovo.Front.Api.Transport.Tests
         private static Guid TableId(int number) => new Guid($"71000000-0000-0000-0000-00000000000{number}");
         private string ExternalId(IOrder order) => Front.TryGetOrderExternalDataByKey(order, ExternalIdKey);
 
-        private static void Succeeded(Received status) => Assert.True(status.Body.Contains("SuccessCommandStatus"), status.Body);
 
         // A waiter opens an order at the Front on a table, with one item of each product number.
         private IOrder OpenOrder(int table, params string[] productNumbers)
@@ -69,7 +68,7 @@ namespace Brarovo.Front.Api.Transport.Tests
         private IReserve CreateReserve(string changeToken = "GuestsCount", string changeValue = "6")
         {
             var request = Request("create-reserve.json", changeToken, changeValue);
-            Succeeded(Command("Orders/CreateReserve", request));
+            WholePath.Succeeded(Command("Orders/CreateReserve", request));
             return Front.GetReserveById((Guid)request["Id"]);
         }
 
@@ -80,7 +79,7 @@ namespace Brarovo.Front.Api.Transport.Tests
 
             var status = Command("Orders/CreateTableOrder", request);
 
-            Succeeded(status);
+            WholePath.Succeeded(status);
             var uploaded = JObject.Parse(Uploaded("Orders/SaveTableOrder", status.CorrelationId).Body);
             Assert.Equal((2m, 1m), ((decimal)uploaded["Items"][0]["Amount"], (decimal)uploaded["Items"][0]["Modifiers"][0]["Amount"]));
             var order = Front.GetOrderById((Guid)uploaded["Id"]);
@@ -113,7 +112,7 @@ namespace Brarovo.Front.Api.Transport.Tests
         {
             var orders = new[] { OpenOrder(1, "101"), OpenOrder(2, "201") };
 
-            Succeeded(Command("Orders/InitTableOrder", new { TableIds = new[] { TableId(1), TableId(2) } }));
+            WholePath.Succeeded(Command("Orders/InitTableOrder", new { TableIds = new[] { TableId(1), TableId(2) } }));
 
             foreach (var order in orders)
                 Uploaded("Orders/SaveTableOrder", r => r.Body.Contains($"\"Id\":\"{order.Id}\"") && r.Body.Contains($"\"ExternalId\":\"{ExternalId(order)}\""));
@@ -124,12 +123,12 @@ namespace Brarovo.Front.Api.Transport.Tests
         {
             var closed = Close(OpenOrder(2, "201"));
             var request = Request("create-banquet.json", "TableIds[0]", $"'{TableId(2)}'");
-            Succeeded(Command("Orders/CreateReserve", request));
+            WholePath.Succeeded(Command("Orders/CreateReserve", request));
             var banquet = Front.GetReserveById((Guid)request["Id"]).Order;
             var given = OpenOrder(2, "101");
             Front.AddOrderExternalData(ExternalIdKey, new ExternalDataItem("5eed0000-0000-0000-0000-000000000001", false), given, Front.GetDefaultCredentials());
 
-            Succeeded(Command("Orders/InitTableOrder", new { TableIds = new[] { TableId(2), TableId(3) } }));
+            WholePath.Succeeded(Command("Orders/InitTableOrder", new { TableIds = new[] { TableId(2), TableId(3) } }));
 
             Assert.Null(ExternalId(closed));
             Assert.Null(ExternalId(banquet));
@@ -142,7 +141,7 @@ namespace Brarovo.Front.Api.Transport.Tests
             var order = OpenOrder(3, "102");
             var other = OpenOrder(3, "102");
 
-            Succeeded(Command("Orders/InitTableOrderByPosOrder", new { PosOrderIds = new[] { order.Id, Guid.NewGuid() } }));
+            WholePath.Succeeded(Command("Orders/InitTableOrderByPosOrder", new { PosOrderIds = new[] { order.Id, Guid.NewGuid() } }));
 
             Uploaded("Orders/SaveTableOrder", r => r.Body.Contains($"\"Id\":\"{order.Id}\"") && r.Body.Contains($"\"ExternalId\":\"{ExternalId(order)}\""));
             Assert.Null(ExternalId(other));
@@ -154,7 +153,7 @@ namespace Brarovo.Front.Api.Transport.Tests
             var order = OpenOrder(1, "101");
             var phone = "+7" + DateTime.Now.Ticks % 10000000000;
 
-            Succeeded(Command("Orders/AddCustomerToTableOrder", new { OrderId = order.Id, Customer = new { Type = "RegularCustomer", Name = "Boris", Surname = "Petrov", Phone = phone } }));
+            WholePath.Succeeded(Command("Orders/AddCustomerToTableOrder", new { OrderId = order.Id, Customer = new { Type = "RegularCustomer", Name = "Boris", Surname = "Petrov", Phone = phone } }));
 
             var client = Front.GetClientById(Front.GetOrderById(order.Id).CustomerIds.Single());
             Assert.Equal(("Boris", "Petrov", phone), (client.Name, client.Surname, client.Phones.Single().Value));
@@ -167,7 +166,7 @@ namespace Brarovo.Front.Api.Transport.Tests
             Front.AddOrderExternalData("old", new ExternalDataItem("1", false), order, Front.GetDefaultCredentials());
             Front.AddOrderExternalData("gone", new ExternalDataItem("2", false), order, Front.GetDefaultCredentials());
 
-            Succeeded(Command("Orders/ChangeTableOrderExternalData", new
+            WholePath.Succeeded(Command("Orders/ChangeTableOrderExternalData", new
             {
                 OrderId = order.Id,
                 ExternalData = new[] { new { Key = "old", Value = "3", IsPublic = false }, new { Key = "gone", Value = "", IsPublic = false }, new { Key = "new", Value = "4", IsPublic = true } }
@@ -184,7 +183,7 @@ namespace Brarovo.Front.Api.Transport.Tests
 
             var status = Command("Orders/CancelTableOrder", new { OrderId = order.Id });
 
-            Succeeded(status);
+            WholePath.Succeeded(status);
             Assert.Equal(OrderStatus.Deleted, Front.GetOrderById(order.Id).Status);
             Assert.Equal((int)OrderStatus.Deleted, (int)JObject.Parse(Uploaded("Orders/SaveTableOrder", status.CorrelationId).Body)["Status"]);
             Uploaded("Orders/SetTableOrderDeleted", r => r.Body.Contains($"\"Id\":\"{order.Id}\""));
@@ -199,7 +198,7 @@ namespace Brarovo.Front.Api.Transport.Tests
 
             var status = Command("Orders/CancelTableOrder", new { OrderId = order.Id, RemovalComment = "Refund" });
 
-            Succeeded(status);
+            WholePath.Succeeded(status);
             var copy = Front.GetOrderById((Guid)JObject.Parse(Uploaded("Orders/SaveTableOrder", status.CorrelationId).Body)["Id"]);
             Assert.Equal((OrderStatus.Deleted, order.Id), (copy.Status, copy.StornedOrderId));
             Assert.Empty(copy.Payments);
@@ -228,7 +227,7 @@ namespace Brarovo.Front.Api.Transport.Tests
 
             var status = Command("Orders/CreateReserve", request);
 
-            Succeeded(status);
+            WholePath.Succeeded(status);
             Assert.Contains("\"ReserveId\":\"" + request["Id"], Uploaded("Orders/SaveReserve", status.CorrelationId).Body);
             var reserve = Front.GetReserveById((Guid)request["Id"]);
             Assert.Equal((ReserveStatus.New, false, 6, "Cake at 20:00", 180d, true, "Birthday", "Vera"),
@@ -257,7 +256,7 @@ namespace Brarovo.Front.Api.Transport.Tests
 
             var status = Command("Orders/ChangeReserveTables", new { ReserveId = reserve.Id, TableIds = new[] { TableId(2), TableId(3) } });
 
-            Succeeded(status);
+            WholePath.Succeeded(status);
             Assert.Equal(new[] { 2, 3 }, Front.GetReserveById(reserve.Id).Tables.Select(t => t.Number));
             var tables = JObject.Parse(Uploaded("Orders/SaveReserve", status.CorrelationId).Body)["Tables"];
             Assert.Equal(new[] { TableId(2), TableId(3) }, tables.Select(t => (Guid)t["Id"]));
@@ -269,7 +268,7 @@ namespace Brarovo.Front.Api.Transport.Tests
         {
             var reserve = CreateReserve();
 
-            Succeeded(Command("Orders/ChangeReserveEstimatedStartTime", new { ReserveId = reserve.Id, NewEstimatedStartTime = new DateTime(2026, 12, 24, 20, 30, 0) }));
+            WholePath.Succeeded(Command("Orders/ChangeReserveEstimatedStartTime", new { ReserveId = reserve.Id, NewEstimatedStartTime = new DateTime(2026, 12, 24, 20, 30, 0) }));
 
             Assert.Equal(new DateTime(2026, 12, 24, 20, 30, 0), Front.GetReserveById(reserve.Id).EstimatedStartTime);
             Uploaded("Orders/SaveReserve", r => r.Body.Contains($"\"Id\":\"{reserve.Id}\"") && r.Body.Contains("\"EstimatedStartTime\":\"2026-12-24T20:30:00"));
@@ -285,7 +284,7 @@ namespace Brarovo.Front.Api.Transport.Tests
 
             var status = Command("Orders/CancelReserve", new JObject { ["ReserveId"] = reserve.Id, ["CancelReason"] = reason });
 
-            Succeeded(status);
+            WholePath.Succeeded(status);
             Assert.Equal((ReserveStatus.Closed, frontReason), (reserve.Status, reserve.CancelReason));
             var uploaded = JObject.Parse(Uploaded("Orders/SaveReserve", status.CorrelationId).Body);
             Assert.Equal((2, uploadedReason), ((int)uploaded["Status"], (int)uploaded["CancelReason"]));
@@ -295,7 +294,7 @@ namespace Brarovo.Front.Api.Transport.Tests
         public void CreateReserve_WithAnOrder_CreatesABanquetAndChangeBanquetOrderItemsReplacesItsItems()
         {
             var request = Request("create-banquet.json");
-            Succeeded(Command("Orders/CreateReserve", request));
+            WholePath.Succeeded(Command("Orders/CreateReserve", request));
             var banquet = Front.GetReserveById((Guid)request["Id"]);
             Assert.Equal((true, true, 4, 1260m), (banquet.IsBanquet, banquet.Order.IsBanquetOrder, banquet.Order.EstimatedGuestsCount, banquet.Order.ResultSum));
 
@@ -306,7 +305,7 @@ namespace Brarovo.Front.Api.Transport.Tests
                                          "{'Type':'ProductOrderItem','ProductId':'53000000-0000-0000-0000-000000000003','Amount':6}]")
             });
 
-            Succeeded(status);
+            WholePath.Succeeded(status);
             Assert.Equal(new[] { "Pepperoni", "Cola 0.5" }, banquet.Order.Items.Cast<ProductItem>().Select(i => i.Product.Name));
             Assert.Equal(2100m, (decimal)JObject.Parse(Uploaded("Orders/SaveReserve", status.CorrelationId).Body)["Order"]["Sum"]);
         }

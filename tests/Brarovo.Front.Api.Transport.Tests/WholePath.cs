@@ -1,6 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Brarovo.Front.Api.Transport;
 using Cloud;
 using TheFront = FrontHost.Front;
@@ -46,6 +48,30 @@ namespace Brarovo.Front.Api.Transport.Tests
             using (var reader = new StreamReader(stream))
                 return reader.ReadToEnd();
         }
+
+        /// <summary>Reads until the value read is done, failing the test past <see cref="Timeout"/>.</summary>
+        public static T Until<T>(Func<T> read, Func<T, bool> done)
+        {
+            var watch = Stopwatch.StartNew();
+            T last;
+            while (!done(last = read()))
+            {
+                if (watch.Elapsed > Timeout)
+                    Assert.Fail("Not reached in time; last seen: " + last);
+                Thread.Sleep(200);
+            }
+
+            return last;
+        }
+
+        /// <summary>Runs a rabbitmqctl command, e.g. stop_app / start_app.</summary>
+        public static void Rabbit(string command)
+        {
+            using (var process = Process.Start(new ProcessStartInfo("rabbitmqctl", "-q " + command) { UseShellExecute = false }))
+                process.WaitForExit();
+        }
+
+        public static void Succeeded(Received status) => Assert.True(status.Body.Contains("SuccessCommandStatus"), status.Body);
 
         public void Dispose()
         {
