@@ -7,6 +7,8 @@ cd "$(dirname "$0")"
 dotnet build Brarovo.Front.Api.Transport.slnx -nologo -v q
 if ! rabbitmqctl -q status >/dev/null 2>&1; then
 	(rabbitmq-server >/tmp/rabbitmq.log 2>&1 &)
+	# await_startup fails at once while the node isn't registered yet, so wait for it to answer first.
+	for _ in $(seq 120); do rabbitmqctl -q ping >/dev/null 2>&1 && break; sleep 1; done
 	rabbitmqctl -q await_startup --timeout 120
 fi
 export FRONTHOST_DATA="${FRONTHOST_DATA:-$PWD/run/front}"
