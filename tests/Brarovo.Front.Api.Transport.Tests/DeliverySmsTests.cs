@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -118,9 +117,7 @@ namespace Brarovo.Front.Api.Transport.Tests
                 var delivery = Create();
 
                 Confirm(delivery);
-                var watch = Stopwatch.StartNew();
-                while (!path.LogText().Contains("Can't generate message by model System.InvalidOperationException: No template exists") && watch.Elapsed < WholePath.Timeout)
-                    Thread.Sleep(200);
+                WholePath.Until(path.LogText, log => log.Contains("Can't generate message by model System.InvalidOperationException: No template exists"));
                 Deliver(delivery);
 
                 WaitForSms(delivery, "Order");
