@@ -262,7 +262,6 @@ namespace FrontHost
             var words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
             var ops = (OperationService)front.Operations;
             var credentials = ops.GetDefaultCredentials();
-            Product ProductNumbered(string number) => ops.Data.Products.FirstOrDefault(p => p.Number == number) ?? throw new ArgumentException($"No product number {number}.");
             IOrder AnyOrder(string number) => ops.GetOrders(false, true).FirstOrDefault(o => o.Number.ToString() == number) ?? throw new ArgumentException($"No open order number {number}.");
             try
             {
@@ -275,12 +274,12 @@ namespace FrontHost
                     case "stop" when words.Length == 2 || words.Length == 3:
                         var remaining = words.Length == 3 ? decimal.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture) : 0m;
                         if (remaining == 0m)
-                            ops.AddProductToStopList(ProductNumbered(words[1]), null, credentials);
+                            ops.AddProductToStopList(ProductByNumber(ops, words[1]), null, credentials);
                         else
-                            ops.SetStopListProductRemainingAmount(ProductNumbered(words[1]), null, remaining, credentials);
+                            ops.SetStopListProductRemainingAmount(ProductByNumber(ops, words[1]), null, remaining, credentials);
                         return true;
                     case "unstop" when words.Length == 2:
-                        ops.RemoveProductFromStopList(ProductNumbered(words[1]), null, credentials);
+                        ops.RemoveProductFromStopList(ProductByNumber(ops, words[1]), null, credentials);
                         return true;
                     case "session" when words.Length == 3 && (words[1] == "open" || words[1] == "close"):
                         var user = ops.Data.Users.FirstOrDefault(u => u.Name.Split(' ')[0].Equals(words[2], StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException($"No user {words[2]}.");
