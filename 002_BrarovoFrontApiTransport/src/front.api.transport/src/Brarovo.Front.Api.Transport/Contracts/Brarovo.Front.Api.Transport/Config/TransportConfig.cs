@@ -1,23 +1,14 @@
 using System;
-using System.IO;
-using System.Xml.Linq;
 using Brarovo.Front.Api.Data.Organization;
-using Brarovo.Front.Api.Transport.Infrastructure;
 using Brarovo.Front.Api.Transport.Properties;
 
 namespace Brarovo.Front.Api.Transport.Config {
     /// <summary>
-    /// Настройки транспорта. Значения по умолчанию берутся из <see cref="Settings"/>,
-    /// значения, установленные во время работы, хранятся в файле в каталоге данных плагина.
+    /// Настройки транспорта. Значения берутся из <see cref="Settings"/>,
+    /// значения, установленные во время работы, сохраняются в пользовательских настройках.
     /// </summary>
     public sealed class TransportConfig : ITransportConfig {
-        private const string FileName = "TransportConfig.xml";
-        private const string DefaultTransportServiceUri = "http://127.0.0.1:8080/";
-        private const string DefaultBugReportUrl = "http://127.0.0.1:8080/crash.php";
-
         private readonly object syncRoot = new object();
-        private XElement values;
-        private string filePath;
 
         public static TransportConfig Instance { get; } = new TransportConfig();
 
@@ -51,19 +42,19 @@ namespace Brarovo.Front.Api.Transport.Config {
 
         public int MessagesDbMaxSizeMb => Settings.Default.MessagesDbMaxSizeMb;
 
-        public string BugReportUrl => Get(nameof(BugReportUrl)) ?? DefaultBugReportUrl;
+        public string BugReportUrl => Settings.Default.BugReportUrl;
 
-        public string TransportServiceUri => Get(nameof(TransportServiceUri)) ?? DefaultTransportServiceUri;
+        public string TransportServiceUri => Settings.Default.TransportServiceUri;
 
-        public string Fingerprints => Get(nameof(Fingerprints)) ?? Settings.Default.Fingerprints;
+        public string Fingerprints => Settings.Default.Fingerprints;
 
         public int MaxRmqMessageSizeBytes => Settings.Default.MaxRmqMessageSizeBytes;
 
         public int MaxLoggingMessageBodyLength => Settings.Default.MaxLoggingMessageBodyLength;
 
-        public string BugReporterUrl => Get(nameof(BugReporterUrl)) ?? Settings.Default.BugReporterUrl;
+        public string BugReporterUrl => Settings.Default.BugReporterUrl;
 
-        public string OrganizationId => Get(nameof(OrganizationId)) ?? Settings.Default.OrganizationId;
+        public string OrganizationId => Settings.Default.OrganizationId;
 
         public void SetTransportServiceUri(string transportServiceUri) => Set(nameof(TransportServiceUri), transportServiceUri);
 
@@ -73,33 +64,13 @@ namespace Brarovo.Front.Api.Transport.Config {
 
         public void SetOrganizationId(string organizationId) => Set(nameof(OrganizationId), organizationId);
 
-        private string Get(string name) {
-            lock (syncRoot)
-                return Load().Element(name)?.Value;
-        }
-
         private void Set(string name, string value) {
             lock (syncRoot) {
-                var root = Load();
-                if (root.Element(name)?.Value == value)
+                if ((string)Settings.Default[name] == value)
                     return;
-                root.SetElementValue(name, value);
-                Directory.CreateDirectory(Path.GetDirectoryName(filePath));
-                root.Save(filePath);
+                Settings.Default[name] = value;
+                Settings.Default.Save();
             }
-        }
-
-        private XElement Load() {
-            if (values != null)
-                return values;
-            filePath = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), FileName);
-            try {
-                values = File.Exists(filePath) ? XElement.Load(filePath) : new XElement(nameof(TransportConfig));
-            } catch (Exception e) {
-                PluginContextEx.Log.Warn($"Cannot read transport config '{filePath}', defaults are used: {e.Message}");
-                values = new XElement(nameof(TransportConfig));
-            }
-            return values;
         }
     }
 }
