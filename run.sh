@@ -13,7 +13,9 @@ if ! rabbitmqctl -q status >/dev/null 2>&1; then
 fi
 export FRONTHOST_DATA="${FRONTHOST_DATA:-$PWD/run/front}"
 mkdir -p run "$FRONTHOST_DATA"
-setsid bash -c 'tail -f /dev/null | exec mono stubs/Cloud/bin/Debug/net48/Cloud.exe "$@"' cloud "$@" >run/cloud.log 2>&1 &
+# Cloud reads its own input from the named pipe run/cloud.in, opened read-write so that it stays open between writers.
+[ -p run/cloud.in ] || mkfifo run/cloud.in
+setsid mono stubs/Cloud/bin/Debug/net48/Cloud.exe "$@" <>run/cloud.in >run/cloud.log 2>&1 &
 cloud=$!
 setsid bash -c 'tail -f /dev/null | exec mono stubs/Troubleshooter/bin/Debug/net48/Troubleshooter.exe' >run/troubleshooter.log 2>&1 &
 troubleshooter=$!
