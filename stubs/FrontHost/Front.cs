@@ -89,7 +89,10 @@ namespace FrontHost
             lock (sync)
             {
                 Console.WriteLine(line);
-                File.AppendAllText(Path.Combine(directory, $"front-{now:yyyy-MM-dd}.log"), line + Environment.NewLine);
+                // Shared for writing too: Mono keeps the sharing of the first open handle, so a reader opened during a write
+                // (the tests, the troubleshooter) would otherwise refuse the writes that follow until it closes.
+                using (var writer = new StreamWriter(new FileStream(Path.Combine(directory, $"front-{now:yyyy-MM-dd}.log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+                    writer.WriteLine(line);
             }
         }
 
