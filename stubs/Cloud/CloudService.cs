@@ -400,7 +400,8 @@ namespace Cloud
             }
             catch (Exception e)
             {
-                (status, answer) = (500, Error("TransportException", e.Message));
+                // The service's own failure: a plain 500, with no transport exception type.
+                (status, answer) = (500, e.Message);
             }
 
             if (status >= 300 && request.HttpMethod != "GET")

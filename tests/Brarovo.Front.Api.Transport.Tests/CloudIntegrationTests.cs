@@ -182,6 +182,24 @@ namespace Brarovo.Front.Api.Transport.Tests
                     Assert.DoesNotContain(path.Cloud.Received, r => r.CorrelationId == id);
                 }
             });
+
+            // A cloud that names no allowed modules allows nothing.
+            foreach (var (service, operation) in new[] { ("iikoTransport", "Call"), ("CloudApiOut", "CloudApiCall") })
+                Assert.Equal("Method Sync/NotifyEntityChanged is not allowed for plugin Plug-in 7",
+                    Assert.Throws<ExternalOperationCallingException>(() => path.Front.CallPluginOperation<JObject, JObject>(OtherPlugin, service, operation, ProxyRequest(Guid.NewGuid(), "{}"))).Message);
+        }
+
+        [Fact]
+        public void CloudCallOfAPlugin_ThatTheCloudFailsLogsTheHttpStatusCode()
+        {
+            WithCloud(AllowSync, options => options.AllowedRequestModules = null, () =>
+            {
+                var id = Guid.NewGuid();
+                var response = path.Front.CallPluginOperation<JObject, JObject>(OtherPlugin, "CloudApiOut", "CloudApiCall", ProxyRequest(id, "[]"));
+
+                Assert.Equal("iikoTransport.ServiceClient.HttpUnsuccessfulStatusCodeException, iikoTransport.ServiceClient", (string)response["ExceptionType"]);
+                Assert.Contains("): 500 InternalServerError Cannot deserialize", path.LogText().Split('\n').Single(line => line.Contains($"Response [CorrelationId: \"{id}\"")));
+            });
         }
 
         [Fact]

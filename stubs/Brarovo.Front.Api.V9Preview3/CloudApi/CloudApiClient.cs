@@ -39,7 +39,7 @@ namespace Brarovo.Front.Api.CloudApi.Client
                 if (entry.Name == nameof(StatusCode) && entry.Value != null)
                     StatusCode = (HttpStatusCode)Convert.ToInt32(entry.Value);
                 else if (entry.Name == nameof(ResponseBody))
-                    ResponseBody = entry.Value as string;
+                    ResponseBody = Convert.ToString(entry.Value);
             }
         }
 

@@ -74,6 +74,10 @@ namespace iikoTransport.OrdersService.Contracts.Front.Outcoming.Exceptions
 
 namespace iikoTransport.ServiceClient
 {
+    using System.Runtime.Serialization;
+
+    // Serializable with its status code and body: its JSON is handed to other plug-ins, which read them back.
+    [Serializable]
     public class HttpUnsuccessfulStatusCodeException : Exception
     {
         public HttpUnsuccessfulStatusCodeException(HttpStatusCode statusCode, string responseBody)
@@ -86,5 +90,12 @@ namespace iikoTransport.ServiceClient
         public HttpStatusCode StatusCode { get; }
 
         public string ResponseBody { get; }
+
+        public override void GetObjectData(SerializationInfo info, StreamingContext context)
+        {
+            base.GetObjectData(info, context);
+            info.AddValue(nameof(StatusCode), (int)StatusCode);
+            info.AddValue(nameof(ResponseBody), ResponseBody);
+        }
     }
 }
