@@ -23,7 +23,7 @@ namespace Brarovo.Front.Api.Transport.Tests
         public DeliverySmsTests(WholePath path) => this.path = path;
 
         // stubs/Cloud/requests/sms-order-1.json with ids and a phone of its own; created through the cloud's Orders/CreateOrder.
-        private IDeliveryOrder Create(bool receivesNotifications = true, Guid? deliveryId = null)
+        private IDeliveryOrder Create(bool receivesNotifications = true, Guid? deliveryId = null, string discountCard = null)
         {
             var directory = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(directory.FullName, "stubs", "Cloud", "requests", "sms-order-1.json")))
@@ -35,6 +35,8 @@ namespace Brarovo.Front.Api.Transport.Tests
             request["Customer"]["ShouldReceiveOrderStatusNotifications"] = receivesNotifications;
             if (deliveryId != null)
                 request["DeliveryId"] = deliveryId;
+            if (discountCard != null)
+                request["DiscountsInfo"] = new JObject { ["Card"] = new JObject { ["Track"] = discountCard } };
             Assert.Contains("SuccessCommandStatus", path.Command("Orders/CreateOrder", request.ToString()).Body);
             return path.Front.Operations.GetDeliveryOrderById((Guid)request["Id"]);
         }
@@ -104,6 +106,30 @@ namespace Brarovo.Front.Api.Transport.Tests
 
             WaitForSms(receiving, "Olga");
             Assert.Empty(Sms(refusing));
+        }
+
+        // Card 1001 takes 10% off the 700 that the customer pays in cash: 70 change. Orders/CloseOrder closes the delivered delivery.
+        [Fact]
+        public void SendsTheChangeOfTheDiscountedSumAndTheClosedStatusTemplate()
+        {
+            string template = null;
+            path.Front.ChangeDeliverySettings(s => (template, s.SmsNotificationTemplates.ChangeToNewStatus, s.SmsNotificationTemplates.ChangeToClosedStatus) =
+                (s.SmsNotificationTemplates.ChangeToNewStatus, "Change @SmsTemplatesHelper.MoneyToString(Model.Order.ChangeSum)", "Closed #@Model.Number"));
+            try
+            {
+                var delivery = Create(discountCard: "1001");
+
+                Confirm(delivery);
+                Assert.Equal("Change RUB70.00", WaitForSms(delivery, "Change"));
+                Deliver(delivery);
+                WaitForSms(delivery, "Order");
+                WholePath.Succeeded(path.Command("Orders/CloseOrder", $"{{\"OrderId\":\"{delivery.Id}\"}}"));
+                Assert.Equal($"Closed #{delivery.Number}", WaitForSms(delivery, "Closed"));
+            }
+            finally
+            {
+                path.Front.ChangeDeliverySettings(s => (s.SmsNotificationTemplates.ChangeToNewStatus, s.SmsNotificationTemplates.ChangeToClosedStatus) = (template, null));
+            }
         }
 
         [Fact]

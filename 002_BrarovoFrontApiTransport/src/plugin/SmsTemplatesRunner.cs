@@ -26,7 +26,7 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
       CompileTemplateIfNeeded(templates.ChangeToWaitingStatus);
       CompileTemplateIfNeeded(templates.ChangeToOnWayStatus);
       CompileTemplateIfNeeded(templates.ChangeToDeliveredStatus);
-      CompileTemplateIfNeeded(templates.ChangeToDeliveredStatus);
+      CompileTemplateIfNeeded(templates.ChangeToClosedStatus);
       CompileTemplateIfNeeded(templates.ChangeToCancelledStatus);
     }
 

@@ -114,8 +114,8 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
             var items = splitOrders.SelectMany(o => o.Items).Cast<IOrderCookingItem>().SelectMany(ConvertOrderItem).ToList();
             var payments = splitOrders.SelectMany(o => o.Payments).Select(ConvertPaymentItem).ToList();
             var fullSum = splitOrders.Sum(o => o.FullSum);
-            var remainingSum = Math.Max(payments.Sum(p => p.Sum) - fullSum, 0);
             var resultSum = splitOrders.Sum(o => o.ResultSum);
+            var remainingSum = Math.Max(payments.Sum(p => p.Sum) - resultSum, 0);
             
             return new OrderInfo(
                 id: order.Id,
@@ -225,7 +225,7 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
             if (secondaryComponent != null)
             {
                 product = ConvertProduct(secondaryComponent.Product);
-                modifiers = secondaryComponent.Modifiers.Select(modifierItem => ConvertOrderItemModifier(modifierItem, 1)).ToList();
+                modifiers = secondaryComponent.Modifiers.Select(modifierItem => ConvertOrderItemModifier(modifierItem, componentsAmount)).ToList();
 
                 yield return new OrderItem(
                    id: secondaryComponent.Id,

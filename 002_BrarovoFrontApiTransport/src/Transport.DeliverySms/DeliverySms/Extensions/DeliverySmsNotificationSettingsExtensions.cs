@@ -27,8 +27,9 @@ namespace Brarovo.Front.Api.Transport.DeliverySms.Extensions
                 case DeliverySmsSendingEventType.ChangeToOnWayStatus:
                     return notificationTemplates.ChangeToOnWayStatus;
                 case DeliverySmsSendingEventType.ChangeToDeliveredStatus:
-                case DeliverySmsSendingEventType.ChangeToClosedStatus:
                     return notificationTemplates.ChangeToDeliveredStatus;
+                case DeliverySmsSendingEventType.ChangeToClosedStatus:
+                    return notificationTemplates.ChangeToClosedStatus;
                 case DeliverySmsSendingEventType.ChangeToCancelledStatus:
                     return notificationTemplates.ChangeToCancelledStatus;
                 default:
