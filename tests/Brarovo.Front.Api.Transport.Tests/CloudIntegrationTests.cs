@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Exceptions;
@@ -130,6 +131,19 @@ namespace Brarovo.Front.Api.Transport.Tests
         #endregion
 
         #region External operations for other plug-ins
+
+        [Fact]
+        public void Handshake_ThatSkipsAuthenticationKeepsTheExchangeItMade()
+        {
+            WithCloud(options => options.ExchangeOptions = FrontExchangeOptions.SkipAuthentication, options => options.ExchangeOptions = FrontExchangeOptions.None, () =>
+            {
+                var switches = Regex.Matches(path.LogText(), "Switch exchange strategy").Count;
+
+                Handshakes();
+
+                Assert.Equal(switches, Regex.Matches(path.LogText(), "Switch exchange strategy").Count);
+            });
+        }
 
         [Fact]
         public void IsAvailable_AnswersWhetherTheHandshakeHolds()
@@ -318,6 +332,13 @@ namespace Brarovo.Front.Api.Transport.Tests
                     Assert.Contains("SuccessCommandStatus", status.Body);
                     Assert.Contains(path.Cloud.Received, r => r.Route == TransportServiceClient.GetFrontUpdatesRoute && r.Time < status.Time);
                     Assert.Contains("Processing http incoming message Notifications/Text", path.LogText());
+
+                    // A message that fails is passed over: the plug-in doesn't fetch its page again and again.
+                    var since = DateTime.UtcNow;
+                    path.Cloud.Publish("Nope/Unknown", "{}");
+                    WholePath.Until(path.LogText, log => log.Contains("Route \"Nope/Unknown\" is not supported."));
+                    Thread.Sleep(1000);
+                    Assert.InRange(path.Cloud.Received.Count(r => r.Route == TransportServiceClient.GetFrontUpdatesRoute && r.Time > since), 1, 3);
                 });
 
             Assert.Equal("RMQ", path.Command("Notifications/Text", "{\"LogLevel\":1,\"Text\":\"Hello over RabbitMQ\"}").Source);

@@ -224,7 +224,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
                 }
 
                 PluginContextEx.Log.Error($"Failed to check incoming messages: {responseText}");
-                checkUpdatesCounter.Increase(FrontCheckUpdatesErrorType.StatusCode5xx);
+                checkUpdatesCounter.Increase((int)httpResponse.StatusCode >= 500 ? FrontCheckUpdatesErrorType.StatusCode5xx : FrontCheckUpdatesErrorType.Other);
             }
             // TaskCanceledException означает превышение timeout.
             catch (TaskCanceledException)
@@ -296,10 +296,9 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
 
         private async Task ProcessMessage(JObject jObject, Guid correlationId)
         {
+            var queueItem = jObject.ToObject<ExternalSystemQueueItemHeader>();
             try 
             {
-                var queueItem = jObject.ToObject<ExternalSystemQueueItemHeader>();
-
                 if (queueItem.CorrelationId == Guid.Empty)
                 {
                     PluginContextEx.Log.Info($"[{correlationId}] Skipping empty message with revision {queueItem.Revision}");
@@ -315,12 +314,12 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
                     await incomingMessageProcessor.ProcessAsync(data, queueItem.Route, queueItem.Timeout,
                                                                 queueItem.CorrelationId, queueItem.Headers);
                 }
-                revision = queueItem.Revision;
             }
             catch (Exception ex)
             {
                 PluginContextEx.Log.Error($"[{correlationId}] Failed to process http incoming message", ex);
             }
+            revision = queueItem.Revision;
         }
 
         private static string GetExceptionMsg(Exception e)

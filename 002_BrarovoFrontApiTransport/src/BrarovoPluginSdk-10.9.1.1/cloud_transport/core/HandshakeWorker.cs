@@ -84,7 +84,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
                 }
 
                 var exchangeOptions = handshakeResult.ExchangeOptions;
-                if (cloudExchange == null || cloudExchange.ExchangeOptions != exchangeOptions)
+                if (cloudExchange == null || cloudExchange.ExchangeOptions != (exchangeOptions & ~FrontExchangeOptions.SkipAuthentication))
                 {
                     var from = cloudExchange?.ExchangeOptions.ToString() ?? "none";
                     PluginContextEx.Log.Info($"Switch exchange strategy: {from} -> {exchangeOptions}");
