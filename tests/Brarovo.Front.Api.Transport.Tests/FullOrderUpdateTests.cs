@@ -81,6 +81,7 @@ namespace Brarovo.Front.Api.Transport.Tests
         [InlineData("unknown order", 110)]
         [InlineData("unknown product", 104)]
         [InlineData("no order", 500)]
+        [InlineData("unknown discount card", 133)]
         public void ReportsWhatStoppedTheUpdate(string mistake, int code)
         {
             var cola = New();
@@ -88,6 +89,8 @@ namespace Brarovo.Front.Api.Transport.Tests
             var unknown = Item(New(), New().ToString(), 1, 10);
             var request = mistake == "no order"
                 ? (object)new { UpdateId = New() }
+                : mistake == "unknown discount card"
+                ? (object)new { UpdateId = New(), Order = new { Id = id, Items = new[] { Item(cola, Cola, 1, 90) }, DiscountsInfo = new { Card = new { Track = "9999" } } } }
                 : new { UpdateId = New(), Order = new { Id = id, Items = new[] { Item(cola, Cola, 1, 90), unknown } }, Add = new { Items = new[] { unknown } } };
 
             var result = FullUpdate(request);

@@ -39,7 +39,7 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder.FullOrderUpdate
                 errorCode = ErrorCode.MayBeInconsistentUpdates;
             }
 
-            if (!validateResult.Success)
+            if (validationRes && !validateResult.Success)
             {
                 errorCode = ErrorCode.InconsistentUpdates;
             }
@@ -71,7 +71,7 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder.FullOrderUpdate
                     log.Info($"transportOutOrder: {transportOutOrder.ToJson()}");
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OrderValidationException))
             {
                 log.Error("ValidateChangesAppliedSuccess finished with exception", ex);
                 isSuccess = false;
