@@ -112,6 +112,16 @@ namespace Brarovo.Front.Api.Transport.Tests
 		}
 
 		[Fact]
+		public void AddOrderItemsWithNoItemsSucceedsAndLeavesTheDeliveryAsItWas()
+		{
+			var id = CreateDelivery();
+
+			Succeeds("Orders/AddOrderItems", $"{{'OrderId':'{id}','Items':[]}}");
+
+			Assert.Equal((2, false), (Delivery(id).Items.Count, Delivery(id).HasProblem));
+		}
+
+		[Fact]
 		public void AddOrderItemsToABanquetOrderAlsoUploadsItsReserve()
 		{
 			var reserveId = Guid.NewGuid();

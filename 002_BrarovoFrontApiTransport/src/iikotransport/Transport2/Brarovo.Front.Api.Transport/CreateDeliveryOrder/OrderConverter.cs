@@ -201,7 +201,10 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 				savedOrder = AddDonations(operationService, request.ExternalId, request.Tips, savedOrder, credentials);
 				IOrderCookingItem[] orderItems = (from x in savedOrder.Items.OfType<IOrderCookingItem>()
 												  select x).ToArray<IOrderCookingItem>();
-				savedOrder = PrintOrderItems(operationService, credentials, savedOrder, orderItems, request.AutoServicePrint);
+				if (orderItems.Length > 0)
+				{
+					savedOrder = PrintOrderItems(operationService, credentials, savedOrder, orderItems, request.AutoServicePrint);
+				}
 				result = savedOrder;
 			});
 
@@ -232,7 +235,10 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 				IOrder savedOrder = operationService.GetOrderById(order.Id);
 				IOrderCookingItem[] savedCookingItems = (from x in createdOrderItemStubs
 														 select submittedEntities.Get(x)).ToArray<IOrderCookingItem>();
-				PrintOrderItems(operationService, credentials, savedOrder, savedCookingItems, autoServicePrint);
+				if (savedCookingItems.Length > 0)
+				{
+					PrintOrderItems(operationService, credentials, savedOrder, savedCookingItems, autoServicePrint);
+				}
 			});
 		}
 
