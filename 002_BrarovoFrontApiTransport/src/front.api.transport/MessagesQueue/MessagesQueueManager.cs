@@ -50,6 +50,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue {
         private readonly Subject<Message> requestToAdd = new Subject<Message>();
         private readonly object requestToAddCompleted = new Object();
         private readonly IDisposable requestToAddSubscription;
+        private readonly EventLoopScheduler requestToAddScheduler = new EventLoopScheduler();
 
         private readonly IDisposable timerSubscription;
 
@@ -93,7 +94,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue {
 
             requestToAddSubscription =
                 requestToAdd
-                    .ObserveOn(new EventLoopScheduler())
+                    .ObserveOn(requestToAddScheduler)
                     .Subscribe(OnMessageToAdd, OnAddCompleted);
             timerSubscription = Observable.Timer(TimeSpan.Zero, TimeSpan.FromMinutes(1)).Subscribe(_ => OnTimer());
 
@@ -123,9 +124,16 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue {
                 timerSubscription.Dispose();
                 lock (requestToAddCompleted) {
                     requestToAdd.OnCompleted();
-                    Monitor.Wait(requestToAddCompleted);
+                    // The event loop stores the messages queued before completing, which takes lockObject.
+                    Monitor.Exit(lockObject);
+                    try {
+                        Monitor.Wait(requestToAddCompleted);
+                    } finally {
+                        Monitor.Enter(lockObject);
+                    }
                 }
                 requestToAddSubscription.Dispose();
+                requestToAddScheduler.Dispose();
                 requestToAdd.Dispose();
                 if (connection != null) {
                     if (connection.State == ConnectionState.Open) {
@@ -266,10 +274,12 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue {
             }
             Message deliveredMessage;
             if (!message.IsTemporary) {
-                if (!scheduledMessages.TryDequeue(out deliveredMessage)) {
-                    string errorText = $"Message [{message}] not found in queue.";
-                    PluginContextEx.Log.Error(errorText);
-                    throw new InvalidOperationException(errorText);
+                lock (lockObject) {
+                    if (!scheduledMessages.TryPeek(out deliveredMessage) || deliveredMessage.Id != message.Id || !scheduledMessages.TryDequeue(out deliveredMessage)) {
+                        string errorText = $"Message [{message}] not found in queue.";
+                        PluginContextEx.Log.Error(errorText);
+                        throw new InvalidOperationException(errorText);
+                    }
                 }
             }
         }
