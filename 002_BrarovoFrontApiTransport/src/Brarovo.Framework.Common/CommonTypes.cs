@@ -105,7 +105,7 @@ namespace Brarovo.Framework.Common.Helpers {
             var pending = false;
             var last = default(T);
             var timer = new SerialDisposable();
-            // The first value goes at once; the last of those that came within its window goes when the window ends.
+            // The first value goes at once; the last of those that came within its window goes when the window ends (or the source completes).
             void Emit(T value) {
                 windowEnd = scheduler.Now + dueTime;
                 observer.OnNext(value);
@@ -128,8 +128,16 @@ namespace Brarovo.Framework.Common.Helpers {
                         Emit(value);
                     }
                 },
-                error => { lock (gate) observer.OnError(error); },
-                () => { lock (gate) observer.OnCompleted(); })), timer);
+                error => { lock (gate) { pending = false; observer.OnError(error); } },
+                () => {
+                    lock (gate) {
+                        if (pending) {
+                            pending = false;
+                            observer.OnNext(last);
+                        }
+                        observer.OnCompleted();
+                    }
+                })), timer);
         }
     }
 }

@@ -75,6 +75,11 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
                 }
 
                 StopListening();
+                if (isChangedCredentials)
+                {
+                    reconnectRmqConnectionManager?.Dispose();
+                    reconnectRmqConnectionManager = null;
+                }
                 if (credentials != null)
                 {
                     StartListening(credentials);
@@ -93,6 +98,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
             {
                 rmqConnectionManager?.Dispose();
             }
+            reconnectRmqConnectionManager?.Dispose();
         }
 
         protected virtual ICloudMessageSender CreateMessageSender(RabbitMqCredentials credentials)

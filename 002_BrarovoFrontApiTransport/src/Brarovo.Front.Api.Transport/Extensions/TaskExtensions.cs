@@ -13,6 +13,8 @@ namespace Brarovo.Front.Api.Transport.Extensions
             {
                 throw new TimeoutException();
             }
+
+            await task;
         }
     }
 }

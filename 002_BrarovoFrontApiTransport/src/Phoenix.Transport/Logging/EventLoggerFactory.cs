@@ -34,12 +34,16 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
 
         public EventLogger Create(string area, string eventName, string requestHost, Guid correlationId, Action<long> disposeHandler = null)
         {
-            return Create(requestHost, correlationId);
+            return new EventLogger(structuredLog,
+                PluginContextEx.Config.TerminalGroup.Name, PluginContextEx.Config.TerminalGroup.Id,
+                area, eventName, requestHost, correlationId, disposeHandler);
         }
 
         public EventLogger Create(string requestHost, Guid correlationId, Action<long> disposeHandler = null)
         {
-            return Create(requestHost, correlationId);
+            return new EventLogger(structuredLog,
+                PluginContextEx.Config.TerminalGroup.Name, PluginContextEx.Config.TerminalGroup.Id,
+                "iikoFront", requestHost, correlationId, disposeHandler);
         }
     }
 }

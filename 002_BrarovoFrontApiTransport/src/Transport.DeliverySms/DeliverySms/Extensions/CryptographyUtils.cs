@@ -1,12 +1,13 @@
 using System;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 
 namespace Brarovo.Front.Api.Transport.DeliverySms.Extensions
 {
     public static class CryptographyUtils
     {
-        private static readonly Lazy<MD5> md5 = new Lazy<MD5>(MD5.Create);
+        private static readonly ThreadLocal<MD5> md5 = new ThreadLocal<MD5>(MD5.Create);
 
         /// <summary>
         /// Возвращает Md5-хеш от входной строки
