@@ -24,8 +24,6 @@ namespace Brarovo.Front.Api.Transport.Users
         {
             var sw = Stopwatch.StartNew();
             
-            resources = PluginContext.Notifications.UserChanged.Subscribe(e => this.OnUserChanged(e.Entity));
-
             if (messagesQueueManager == null)
                 throw new ArgumentNullException("messagesQueueManager");
             if (logger == null)
@@ -33,6 +31,7 @@ namespace Brarovo.Front.Api.Transport.Users
 
             this.messagesQueueManager = messagesQueueManager;
             this.logger = logger;
+            resources = PluginContext.Notifications.UserChanged.Subscribe(e => this.OnUserChanged(e.Entity));
             
             var opendUsersInfo = PluginContext.Operations.CalculateDeliveryTerminalWorkload().CourierWorkload.Select(cw => cw.Courier).Where(c => c.IsSessionOpen);
             foreach (var user in opendUsersInfo)

@@ -196,6 +196,8 @@ namespace Brarovo.Front.Api.Transport.Infrastructure.Notifications
                 string method = "Sync/NotifyEntityChanged";
                 var response = await transportServiceClient.Call<NotifyEntityChangedRequest, NotifyEntityChangedResponse>(
                     method, request, methodSettings);
+                if (ResendInitiations.ContainsKey(request.ChangedEntity))
+                    ResendInitiations[request.ChangedEntity] = null;
 
                 return response;
             }

@@ -233,9 +233,10 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
       IObservable<bool> whenSmsNotificationsEnabled = smsNotificationEnabled.Where(c => c);
       IObservable<bool> whenSmsNotificationsDisabled = smsNotificationEnabled.Where(c => !c);
 
+      var scheduler = new EventLoopScheduler();
       IDisposable subscriber = whenSmsNotificationsEnabled
         .SelectMany(PluginContext.Notifications.DeliveryOrderChanged.TakeUntil(whenSmsNotificationsDisabled))
-        .ObserveOn(new EventLoopScheduler())
+        .ObserveOn(scheduler)
         .Subscribe(this.DeliveryChangedHandler);
 
       deliverySettingsChanged.OnNext(PluginContext.Operations.GetHostDeliverySettings());
@@ -243,6 +244,7 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
       deliverySettingsChanged.Dispose();
 
       this.resourcesHolder.Add(subscriber);
+      this.resourcesHolder.Add(scheduler);
     }
 
     private void InitStorage()

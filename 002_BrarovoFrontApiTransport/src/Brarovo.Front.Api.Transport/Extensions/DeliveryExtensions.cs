@@ -39,7 +39,7 @@ namespace Brarovo.Front.Api.Transport.Extensions
                 case DeliveryStatus.Cancelled:
                     return DeliverySmsSendingEventType.DeletedOnFront;
                 default:
-                    throw new ArgumentOutOfRangeException("Unexpected delivery status: " + delivery.Status);
+                    throw new ArgumentOutOfRangeException(nameof(delivery), "Unexpected delivery status: " + delivery.DeliveryStatus);
             }
         }
         

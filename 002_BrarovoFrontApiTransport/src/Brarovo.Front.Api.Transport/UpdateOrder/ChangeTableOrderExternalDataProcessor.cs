@@ -40,12 +40,12 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 			    if (order == null)
 				{
 					log.Error($"Order with {request.OrderId} was not found");
-					throw new EntityNotFoundException(typeof(IDeliveryOrder), request.OrderId, ErrorCode.OrderNotFound);
+					throw new EntityNotFoundException(typeof(IOrder), request.OrderId, ErrorCode.OrderNotFound);
 				}
 				if (order.Status == Data.Orders.OrderStatus.Closed)
 				{
 					log.Error($"Order id: {request.OrderId} - cannot change data on closed order");
-					throw new EntityNotFoundException(typeof(IDeliveryOrder), request.OrderId, ErrorCode.IncorrectOrderStatus);
+					throw new EntityNotFoundException(typeof(IOrder), request.OrderId, ErrorCode.IncorrectOrderStatus);
 				}
 				var credentials = operationService.GetCredentials();
 				var editSession = operationService.CreateEditSession();

@@ -201,6 +201,7 @@ namespace Brarovo.Front.Api.Transport.TerminalGroupData
                     if (IsFileMatchPattern(file, pattern))
                     {
                         AddFileToZip(Path.Combine(path, file), zipFilePath);
+                        break;
                     }
                 }
             }

@@ -20,14 +20,13 @@ namespace Brarovo.Front.Api.Transport.StopList
 
         public StopListChangeNotifier(TimeSpan syncInterval, MessagesQueueManager messagesQueueManager, TransportLogger logger)
         {
-            resources = PluginContext.Notifications.StopListProductsRemainingAmountsChanged
-                .ThrottleFirst(syncInterval)
-                .Subscribe(_ => OnRemainingAmountsChanged(PluginContext.Operations.GetStopListProductsRemainingAmounts()));
-
             this.messagesQueueManager = messagesQueueManager ?? throw new ArgumentNullException(nameof(messagesQueueManager));
             this.logger = logger ?? throw new ArgumentNullException(nameof(logger));
 
             remainingAmounts = PluginContext.Operations.GetStopListProductsRemainingAmounts();
+            resources = PluginContext.Notifications.StopListProductsRemainingAmountsChanged
+                .ThrottleFirst(syncInterval)
+                .Subscribe(_ => OnRemainingAmountsChanged(PluginContext.Operations.GetStopListProductsRemainingAmounts()));
             messagesQueueManager.UploadStopListUpdateFull(remainingAmounts);
         }
 

@@ -13,7 +13,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure.Commands
 			Route = route;
 			CorrelationId = correlationId;
 
-			StopWatch = new Stopwatch();
+			StopWatch = Stopwatch.StartNew();
 		}
 
 		public string Route { get; }
