@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using Brarovo.Front.Localization.Resources;
 using Xunit;
@@ -83,12 +84,22 @@ namespace Brarovo.Front.Api.Transport.Tests
             start.EnvironmentVariables["FRONTHOST_DATA"] = path.DataDirectory + "-quit";
             using (var process = Process.Start(start))
             {
+                var output = new StringBuilder();
+                process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+                process.BeginOutputReadLine();
+                // Sessions changed just before quitting: their messages are still being stored while the plug-in is disposed.
+                WholePath.Until(() => { lock (output) return output.ToString(); }, text => text.Contains("UserSessionNotifier initialized"));
+                for (var i = 0; i < 15; i++)
+                    process.StandardInput.WriteLine("session open Anna\nsession close Anna");
                 process.StandardInput.WriteLine("quit");
-                var output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(60000));
+                var exited = process.WaitForExit(60000);
+                if (!exited)
+                    process.Kill();
+                Assert.True(exited);
+                process.WaitForExit();
 
                 Assert.Equal(0, process.ExitCode);
-                Assert.Contains("Unloading plug-in Brarovo.Front.Api.Transport.TransportPlugin", output);
+                Assert.Contains("Unloading plug-in Brarovo.Front.Api.Transport.TransportPlugin", output.ToString());
                 Assert.DoesNotContain("Exception", output + process.StandardError.ReadToEnd());
             }
         }
