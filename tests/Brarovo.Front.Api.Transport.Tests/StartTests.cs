@@ -87,8 +87,8 @@ namespace Brarovo.Front.Api.Transport.Tests
                 var output = new StringBuilder();
                 process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
                 process.BeginOutputReadLine();
-                // Sessions changed just before quitting: their messages are still being stored while the plug-in is disposed.
-                WholePath.Until(() => { lock (output) return output.ToString(); }, text => text.Contains("UserSessionNotifier initialized"));
+                // Once started, sessions changed just before quitting: their messages are still being stored while the plug-in is disposed.
+                WholePath.Until(() => { lock (output) return output.ToString(); }, text => text.Contains("Exchange with Cloud API is enabled"));
                 for (var i = 0; i < 15; i++)
                     process.StandardInput.WriteLine("session open Anna\nsession close Anna");
                 process.StandardInput.WriteLine("quit");
