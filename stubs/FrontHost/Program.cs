@@ -71,13 +71,13 @@ namespace FrontHost
             return 0;
         }
 
-        // The plug-in built beside this program: <repo>/002_BrarovoFrontApiTransport/<same bin/config/framework folders as ours>.
+        // The plug-in built beside this program: <repo>/src/Brarovo.Front.Api.Transport/<same bin/config/framework folders as ours>.
         private static string DefaultPluginPath(string ownDirectory)
         {
             var framework = new DirectoryInfo(ownDirectory);
             var configuration = framework.Parent;
             var bin = configuration.Parent;
-            return Path.Combine(bin.Parent.Parent.Parent.FullName, "002_BrarovoFrontApiTransport", bin.Name, configuration.Name, framework.Name,
+            return Path.Combine(bin.Parent.Parent.Parent.FullName, "src", "Brarovo.Front.Api.Transport", bin.Name, configuration.Name, framework.Name,
                 "Brarovo.Front.Api.Transport.dll");
         }
 
