@@ -29,7 +29,7 @@ namespace Brarovo.Front.Api.Transport.DuplicateCheck
                 DateTime currentTime = DateTime.UtcNow;
                 DateTime timeLimit = currentTime.AddMinutes(-CacheTtlInMinutes);
 
-                entities.RemoveAll(orderInfo => orderInfo.DateTime < timeLimit);
+                entities.RemoveAll(eventInfo => eventInfo.DateTime < timeLimit);
 
                 DuplicateEventInfo newDuplicateEventInfo = new DuplicateEventInfo(entityId, correlationId, currentTime, route);
 
@@ -92,11 +92,9 @@ namespace Brarovo.Front.Api.Transport.DuplicateCheck
 
             var duplicateEventInfo = (DuplicateEventInfo)obj;
 
-            bool result = EntityId.Equals(duplicateEventInfo.EntityId) &&
-                          CorrelationId.Equals(duplicateEventInfo.CorrelationId) &&
-                          Route.Equals(duplicateEventInfo.Route);
-
-            return result;
+            return EntityId.Equals(duplicateEventInfo.EntityId) &&
+                   CorrelationId.Equals(duplicateEventInfo.CorrelationId) &&
+                   Route.Equals(duplicateEventInfo.Route);
         }
 
         public override int GetHashCode()

@@ -179,13 +179,13 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
 			case "Orders/CreateOrder":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrderRequest createOrderRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrderRequest>();
-				createDeliveryOrderProcessor.ProcessCommand(createOrderRequest, route, correlationId, new Guid?(createOrderRequest.DeliveryId));
+				createDeliveryOrderProcessor.ProcessCommand(createOrderRequest, route, correlationId, createOrderRequest.DeliveryId);
 				break;
 			}
 			case "Orders/UpdateOrderProblem":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrderProblemRequest updateOrderProblemRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrderProblemRequest>();
-				updateDeliveryProblemProcessor.ProcessCommand(updateOrderProblemRequest, route, correlationId, new Guid?(updateOrderProblemRequest.OrderId));
+				updateDeliveryProblemProcessor.ProcessCommand(updateOrderProblemRequest, route, correlationId, updateOrderProblemRequest.OrderId);
 				break;
 			}
 			case "Orders/UpdateOrderPayments":
@@ -197,109 +197,109 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
 			case "Orders/UpdateDeliveryStatus":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateDeliveryStatusRequest updateDeliveryStatusRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateDeliveryStatusRequest>();
-				updateDeliveryStatusProcessor.ProcessCommand(updateDeliveryStatusRequest, route, correlationId, new Guid?(updateDeliveryStatusRequest.OrderId));
+				updateDeliveryStatusProcessor.ProcessCommand(updateDeliveryStatusRequest, route, correlationId, updateDeliveryStatusRequest.OrderId);
 				break;
 			}
 			case "Orders/ChangeDeliveryExternalData":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeExternalDataRequest changeExternalDataRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeExternalDataRequest>();
-				changeDeliveryExternalDataProcessor.ProcessCommand(changeExternalDataRequest, route, correlationId, new Guid?(changeExternalDataRequest.OrderId));
+				changeDeliveryExternalDataProcessor.ProcessCommand(changeExternalDataRequest, route, correlationId, changeExternalDataRequest.OrderId);
 				break;
 			}
 			case "Orders/ChangeTableOrderExternalData":
 			{
-				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeExternalDataRequest changeExternalDataRequest2 = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeExternalDataRequest>();
-				changeTableOrderExternalDataProcessor.ProcessCommand(changeExternalDataRequest2, route, correlationId, new Guid?(changeExternalDataRequest2.OrderId));
+				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeExternalDataRequest changeTableOrderExternalDataRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeExternalDataRequest>();
+				changeTableOrderExternalDataProcessor.ProcessCommand(changeTableOrderExternalDataRequest, route, correlationId, changeTableOrderExternalDataRequest.OrderId);
 				break;
 			}
 			case "Orders/UpdateOrderCourier":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrderCourierRequest updateOrderCourierRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrderCourierRequest>();
-				updateDeliveryCourierProcessor.ProcessCommand(updateOrderCourierRequest, route, correlationId, new Guid?(updateOrderCourierRequest.OrderId));
+				updateDeliveryCourierProcessor.ProcessCommand(updateOrderCourierRequest, route, correlationId, updateOrderCourierRequest.OrderId);
 				break;
 			}
 			case "Orders/CreateReserve":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateReserveRequest createReserveRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateReserveRequest>();
-				createReserveProcessor.ProcessCommand(createReserveRequest, route, correlationId, new Guid?(createReserveRequest.Id));
+				createReserveProcessor.ProcessCommand(createReserveRequest, route, correlationId, createReserveRequest.Id);
 				break;
 			}
 			case "Orders/CancelReserve":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.CancelReserveRequest cancelReserveRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CancelReserveRequest>();
-				cancelReserveProcessor.ProcessCommand(cancelReserveRequest, route, correlationId, new Guid?(cancelReserveRequest.ReserveId));
+				cancelReserveProcessor.ProcessCommand(cancelReserveRequest, route, correlationId, cancelReserveRequest.ReserveId);
 				break;
 			}
 			case "Orders/ChangeReserveTables":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.ChangeReserveTablesRequest changeReserveTablesRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.ChangeReserveTablesRequest>();
-				changeReserveTablesProcessor.ProcessCommand(changeReserveTablesRequest, route, correlationId, new Guid?(changeReserveTablesRequest.ReserveId));
+				changeReserveTablesProcessor.ProcessCommand(changeReserveTablesRequest, route, correlationId, changeReserveTablesRequest.ReserveId);
 				break;
 			}
 			case "Orders/UpdateOrderEcs":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrderEcsRequest updateOrderEcsRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrderEcsRequest>();
-				updateDeliveryEcsProcessor.ProcessCommand(updateOrderEcsRequest, route, correlationId, new Guid?(updateOrderEcsRequest.OrderId));
+				updateDeliveryEcsProcessor.ProcessCommand(updateOrderEcsRequest, route, correlationId, updateOrderEcsRequest.OrderId);
 				break;
 			}
 			case "Orders/CreateTableOrder":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateTableOrderRequest createTableOrderRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateTableOrderRequest>();
-				createTableOrderProcessor.ProcessCommand(createTableOrderRequest, route, correlationId, new Guid?(createTableOrderRequest.ExternalId));
+				createTableOrderProcessor.ProcessCommand(createTableOrderRequest, route, correlationId, createTableOrderRequest.ExternalId);
 				break;
 			}
 			case "Orders/AddOrderItems":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.AddOrderItemsRequest addOrderItemsRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.AddOrderItemsRequest>();
-				addOrderItemsProcessor.ProcessCommand(addOrderItemsRequest, route, correlationId, new Guid?(addOrderItemsRequest.OrderId));
+				addOrderItemsProcessor.ProcessCommand(addOrderItemsRequest, route, correlationId, addOrderItemsRequest.OrderId);
 				break;
 			}
 			case "Orders/CloseOrder":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.CloseOrderRequest closeOrderRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CloseOrderRequest>();
-				closeOrderProcessor.ProcessCommand(closeOrderRequest, route, correlationId, new Guid?(closeOrderRequest.OrderId));
+				closeOrderProcessor.ProcessCommand(closeOrderRequest, route, correlationId, closeOrderRequest.OrderId);
 				break;
 			}
 			case "Orders/CancelOrder":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.CancelOrderRequest cancelOrderRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CancelOrderRequest>();
-				cancelDeliveryOrderProcessor.ProcessCommand(cancelOrderRequest, route, correlationId, new Guid?(cancelOrderRequest.OrderId));
+				cancelDeliveryOrderProcessor.ProcessCommand(cancelOrderRequest, route, correlationId, cancelOrderRequest.OrderId);
 				break;
 			}
 			case "Orders/CancelTableOrder":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.CancelTableOrderRequest cancelTableOrderRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CancelTableOrderRequest>();
-				cancelTableOrderProcessor.ProcessCommand(cancelTableOrderRequest, route, correlationId, new Guid?(cancelTableOrderRequest.OrderId));
+				cancelTableOrderProcessor.ProcessCommand(cancelTableOrderRequest, route, correlationId, cancelTableOrderRequest.OrderId);
 				break;
 			}
 			case "Orders/ChangeCompleteBefore":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeCompleteBeforeRequest changeCompleteBeforeRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeCompleteBeforeRequest>();
-				changeOrderDeliveryTimeProcessor.ProcessCommand(changeCompleteBeforeRequest, route, correlationId, new Guid?(changeCompleteBeforeRequest.OrderId));
+				changeOrderDeliveryTimeProcessor.ProcessCommand(changeCompleteBeforeRequest, route, correlationId, changeCompleteBeforeRequest.OrderId);
 				break;
 			}
 			case "Orders/ChangeDeliveryComment":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeDeliveryCommentRequest changeDeliveryCommentRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeDeliveryCommentRequest>();
-				changeDeliveryCommentProcessor.ProcessCommand(changeDeliveryCommentRequest, route, correlationId, new Guid?(changeDeliveryCommentRequest.OrderId));
+				changeDeliveryCommentProcessor.ProcessCommand(changeDeliveryCommentRequest, route, correlationId, changeDeliveryCommentRequest.OrderId);
 				break;
 			}
 			case "Orders/ChangeDeliveryPoint":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeDeliveryPointRequest changeDeliveryPointRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeDeliveryPointRequest>();
-				changeDeliveryPointProcessor.ProcessCommand(changeDeliveryPointRequest, route, correlationId, new Guid?(changeDeliveryPointRequest.OrderId));
+				changeDeliveryPointProcessor.ProcessCommand(changeDeliveryPointRequest, route, correlationId, changeDeliveryPointRequest.OrderId);
 				break;
 			}
 			case "Orders/ChangeServiceType":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeServiceTypeRequest changeServiceTypeRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeServiceTypeRequest>();
-				changeServiceTypeProcessor.ProcessCommand(changeServiceTypeRequest, route, correlationId, new Guid?(changeServiceTypeRequest.OrderId));
+				changeServiceTypeProcessor.ProcessCommand(changeServiceTypeRequest, route, correlationId, changeServiceTypeRequest.OrderId);
 				break;
 			}
 			case "Orders/ChangePayments":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangePaymentsRequest changePaymentsRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangePaymentsRequest>();
-				changePaymentsProcessor.ProcessCommand(changePaymentsRequest, route, correlationId, new Guid?(changePaymentsRequest.OrderId));
+				changePaymentsProcessor.ProcessCommand(changePaymentsRequest, route, correlationId, changePaymentsRequest.OrderId);
 				break;
 			}
 			case "Dictionaries/SendEntityUpdates":
@@ -311,7 +311,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
 			case "Orders/PrintDeliveryBill":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.PrintDeliveryBillRequest printDeliveryBillRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.PrintDeliveryBillRequest>();
-				printDeliveryBillProcessor.ProcessCommand(printDeliveryBillRequest, route, correlationId, new Guid?(printDeliveryBillRequest.OrderId));
+				printDeliveryBillProcessor.ProcessCommand(printDeliveryBillRequest, route, correlationId, printDeliveryBillRequest.OrderId);
 				break;
 			}
 			case "Notifications/Text":
@@ -323,13 +323,13 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
 			case "Orders/ChangeDeliveryConfirmTime":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeDeliveryConfirmTimeRequest changeDeliveryConfirmTimeRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeDeliveryConfirmTimeRequest>();
-				changeDeliveryConfirmTimeProcessor.ProcessCommand(changeDeliveryConfirmTimeRequest, route, correlationId, new Guid?(changeDeliveryConfirmTimeRequest.OrderId));
+				changeDeliveryConfirmTimeProcessor.ProcessCommand(changeDeliveryConfirmTimeRequest, route, correlationId, changeDeliveryConfirmTimeRequest.OrderId);
 				break;
 			}
 			case "Orders/ChangeDeliveryOperator":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeDeliveryOperatorRequest changeDeliveryOperatorRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.UpdateOrder.ChangeDeliveryOperatorRequest>();
-				changeDeliveryOperatorProcessor.ProcessCommand(changeDeliveryOperatorRequest, route, correlationId, new Guid?(changeDeliveryOperatorRequest.OrderId));
+				changeDeliveryOperatorProcessor.ProcessCommand(changeDeliveryOperatorRequest, route, correlationId, changeDeliveryOperatorRequest.OrderId);
 				break;
 			}
 			case "Orders/InitTableOrder":
@@ -347,7 +347,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
 			case "Orders/AddCustomerToTableOrder":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.AddCustomerToTableOrderRequest addCustomerToTableOrderRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.AddCustomerToTableOrderRequest>();
-				addCustomerToTableOrderProcessor.ProcessCommand(addCustomerToTableOrderRequest, route, correlationId, new Guid?(addCustomerToTableOrderRequest.OrderId));
+				addCustomerToTableOrderProcessor.ProcessCommand(addCustomerToTableOrderRequest, route, correlationId, addCustomerToTableOrderRequest.OrderId);
 				break;
 			}
 			case "Rides/UpdateRides":
@@ -371,7 +371,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
 			case "Orders/AddOrderPayments":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.AddOrderPaymentsRequest addOrderPaymentsRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.AddOrderPaymentsRequest>();
-				addOrderPaymentsProcessor.ProcessCommand(addOrderPaymentsRequest, route, correlationId, new Guid?(addOrderPaymentsRequest.OrderId));
+				addOrderPaymentsProcessor.ProcessCommand(addOrderPaymentsRequest, route, correlationId, addOrderPaymentsRequest.OrderId);
 				break;
 			}
 			case "Products/AddProductsToStopList":
@@ -401,13 +401,13 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
 			case "Orders/ChangeDriverInfo":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.ChangeDriverInfoRequest changeDriverInfoRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.ChangeDriverInfoRequest>();
-				changeDriverInfoProcessor.ProcessCommand(changeDriverInfoRequest, route, correlationId, new Guid?(changeDriverInfoRequest.OrderId));
+				changeDriverInfoProcessor.ProcessCommand(changeDriverInfoRequest, route, correlationId, changeDriverInfoRequest.OrderId);
 				break;
 			}
 			case "Orders/ChangeBanquetOrderItems":
 			{
 				global::iikoTransport.OrdersService.Contracts.Front.Incoming.ChangeBanquetOrderItemsRequest changeBanquetOrderItemsRequest = message.FromJson<global::iikoTransport.OrdersService.Contracts.Front.Incoming.ChangeBanquetOrderItemsRequest>();
-				changeBanquetOrderItemsProcessor.ProcessCommand(changeBanquetOrderItemsRequest, route, correlationId, new Guid?(changeBanquetOrderItemsRequest.OrderId));
+				changeBanquetOrderItemsProcessor.ProcessCommand(changeBanquetOrderItemsRequest, route, correlationId, changeBanquetOrderItemsRequest.OrderId);
 				break;
 			}
 			case "Orders/ChangeReserveEstimatedStartTime":

@@ -96,7 +96,7 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
         {
             return RunWithDbSizeCheck(
                 () => Messages
-                    .OrderBy(request => request.CreatedAt)
+                    .OrderBy(message => message.CreatedAt)
                     .ToArray());
         }
 
@@ -130,11 +130,11 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue
 
         private void UpdateDbWithoutCheck()
         {
-            var isNewColumnExist = CheckColumnExists<Message>("Sent");
-            var isNeedNewColumn = CheckColumnExists<Message>(nameof(Message.Expiration)) &&
+            var sentColumnExists = CheckColumnExists<Message>("Sent");
+            var newColumnsExist = CheckColumnExists<Message>(nameof(Message.Expiration)) &&
                                   CheckColumnExists<Message>(nameof(Message.RevisionEntityType));
 
-            if (isNewColumnExist || !isNeedNewColumn)
+            if (sentColumnExists || !newColumnsExist)
             {
                 if (DatabaseExists())
                 {
