@@ -77,10 +77,10 @@ namespace Brarovo.Framework.Common {
             string currencySymbol, bool currencySymbolAfterValue) {
             var number = Math.Abs(MoneyRound(value, decimalDigits, minimumDenomination, false))
                 .ToString("N" + Math.Max(decimalDigits, 0), CultureInfo.CurrentCulture);
-            var text = string.IsNullOrEmpty(currencySymbol)
+            var formatted = string.IsNullOrEmpty(currencySymbol)
                 ? number
                 : currencySymbolAfterValue ? number + " " + currencySymbol : currencySymbol + number;
-            return value < 0 ? CultureInfo.CurrentCulture.NumberFormat.NegativeSign + text : text;
+            return value < 0 ? CultureInfo.CurrentCulture.NumberFormat.NegativeSign + formatted : formatted;
         }
     }
 }

@@ -10,12 +10,12 @@ namespace Brarovo.Front.Api.Transport.DeliverySms.Extensions
         public static string MoneyToString(decimal value)
         {
             ICurrencySettings currency = PluginContext.Operations.GetHostRestaurant().Currency;
-            bool negativePatternIsCurrencySymbolPrefix = currency.FormatInfo.CurrencyPositivePattern % 2 != 0;
+            bool currencySymbolAfterValue = currency.FormatInfo.CurrencyPositivePattern % 2 != 0;
             return MoneyUtils.MoneyToStringWithCulture(value,
                                                        currency.FormatInfo.CurrencyDecimalDigits,
                                                        currency.MinimumDenomination,
                                                        currency.FormatInfo.CurrencySymbol,
-                                                       negativePatternIsCurrencySymbolPrefix);
+                                                       currencySymbolAfterValue);
         }
 
         public static decimal RoundMoney(decimal value)
