@@ -7,8 +7,8 @@ namespace Brarovo.Front.Api.Transport.Exceptions
         public Guid Id { get; private set; }
         public ErrorCode Code { get; private set; }
 
-        public EntityNotFoundException(Type targeType, Guid id, ErrorCode code)
-            : base(string.Format("Entity not found: id={0}, targetType={1}.", id, targeType.Name))
+        public EntityNotFoundException(Type targetType, Guid id, ErrorCode code)
+            : base(string.Format("Entity not found: id={0}, targetType={1}.", id, targetType.Name))
         {
             Id = id;
             Code = code;

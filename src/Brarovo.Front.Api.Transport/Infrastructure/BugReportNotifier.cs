@@ -49,9 +49,9 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
                         return true;
                     }
                     
-                    var elapsedMinutes = DateTime.Now.Subtract(lastDateTime.Value);
+                    var elapsed = DateTime.Now.Subtract(lastDateTime.Value);
                     
-                    return elapsedMinutes > PluginContextEx.Config.BugReportNotifierForSpecifyExceptionIntervalMinutes;
+                    return elapsed > PluginContextEx.Config.BugReportNotifierForSpecifyExceptionIntervalMinutes;
                 }
 
                 if (!IsSpecifyException(exception) || IsSpecifyExceptionNullOrMore(lastSpecifyExceptionDateTime))

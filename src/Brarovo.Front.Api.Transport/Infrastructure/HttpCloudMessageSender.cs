@@ -49,10 +49,10 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
                 {
                     return;
                 }
-                var transpotMessage = message.Data.FromJson();
+                var transportMessage = message.Data.FromJson();
                 var settings = methodCallSettingsFactory.CreateWithTimeout(message.CorrelationId, TimeSpan.FromSeconds(30));
                 HttpHelper.AddAuth(settings, credentials, message.CorrelationId);
-                transportServiceClient.Call<object, object>(message.Route, transpotMessage, settings).GetAwaiter().GetResult();
+                transportServiceClient.Call<object, object>(message.Route, transportMessage, settings).GetAwaiter().GetResult();
             }
         }
     }

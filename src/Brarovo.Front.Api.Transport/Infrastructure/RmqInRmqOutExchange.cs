@@ -55,7 +55,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
 
             if (reconnectRmqConnectionManager == null && PluginContextEx.Config.ReconnectHandshakeCount - successHandshakeCount <= 1)
             {
-                InitRmqConnectionForForcReconnect(credentials);
+                InitRmqConnectionForForceReconnect(credentials);
             }
 
             var isChangedCredentials = prevCredentials == null
@@ -141,7 +141,7 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
             }
         }
 
-        private async void InitRmqConnectionForForcReconnect(RabbitMqCredentials credentials)
+        private async void InitRmqConnectionForForceReconnect(RabbitMqCredentials credentials)
         {
             try
             {

@@ -39,8 +39,8 @@ namespace Brarovo.Front.Api.Transport.Infrastructure.CloudConnector
 				}
 				else
 				{
-					var message1 = message ?? string.Empty;
-					Task.Run(() => CallExternalOperation(licenseModuleId, serviceName, route, message1, terminal, correlationId));
+					var messageOrEmpty = message ?? string.Empty;
+					Task.Run(() => CallExternalOperation(licenseModuleId, serviceName, route, messageOrEmpty, terminal, correlationId));
 
 					PluginContextEx.Log.Info(GetRoutingCallLogMessage("queued", licenseModuleId, route, terminal, correlationId, message));
 				}

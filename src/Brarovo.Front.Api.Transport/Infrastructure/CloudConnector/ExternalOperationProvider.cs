@@ -329,9 +329,9 @@ namespace Brarovo.Front.Api.Transport.Infrastructure.CloudConnector
 
             try
             {
-                var obj = transportServiceClient.Call<object, object>(request.Route, request.Body.FromJson(),
+                var response = transportServiceClient.Call<object, object>(request.Route, request.Body.FromJson(),
                     callSettings).GetAwaiter().GetResult();
-                return new contracts_Response(obj.ToJson(), exceptionType: null);
+                return new contracts_Response(response.ToJson(), exceptionType: null);
             }
             catch (ProxyTransportException e)
             {

@@ -68,8 +68,8 @@ namespace Brarovo.Front.Api.Transport.Infrastructure.Commands
 
 				PluginContextEx.OrderOperationsNotifier.PostEntityAlreadyInUseNotificationToFront();
 
-				var requeueRequiredExceptionr = new TransportRequeueRequiredException(exc.Message);
-				CatchCommandException(correlationId, log, requeueRequiredExceptionr, isOrderCreate);
+				var requeueRequiredException = new TransportRequeueRequiredException(exc.Message);
+				CatchCommandException(correlationId, log, requeueRequiredException, isOrderCreate);
 			}
 			catch (TransportException exc)
 			{

@@ -48,10 +48,10 @@ namespace Brarovo.Front.Api.Transport.Infrastructure.Notifications
         {
             lock (lockObject)
             {
-                if (notifications.TryGetValue(entityType, out var action))
+                if (notifications.TryGetValue(entityType, out var frontRevision))
                 {
                     notifications.Remove(entityType);
-                    return (true, action);
+                    return (true, frontRevision);
                 }
 
                 return (false, null);
