@@ -27,7 +27,15 @@ namespace Brarovo.Front.Api.Transport.Infrastructure
         OnAsyncMessageReceivedError = 19,
         FailedSyncPriceCategories = 20,
         FailedSyncOrderTypes = 21,
+
+        /// <summary>
+        /// Exception was caught while starting with iiko transport plugin. 
+        /// </summary>
         LaunchingException = 22,
+
+        /// <summary>
+        /// Unhandled exception caught while working with iiko transport. 
+        /// </summary>
         UnhandledException = 23
     }
 }
