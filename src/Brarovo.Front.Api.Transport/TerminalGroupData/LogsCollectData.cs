@@ -5,9 +5,9 @@ namespace Brarovo.Front.Api.Transport.TerminalGroupData
 {
     public class LogsCollectData
     {
-        public LogsCollectData(TerminalLog[] terminalGroups, string[]? filesInDirectory = null)
+        public LogsCollectData(TerminalLog[] terminalLogs, string[]? filesInDirectory = null)
         {
-            TerminalGroups = terminalGroups ?? throw new ArgumentNullException(nameof(terminalGroups));
+            TerminalLogs = terminalLogs ?? throw new ArgumentNullException(nameof(terminalLogs));
             FilesInDirectory = filesInDirectory;
         }
 
@@ -16,7 +16,7 @@ namespace Brarovo.Front.Api.Transport.TerminalGroupData
         {
         }
 
-        public TerminalLog[] TerminalGroups { get; }
+        public TerminalLog[] TerminalLogs { get; }
         public string[]? FilesInDirectory { get; }
     }
 }

@@ -75,7 +75,7 @@ namespace Brarovo.Front.Api.Transport.TerminalGroupData
             var collectTasks = terminals.Select(t => GetTerminalLog(t, collectDataRequest, uploadingParameters));
 
             return new LogsCollectData(
-                terminalGroups: await Task.WhenAll(collectTasks));
+                terminalLogs: await Task.WhenAll(collectTasks));
         }
 
         private void SendResult(LogsCollectData collectResult, Guid correlationId)
@@ -86,7 +86,7 @@ namespace Brarovo.Front.Api.Transport.TerminalGroupData
             CollectedTerminalGroupFullLogsResponse response = new CollectedTerminalGroupFullLogsResponse(
                 terminalGroupId: terminalGroupId,
                 terminalGroupName: terminalGroupName,
-                logs: collectResult.TerminalGroups,
+                logs: collectResult.TerminalLogs,
                 filesInDirectory: collectResult.FilesInDirectory?.ToArray());
 
             messagesQueueManager.UploadTerminalGroupFullLogs(response, correlationId);
@@ -221,7 +221,7 @@ namespace Brarovo.Front.Api.Transport.TerminalGroupData
                 PluginContextEx.Log.Info("Collecting terminal - " + mainTerminalName);
                 using (var fileStream = new FileStream(zipFilePath, FileMode.Open))
                 {
-                    return new LogsCollectData( await UploadLogFileToStorage(fileStream, "Main terminal", uploadingParameters), filesInDirectory: filesList);
+                    return new LogsCollectData( await UploadLogFileToStorage(fileStream, mainTerminalName, uploadingParameters), filesInDirectory: filesList);
                 }
             }
             finally
