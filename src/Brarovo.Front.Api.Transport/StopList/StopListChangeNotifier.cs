@@ -50,7 +50,7 @@ namespace Brarovo.Front.Api.Transport.StopList
                     .Where(sli => sli.CurrentAmount != sli.OldAmount)
                     .ToDictionary(sli => sli.ProductAndSize, sli => (sli.CurrentAmount, sli.OperationDate));
 
-                var changedProductsAndSizes = remainingAmounts
+                var removedProductsAndSizes = remainingAmounts
                     .Except(currentAmounts, pair => pair.Key).ToDictionary(kvp => kvp.Key, kvp => kvp.Value.date);
 
                 PluginContextEx.Log.Info("Stop list changed:");
@@ -64,17 +64,17 @@ namespace Brarovo.Front.Api.Transport.StopList
 
                     PluginContextEx.Log.Info("Changed: " + stopListItemsNames + ".");
                 }
-                if (changedProductsAndSizes.Any())
+                if (removedProductsAndSizes.Any())
                 {
-                    var productsAndSizesNames = string.Join("; ", changedProductsAndSizes.Select(productAndSize =>
+                    var productsAndSizesNames = string.Join("; ", removedProductsAndSizes.Select(productAndSize =>
                         $"Id: {productAndSize.Key.Product.Id}, Name: {productAndSize.Key.Product.Name}" +
                         (string.IsNullOrEmpty(productAndSize.Key.ProductSize?.Name) ? string.Empty : " (" + productAndSize.Key.ProductSize.Name + ")")));
 
                     PluginContextEx.Log.Info("Removed: " + productsAndSizesNames + ".");
                 }
 
-                if (changedStopListItems.Any() || changedProductsAndSizes.Any())
-                    messagesQueueManager.UploadStopListUpdateInc(changedStopListItems, changedProductsAndSizes, currentAmounts);
+                if (changedStopListItems.Any() || removedProductsAndSizes.Any())
+                    messagesQueueManager.UploadStopListUpdateInc(changedStopListItems, removedProductsAndSizes, currentAmounts);
 
                 remainingAmounts = currentAmounts;
             }

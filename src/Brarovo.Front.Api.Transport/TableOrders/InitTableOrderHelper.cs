@@ -24,9 +24,9 @@ namespace Brarovo.Front.Api.Transport.TableOrders
 
                     if (externalId is null)
                     {
-                        var externalid = Guid.NewGuid();
-                        log.Info($"Initiating order {order.Id} with externalId: {externalid}.");
-                        order.SetExternalId(operationService, externalid, credentials);
+                        var newExternalId = Guid.NewGuid();
+                        log.Info($"Initiating order {order.Id} with externalId: {newExternalId}.");
+                        order.SetExternalId(operationService, newExternalId, credentials);
                     }
                     else
                     {

@@ -56,7 +56,7 @@ namespace Brarovo.Front.Api.Transport.TableOrders
             return externalId;
         }
 
-        public static void SetExternalId(this IOrder order, IOperationService operationService, Guid externalid, ICredentials credentials)
+        public static void SetExternalId(this IOrder order, IOperationService operationService, Guid externalId, ICredentials credentials)
         {
             if (order is null)
             {
@@ -67,7 +67,7 @@ namespace Brarovo.Front.Api.Transport.TableOrders
                 throw new ArgumentNullException(nameof(credentials));
             }
 
-            var value = new ExternalDataItem(externalid.ToString(), isPublic: false);
+            var value = new ExternalDataItem(externalId.ToString(), isPublic: false);
             operationService.AddOrderExternalData(ExternalIdKey, value, order, credentials);
         }
     }

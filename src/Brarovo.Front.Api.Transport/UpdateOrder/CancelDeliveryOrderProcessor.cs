@@ -82,8 +82,8 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 				orderId = PluginContext.Operations.StornoOrder(order, credentials).Id;
 				order = PluginContext.Operations.GetRequiredDeliveryOrder(orderId);
 			}
-			var emptyPayments = order.Payments.Any();
-			if (emptyPayments)
+			var hasPayments = order.Payments.Any();
+			if (hasPayments)
 				order = DeletePayments(order, credentials, log);
 
 			if (request.MovedOrderId != null)
@@ -127,11 +127,11 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 
 			var deliveryCancelCause = GetDeliveryCancelCause(request);
 
-			var comment_ = request.CancelComment ??
+			var cancelComment = request.CancelComment ??
 			              (request.MovedOrderId != null
 				              ? $"Delivery moved, new id: {request.MovedOrderId}."
 				              : null);
-			PluginContext.Operations.CancelNewDelivery(order, deliveryCancelCause, comment_, credentials);
+			PluginContext.Operations.CancelNewDelivery(order, deliveryCancelCause, cancelComment, credentials);
 
 			PluginContextEx.OrderOperationsNotifier.PostCancelDeliveryOrderNotificationToFront(order.Number, order.ExpectedDeliverTime);
 			MessagesQueueManager.UploadDeliveryOrderUpdate(orderId, log.CorrelationId);
@@ -179,14 +179,14 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 				return PluginContext.Operations.GetDeliveryCancelCauses().First();
 			}
 
-			IDeliveryCancelCause ret = PluginContext.Operations.TryGetDeliveryCancelCauseById(request.CancelCauseId.Value);
+			IDeliveryCancelCause cancelCause = PluginContext.Operations.TryGetDeliveryCancelCauseById(request.CancelCauseId.Value);
 
-			if (ret == null)
+			if (cancelCause == null)
 			{
 				throw new Exception($"DeliveryCancelCause with id {request.CancelCauseId.Value} not found!");
 			}
 
-			return ret;
+			return cancelCause;
 		}
 	}
 }

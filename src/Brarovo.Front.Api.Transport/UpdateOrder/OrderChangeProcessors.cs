@@ -58,8 +58,8 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 			}
 			IDeliveryOrder requiredDeliveryOrder = PluginContext.Operations.GetRequiredDeliveryOrder(request.OrderId);
 			ICredentials credentials = PluginContext.Operations.GetCredentials();
-			IUser userById = PluginContext.Operations.GetUserById(request.OperatorId);
-			PluginContext.Operations.ChangeDeliveryOperator(requiredDeliveryOrder, userById, credentials);
+			IUser deliveryOperator = PluginContext.Operations.GetUserById(request.OperatorId);
+			PluginContext.Operations.ChangeDeliveryOperator(requiredDeliveryOrder, deliveryOperator, credentials);
 			base.MessagesQueueManager.UploadDeliveryOrderUpdate(request.OrderId, log.CorrelationId);
 		}
 	}
@@ -274,26 +274,25 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 			}
 			catch (Exception ex)
 			{
-				string text;
+				string errorMessage;
 				if (ex.GetType() == typeof(AggregateException))
 				{
-					AggregateException ex2 = ex as AggregateException;
-					if (ex2 == null)
+					AggregateException aggregateException = ex as AggregateException;
+					if (aggregateException == null)
 					{
-						text = null;
+						errorMessage = null;
 					}
 					else
 					{
-						text = (from inner in ex2.InnerExceptions
+						errorMessage = (from inner in aggregateException.InnerExceptions
 						select inner.Message).Distinct<string>().Join(",");
 					}
 				}
 				else
 				{
-					text = ex.Message;
+					errorMessage = ex.Message;
 				}
-				string str = text;
-				log.Error("Error while processing ChangePaymentsRequest: " + str, null);
+				log.Error("Error while processing ChangePaymentsRequest: " + errorMessage, null);
 				throw;
 			}
 		}
@@ -430,15 +429,15 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 				{
 					chequeAdditionalInfo = new ChequeAdditionalInfo(request.ChequeAdditionalInfo.NeedReceipt, request.ChequeAdditionalInfo.Phone, request.ChequeAdditionalInfo.Email, request.ChequeAdditionalInfo.SettlementPlace);
 				}
-				bool flag = false;
+				bool paid = false;
 				if (requiredOrder.Status != OrderStatus.Closed)
 				{
 					PluginContext.Operations.PayOrder(requiredOrder, false, credentials, chequeAdditionalInfo);
-					flag = true;
+					paid = true;
 				}
 				if (deliveryOrder != null)
 				{
-					if (flag)
+					if (paid)
 					{
 						deliveryOrder = PluginContext.Operations.GetDeliveryOrderById(request.OrderId);
 					}
@@ -448,12 +447,12 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 						IEditSession editSession = PluginContext.Operations.CreateEditSession();
 						if (deliveryOrder.DeliveryStatus == DeliveryStatus.Arrived)
 						{
-							DateTime dateTime = (request.DeliveryDate ?? now);
-							dateTime = ((dateTime <= now) ? dateTime : now);
+							DateTime actualDeliverTime = (request.DeliveryDate ?? now);
+							actualDeliverTime = ((actualDeliverTime <= now) ? actualDeliverTime : now);
 							editSession.SetDeliveryDelivered(deliveryOrder);
-							editSession.ChangeDeliveryActualDeliverTime(new DateTime?(dateTime), deliveryOrder);
+							editSession.ChangeDeliveryActualDeliverTime(actualDeliverTime, deliveryOrder);
 						}
-						editSession.SetDeliveryCloseTime(new DateTime?(now), deliveryOrder);
+						editSession.SetDeliveryCloseTime(now, deliveryOrder);
 						PluginContext.Operations.SubmitChanges(editSession, credentials);
 						log.LogSumAndDiscounts(deliveryOrder, "after CloseOrderProcessor");
 					}
@@ -465,9 +464,9 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 				log.Warn(string.Format("Can not close order: [OrderId: {0}, PaymentActionFailedException: {1} Reason: {2}]", request.OrderId, ex.Message, ex.Reason));
 				throw new PaymentActionFailedException(ex.Message + string.Format(" Reason: {0}", ex.Reason), false);
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				log.Warn(string.Format("Can not close order: [Request: {0}, Exception: {1}].", request.ToJson<CloseOrderRequest>(), ex2));
+				log.Warn(string.Format("Can not close order: [Request: {0}, Exception: {1}].", request.ToJson<CloseOrderRequest>(), ex));
 				throw;
 			}
 			log.Info(string.Format("Finish closing order: [OrderId: {0}].", request.OrderId));
@@ -508,9 +507,9 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder
 			IOrder order = deliveryOrder ?? PluginContext.Operations.TryGetOrderById(orderId);
 			if (order == null)
 			{
-				string text = string.Format("Order with id {0} does not exists!", orderId);
-				PluginContext.Log.Info(text);
-				throw new InvalidOperationException(text);
+				string message = string.Format("Order with id {0} does not exists!", orderId);
+				PluginContext.Log.Info(message);
+				throw new InvalidOperationException(message);
 			}
 			return order;
 		}

@@ -48,8 +48,7 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder.FullOrderUpdate
 
             order = AddDiscountsAndItemsAndCombosAndOther(request, order, operationService, context, credentials);
 
-            var result = ChangePayments(operationService, request, order, credentials);
-            return result;
+            return ChangePayments(operationService, request, order, credentials);
         }
 
         private void DeleteOrUpdateDiscounts(

@@ -60,7 +60,7 @@ namespace Brarovo.Front.Api.Transport.UpdateOrder.FullOrderUpdate
             try
             {
                 log.Info("Start TransportOrdersConverter.FrontOut.Convert");
-                transportOutOrder = TransportOrdersConverter.FrontOut.Convert(applyChangesResult.Order, (Order.ExecutionData)null);
+                transportOutOrder = TransportOrdersConverter.FrontOut.Convert(applyChangesResult.Order, null);
                 log.Info("Success TransportOrdersConverter.FrontOut.Convert");
                 validateResult = ValidateAppliedChanges(operationService, request, transportOutOrder, inconsistentEntities, applyChangesResult.ProcessPrepaymentsFailed);
                 log.Info($"Completed ValidateChangesAppliedSuccess, valid: {validateResult.Success}," +
