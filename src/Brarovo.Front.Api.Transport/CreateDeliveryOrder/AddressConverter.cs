@@ -35,7 +35,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder {
                     throw new NullReferenceException("deliveryPoint.Address or deliveryPoint.Coordinates must be defined.");
                 }
 
-                var wrapser = new AddressWrapper(
+                var wrapper = new AddressWrapper(
                     street: StreetSearcher.EmptyStreet.Value,
                     house: DefaultHouse,
                     building: null,
@@ -51,7 +51,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder {
                     longitude: coordinatesDto.Longitude,
                     line1: null);
 
-                return new AddressConvertResult(wrapser, false);
+                return new AddressConvertResult(wrapper, false);
             }
 
             var additionalFieldsConversionProblem = false;

@@ -32,7 +32,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 
         public void AddProductStub(Guid id, INewOrderProductItemStub product) => ProductsStub.Add(id, product);
 
-        public void AddModifierStub(Guid id, IOrderModifierItemStub product) => ModifiersStub.Add(id, product);
+        public void AddModifierStub(Guid id, IOrderModifierItemStub modifier) => ModifiersStub.Add(id, modifier);
 
         public void AddCompoundComponentStub(Guid id, IOrderCompoundItemComponentStub component) => CompoundComponentsStub.Add(id, component);
     }

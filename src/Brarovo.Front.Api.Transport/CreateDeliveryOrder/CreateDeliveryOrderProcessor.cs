@@ -38,10 +38,10 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder {
                 }
 
                 var orderType = OrderRequestValidator.Validate(request, true, log.Info);
-                var (deliveryOrder, executionNumber) = converter.Convert(request, orderType);
+                var (deliveryOrder, executionDuration) = converter.Convert(request, orderType);
 
                 LogAfterSave(deliveryOrder, log);
-                var executionData = new ExecutionData(deliveryOrder.CreateTime, executionNumber, CommandType.CreateOrder);
+                var executionData = new ExecutionData(deliveryOrder.CreateTime, executionDuration, CommandType.CreateOrder);
                 MessagesQueueManager.UploadOrderCreate(deliveryOrder, log.CorrelationId, executionData);
                 PluginContextEx.OrderOperationsNotifier.PostCreateDeliveryOrderNotificationToFront(deliveryOrder.Number, deliveryOrder.ExpectedDeliverTime);
             } catch (OrderValidationException exception) {

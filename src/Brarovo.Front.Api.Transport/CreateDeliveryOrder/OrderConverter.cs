@@ -92,7 +92,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			}
 
 			CustomerData customerData = FindOrCreateCustomer(context, request.Customer, request.Phone);
-			ITable[] table = request.TableIds.Select(delegate (Guid x)
+			ITable[] tables = request.TableIds.Select(delegate (Guid x)
 			{
 				return PluginContext.Operations.GetTableById(x);
 			}).ToArray<ITable>();
@@ -100,20 +100,20 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			INewReserveStub createdReserveStub;
 			if (request.Order != null)
 			{
-				INewOrderStub createdOrderStub = context.EditSession.CreateOrder(table, null, false, null);
+				INewOrderStub createdOrderStub = context.EditSession.CreateOrder(tables, null, false, null);
 				IOrderType orderType = (request.Order.OrderTypeId != null) ? CashServerEntityHelper.GetOrderType(request.Order.OrderTypeId.Value) : null;
-				AddChangesInEditSession(context, request.Order, createdOrderStub, new DateTime?(request.EstimatedStartTime), paymentsToProcessPrepay, request.Customer.Name, request.GuestsCount, orderType, null, request.ExternalNumber, null, null);
+				AddChangesInEditSession(context, request.Order, createdOrderStub, request.EstimatedStartTime, paymentsToProcessPrepay, request.Customer.Name, request.GuestsCount, orderType, null, request.ExternalNumber, null, null);
 				createdReserveStub = context.EditSession.CreateBanquet(request.EstimatedStartTime, request.EventType ?? string.Empty, customerData.Customer, createdOrderStub, request.Id);
 			}
 			else
 			{
-				createdReserveStub = context.EditSession.CreateReserve(request.EstimatedStartTime, request.EventType ?? string.Empty, customerData.Customer, table, request.Id);
+				createdReserveStub = context.EditSession.CreateReserve(request.EstimatedStartTime, request.EventType ?? string.Empty, customerData.Customer, tables, request.Id);
 			}
 			if (!string.IsNullOrWhiteSpace(request.Comment))
 			{
 				context.EditSession.ChangeReserveComment(request.Comment, createdReserveStub);
 			}
-			context.EditSession.ChangeReserveDuration(TimeSpan.FromMinutes((double)request.DurationInMinutes), createdReserveStub);
+			context.EditSession.ChangeReserveDuration(TimeSpan.FromMinutes(request.DurationInMinutes), createdReserveStub);
 			context.EditSession.ChangeReserveReminder(request.ShouldRemind, createdReserveStub);
 			context.EditSession.ChangeReserveGuestsCount(request.GuestsCount, createdReserveStub);
 
@@ -132,7 +132,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			}
 
 			IDeliveryOrder savedOrder = null;
-			long creationTime = (long)0;
+			long creationTime = 0;
 			PluginContext.Operations.ExecuteContinuousOperationWithCorrectErrorHandling(delegate (IOperationService operationService)
 			{
 				ConvertContext context = new ConvertContext(operationService, request.Id);
@@ -155,8 +155,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 				savedOrder = submittedEntities.Get(createdOrderStub);
 				IDeliveryOrder deliveryOrder = this.ProcessPrepayments(operationService, paymentsToProcessPrepay, savedOrder, credentials, submittedEntities);
 				OrderExternalIdHelper.SetExternalId(deliveryOrder, operationService, request.DeliveryId, credentials);
-				IDeliveryOrder orderAfterDonationsRecieved = this.AddDonations(operationService, request.Id, request.Tips, deliveryOrder, credentials);
-				savedOrder = orderAfterDonationsRecieved;
+				savedOrder = this.AddDonations(operationService, request.Id, request.Tips, deliveryOrder, credentials);
 			});
 
 			return new ValueTuple<IDeliveryOrder, long>(savedOrder, creationTime);
@@ -176,9 +175,9 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 				PluginContextEx.Log.Info("Start order convert.");
 
 				List<INewPaymentItemStub> paymentsToProcessPrepay = new List<INewPaymentItemStub>();
-				var temp = Convert(context, request, paymentsToProcessPrepay);
-				INewOrderStub createdOrderStub = temp.Item1;
-				Guid? guestId = temp.Item2;
+				var converted = Convert(context, request, paymentsToProcessPrepay);
+				INewOrderStub createdOrderStub = converted.Item1;
+				Guid? guestId = converted.Item2;
 
 				PluginContextEx.Log.Info("Finish order convert.");
 
@@ -260,7 +259,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 
 		public T AddDonations<T>(IOperationService operationService, Guid orderId, global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.TipsPayment[] tips, T savedOrder, ICredentials credentials) where T : IOrder
 		{
-			if (tips == null || !((IEnumerable<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.TipsPayment>)tips).Any<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.TipsPayment>())
+			if (tips == null || !tips.Any<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.TipsPayment>())
 			{
 				return savedOrder;
 			}
@@ -279,7 +278,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 
 		public T ProcessPrepayments<T>(IOperationService operationService, IList<INewPaymentItemStub> paymentsToProcessPrepay, T savedOrder, ICredentials credentials, ISubmittedEntities createdEntities) where T : IOrder
 		{
-			if (!((IEnumerable<INewPaymentItemStub>)paymentsToProcessPrepay).Any<INewPaymentItemStub>())
+			if (!paymentsToProcessPrepay.Any<INewPaymentItemStub>())
 			{
 				return savedOrder;
 			}
@@ -337,7 +336,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 												where (p.Status == PaymentStatus.Processed || p.IsProcessedExternally) && p.IsPrepay
 												select p).ToArray<IPaymentItem>();
 			PluginContextEx.Log.Info(string.Format("Count of processed payments: {0}", processedPayments.Length));
-			if (((IEnumerable<IPaymentItem>)processedPayments).Any<IPaymentItem>())
+			if (processedPayments.Any<IPaymentItem>())
 			{
 				foreach (IPaymentItem paymentItem in processedPayments)
 				{
@@ -399,14 +398,14 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			{
 				throw new ArgumentNullException("editSession");
 			}
-			if (((IEnumerable<IOrderRootItem>)order.Items).Any<IOrderRootItem>())
+			if (order.Items.Any<IOrderRootItem>())
 			{
 				foreach (IOrderRootItem item in order.Items)
 				{
 					editSession.DeleteOrderItem(order, item);
 				}
 			}
-			if (((IEnumerable<IOrderCombo>)order.Combos).Any<IOrderCombo>())
+			if (order.Combos.Any<IOrderCombo>())
 			{
 				foreach (IOrderCombo combo in order.Combos)
 				{
@@ -522,7 +521,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			}
 			else
 			{
-				deliveryDurationSpan = new TimeSpan?(TimeSpan.FromMinutes((double)deliveryDuration.GetValueOrDefault()));
+				deliveryDurationSpan = TimeSpan.FromMinutes(deliveryDuration.GetValueOrDefault());
 			}
 
 			INewDeliveryOrderStub createdOrderStub;
@@ -530,7 +529,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			createdOrderStub = context.EditSession.CreateDeliveryOrder(orderDto.Id, orderDto.DeliveryId, null, now, orderDto.Phone, frontAddressDto, orderDto.CompleteBefore, orderType, (customerData != null) ? customerData.Customer : null, createdBy, deliveryDurationSpan, null, false, orderDto.HasIikoCardDiscounts, orderDto.PhoneExtension);
 
 			AddChangesInEditSession(context, orderDto, createdOrderStub, orderDto.CompleteBefore, paymentsToProcessPrepay, (customerData != null) ? customerData.CustomerName : null, guestsCount, orderType, null, orderDto.ExternalNumber, orderDto.PriceCategoryId, 
-	new Guid?(orderDto.DeliveryId));
+	orderDto.DeliveryId);
 
 			context.EditSession.ChangeDeliverySplitBetweenPersons(isSplitBetweenPersons, createdOrderStub);
 			context.EditSession.ChangeDeliveryComment(orderDto.Comment, createdOrderStub);
@@ -545,7 +544,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			}
 			if (orderDto.Confirmed)
 			{
-				context.EditSession.ChangeDeliveryConfirmTime(new DateTime?(now), createdOrderStub);
+				context.EditSession.ChangeDeliveryConfirmTime(now, createdOrderStub);
 			}
 			if (orderDto.MarketingSourceId != null)
 			{
@@ -606,7 +605,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			{
 				context.EditSession.MarkOrderAsTab(tabName, frontOrder);
 			}
-			if (transportOrder.ExternalData != null && ((IEnumerable<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.ExternalData>)transportOrder.ExternalData).Any<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.ExternalData>())
+			if (transportOrder.ExternalData != null && transportOrder.ExternalData.Any<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.ExternalData>())
 			{
 				foreach (global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.ExternalData externalData in transportOrder.ExternalData)
 				{
@@ -730,11 +729,11 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			{
 				throw new ArgumentNullException("combo");
 			}
-			Dictionary<ComboGroupIdAndName, IOrderCookingItemStub> dictionary = itemsInCombos.Where((global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.OrderItem i) => i.ComboItemInformation.ComboId == combo.Id).ToArray<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.OrderItem>()
+			Dictionary<ComboGroupIdAndName, IOrderCookingItemStub> comboItems = itemsInCombos.Where((global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.OrderItem i) => i.ComboItemInformation.ComboId == combo.Id).ToArray<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.OrderItem>()
 				.ToDictionary((global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.OrderItem i) => new ComboGroupIdAndName(i.ComboItemInformation.ComboGroupId, i.ComboItemInformation.ComboGroupName ?? string.Empty), (global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.OrderItem i) => (IOrderCookingItemStub)OrderConverter.AddOrderItem(i, order, guest, context));
 			IProductSize productSize = CashServerEntityHelper.GetProductSize(combo.SizeId);
-			context.EditSession.AddOrderCombo(combo.Id, combo.Name, combo.Amount, combo.Price, combo.SourceId, combo.ProgramId, dictionary, order, guest, productSize);
-			return dictionary;
+			context.EditSession.AddOrderCombo(combo.Id, combo.Name, combo.Amount, combo.Price, combo.SourceId, combo.ProgramId, comboItems, order, guest, productSize);
+			return comboItems;
 		}
 
 		private static INewOrderCookingItemStub AddOrderItem(global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.OrderItem orderItemDto, IOrderStub order, IOrderGuestItemStub guest, ConvertContext context)
@@ -1117,7 +1116,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			{
 				throw new ArgumentNullException("context");
 			}
-			if (!((IEnumerable<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.RmsDiscount>)discounts).Any<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.RmsDiscount>())
+			if (!discounts.Any<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.RmsDiscount>())
 			{
 				return;
 			}
@@ -1181,7 +1180,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			if (discountType.CanApplySelectively)
 			{
 				PluginContextEx.Log.Info(string.Format("discountType.CanApplySelectively={0}", discountType.CanApplySelectively));
-				List<ValueTuple<Guid, decimal>> result = new List<ValueTuple<Guid, decimal>>();
+				List<ValueTuple<Guid, decimal>> positionSums = new List<ValueTuple<Guid, decimal>>();
 				foreach (global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.RmsDiscount discount in discountsGroup)
 				{
 					if (discount.SelectivePositions != null)
@@ -1195,15 +1194,15 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 						List<ValueTuple<Guid, decimal>> selectedCompoundComponents = (from compound in context.CompoundComponentsStub
 																					  where discount.SelectivePositions.Contains(compound.Key)
 																					  select (compound.Key, discount.Sum)).ToList<ValueTuple<Guid, decimal>>();
-						result.AddRange(selectedProducts);
-						result.AddRange(selectedModifiers);
-						result.AddRange(selectedCompoundComponents);
+						positionSums.AddRange(selectedProducts);
+						positionSums.AddRange(selectedModifiers);
+						positionSums.AddRange(selectedCompoundComponents);
 					}
 				}
-				if (result.Any<ValueTuple<Guid, decimal>>())
+				if (positionSums.Any<ValueTuple<Guid, decimal>>())
 				{
 					PluginContextEx.Log.Info("Change selective discount");
-					context.EditSession.ChangeSelectiveDiscount(result, order, discountType);
+					context.EditSession.ChangeSelectiveDiscount(positionSums, order, discountType);
 				}
 			}
 		}
@@ -1222,7 +1221,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			{
 				throw new ArgumentNullException("context");
 			}
-			if (!((IEnumerable<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.IikoCardDiscount>)discounts).Any<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.IikoCardDiscount>())
+			if (!discounts.Any<global::iikoTransport.OrdersService.Contracts.Front.Incoming.CreateOrder.IikoCardDiscount>())
 			{
 				return;
 			}
@@ -1255,8 +1254,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			}
 			if (existingClient == null)
 			{
-				INewClientStub newClient = this.CreateClient(context, customer);
-				return newClient;
+				return this.CreateClient(context, customer);
 			}
 			return this.UpdateClient(context, customer, existingClient);
 		}
@@ -1312,7 +1310,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 				{
 					addressDto
 				};
-				context.EditSession.ChangeClientAddresses(addressesDto, new int?(0), createdClient);
+				context.EditSession.ChangeClientAddresses(addressesDto, 0, createdClient);
 			}
 			if (customer.Birthdate != null)
 			{
@@ -1363,9 +1361,9 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 			}
 			if (customerDto.Birthdate != null)
 			{
-				DateTime? birthdate = customerDto.Birthdate;
-				DateTime? birthDate = client.BirthDate;
-				if (!(birthdate.GetValueOrDefault() == birthDate.GetValueOrDefault() && birthdate != null == (birthDate != null)))
+				DateTime? newBirthdate = customerDto.Birthdate;
+				DateTime? clientBirthDate = client.BirthDate;
+				if (!(newBirthdate.GetValueOrDefault() == clientBirthDate.GetValueOrDefault() && newBirthdate != null == (clientBirthDate != null)))
 				{
 					context.EditSession.ChangeClientBirthDate(customerDto.Birthdate, client);
 				}
@@ -1388,7 +1386,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 					{
 						OrderConverter.Convert(customerDto.Address)
 					}).ToList<AddressDto>();
-					context.EditSession.ChangeClientAddresses(addressesDto, new int?(0), client);
+					context.EditSession.ChangeClientAddresses(addressesDto, 0, client);
 				}
 				else
 				{

@@ -46,7 +46,7 @@ namespace Brarovo.Front.Api.Transport.DeliveryOrders
 
 				if(order.Discounts != null && order.Discounts.Count > 0)
 				{
-					Logger.Info($"Discounts: {((IReadOnlyList<IDiscountItem>)order.Discounts).ToJson()}");
+					Logger.Info($"Discounts: {order.Discounts.ToJson()}");
 				}
 
 				if (args.EventType == Data.Common.EntityEventType.Removed)

@@ -108,7 +108,7 @@ namespace Brarovo.Front.Api.Transport.MobileDeliveryOrder
 
 				externalPayments = updatedOrderDto.PaymentItems != null ? Transport.Common.PaymentProccessing.AddExternalPrepayments(editSession, deliveryOrder,
 					updatedOrderDto.PaymentItems.Select(p => new OrderPaymentItem(p.Sum, p.PaymentTypeId, p.IsProcessedExternally)).ToList()) : new List<Editors.Stubs.INewPaymentItemStub>();
-				bool TransportIsSupported = externalPayments.Any();
+				bool hasChanges = externalPayments.Any();
 				if (deliveryOrder.DeliveryStatus == DeliveryStatus.OnWay && updatedOrderDto.DeliveryStatus == MobileDeliveryStatus.Delivered)
 				{
 					if (updatedOrderDto.DeliveryDate == null)
@@ -118,13 +118,13 @@ namespace Brarovo.Front.Api.Transport.MobileDeliveryOrder
 					}
 					editSession.SetDeliveryDelivered(deliveryOrder);
 					editSession.ChangeDeliveryActualDeliverTime(updatedOrderDto.DeliveryDate, deliveryOrder);
-					TransportIsSupported = true;
+					hasChanges = true;
 				}
 				else if (deliveryOrder.DeliveryStatus == DeliveryStatus.Delivered && updatedOrderDto.DeliveryStatus == MobileDeliveryStatus.Confirmed)
 				{
 					editSession.SetDeliveryUndelivered(deliveryOrder);
 					editSession.ChangeDeliveryActualDeliverTime(null, deliveryOrder);
-					TransportIsSupported = true;
+					hasChanges = true;
 				}
 				else if (deliveryOrder.DeliveryStatus == DeliveryStatus.OnWay && updatedOrderDto.DeliveryStatus == MobileDeliveryStatus.Confirmed
 					|| deliveryOrder.DeliveryStatus == DeliveryStatus.Delivered && updatedOrderDto.DeliveryStatus == MobileDeliveryStatus.Delivered)
@@ -146,18 +146,18 @@ namespace Brarovo.Front.Api.Transport.MobileDeliveryOrder
 					{
 						editSession.ChangeDeliveryProblemStatus(updatedOrderDto.Problem.HasProblem, deliveryOrder);
 						editSession.ChangeDeliveryProblemComment(updatedOrderDto.Problem.Problem, deliveryOrder);
-						TransportIsSupported = true;
+						hasChanges = true;
 					}
 				}
 
-				if (TransportIsSupported)
+				if (hasChanges)
 				{
 					ISubmittedEntities createdEntities = PluginContext.Operations.SubmitChanges(editSession, credentials);
 					PluginContextEx.Log.Info($"Changes were submited for order {deliveryOrderId}, with {correlationId}.");
 					Transport.Common.PaymentProccessing.ProcessPrepayments(PluginContext.Operations, credentials, externalPayments, deliveryOrder, createdEntities);
 					deliveryOrder = PluginContext.Operations.GetDeliveryOrderById(deliveryOrderId);
-					ExternalDataItem revision1 = new ExternalDataItem(revision.ToString(), isUserData: false);
-					PluginContext.Operations.AddOrderExternalData("revisionKey", revision1, deliveryOrder, credentials);
+					ExternalDataItem revisionData = new ExternalDataItem(revision.ToString(), isUserData: false);
+					PluginContext.Operations.AddOrderExternalData("revisionKey", revisionData, deliveryOrder, credentials);
 				}
 			}
 			return PluginContext.Operations.GetDeliveryOrderById(deliveryOrderId);
