@@ -31,7 +31,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (deliveries == null)
 					throw new ArgumentNullException("deliveries");
-				long num = startRevision;
+				long maxRevision = startRevision;
 				List<iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderRequest> updateOrderRequestList = new List<iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderRequest>();
 				foreach (IDeliveryOrder delivery in deliveries)
 				{
@@ -41,15 +41,15 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 						PluginContextEx.Log.Info(string.Format("ResultSum after converting: {0} (id={1})", (object)source.Sum, (object)source.Id));
 						updateOrderRequestList.Add(source);
 						long revision = delivery.Revision;
-						if (revision > num)
-							num = revision;
+						if (revision > maxRevision)
+							maxRevision = revision;
 					}
 					catch (Exception ex)
 					{
 						PluginContextEx.Log.Error(string.Format("Error on Convert IDeliveryOrder with order id = {0}; error = {1}", (object)delivery.Id, (object)ex.Message));
 					}
 				}
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.SaveOrderUpdatesRequest(updateOrderRequestList.ToArray(), num);
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.SaveOrderUpdatesRequest(updateOrderRequestList.ToArray(), maxRevision);
 			}
 
 			public static iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderRequest
@@ -97,28 +97,24 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				if (delivery.HasProblem || !string.IsNullOrEmpty(delivery.ProblemComment))
 					problem = new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Problem(new bool?(delivery.HasProblem), delivery.ProblemComment);
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.MarketingSource marketingSource = delivery.MarketingSource != null ? TransportOrdersConverter.FrontOut.Convert(delivery.MarketingSource) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.MarketingSource)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception conception1 = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] array1 = delivery.Items.Cast< IOrderCookingItem>().Select<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(i => TransportOrdersConverter.FrontOut.Convert(i, delivery.Combos.SingleOrDefault<IOrderCombo>((c => c.OrderRootItemsByGroups.ContainsValue(i.Id))), delivery.PriceCategory)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>();
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo[] array2 = delivery.Combos.Select<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(new Func<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(TransportOrdersConverter.FrontOut.Convert)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>();
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem[] array3 = delivery.Payments.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(TransportOrdersConverter.FrontOut.Convert)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>();
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem[] array4 = delivery.Donations.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>(new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>(TransportOrdersConverter.FrontOut.ConvertTips)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>();
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem[] array5 = TransportOrdersConverter.FrontOut.Convert((IOrder)delivery, (IReadOnlyList<IDiscountItem>)delivery.Discounts, appliedDiscounts);
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception transportConception = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] items = delivery.Items.Cast< IOrderCookingItem>().Select<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(i => TransportOrdersConverter.FrontOut.Convert(i, delivery.Combos.SingleOrDefault<IOrderCombo>((c => c.OrderRootItemsByGroups.ContainsValue(i.Id))), delivery.PriceCategory)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>();
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo[] combos = delivery.Combos.Select<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(new Func<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(TransportOrdersConverter.FrontOut.Convert)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>();
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem[] payments = delivery.Payments.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(TransportOrdersConverter.FrontOut.Convert)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>();
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem[] tips = delivery.Donations.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>(new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>(TransportOrdersConverter.FrontOut.ConvertTips)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>();
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem[] discounts = TransportOrdersConverter.FrontOut.Convert((IOrder)delivery, (IReadOnlyList<IDiscountItem>)delivery.Discounts, appliedDiscounts);
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Customer customer = delivery.Client != null ? TransportOrdersConverter.FrontOut.Convert(delivery.Client) : TransportOrdersConverter.FrontOut.ConvertToAnonymousCustomer(delivery.ClientName);
 				Guid id = delivery.Id;
 				Guid deliveryId = delivery.DeliveryId;
 				Guid? sourceId = delivery.SourceId;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Customer external1 = customer;
 				string phone = delivery.Phone;
 				string phoneExtension = delivery.PhoneExtension;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DeliveryPoint external2 = deliveryPoint;
 				decimal resultSum = delivery.ResultSum;
-				decimal dec = delivery.ProcessedPaymentsSum;
+				decimal processedPaymentsSum = delivery.ProcessedPaymentsSum;
 				int number = delivery.Number;
 				string originName = delivery.OriginName;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderStatus external3 = TransportOrdersConverter.FrontOut.Convert(delivery.Status);
-				iikoTransport.OrdersService.Contracts.Front.Common.DeliveryStatus external4 = TransportOrdersConverter.FrontOut.Convert(delivery.DeliveryStatus);
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CancelInfo cancelInfo1 = cancelInfo;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CourierInfo courierInfo1 = courierInfo;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderStatus status = TransportOrdersConverter.FrontOut.Convert(delivery.Status);
+				iikoTransport.OrdersService.Contracts.Front.Common.DeliveryStatus deliveryStatus = TransportOrdersConverter.FrontOut.Convert(delivery.DeliveryStatus);
 				DateTime expectedDeliverTime = delivery.ExpectedDeliverTime;
 				DateTime createTime = delivery.CreateTime;
 				DateTime? confirmTime = delivery.ConfirmTime;
@@ -128,34 +124,24 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				DateTime? sendTime = delivery.SendTime;
 				DateTime? actualDeliverTime = delivery.ActualDeliverTime;
 				DateTime? deliveryCloseTime = delivery.DeliveryCloseTime;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Problem problem1 = problem;
 				string comment = delivery.Comment;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Problem problem2 = problem1;
 				IUser deliveryOperator = delivery.DeliveryOperator;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Employee operator1 = deliveryOperator != null ? TransportOrdersConverter.FrontOut.Convert(deliveryOperator) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Employee)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception conception2 = conception1;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.MarketingSource marketingSource1 = marketingSource;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Employee operatorEmployee = deliveryOperator != null ? TransportOrdersConverter.FrontOut.Convert(deliveryOperator) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Employee)null;
 				TimeSpan? duration = delivery.Duration;
-				long? nullable1 = duration.HasValue ? new long?(System.Convert.ToInt64(duration.Value.TotalMinutes)) : new long?();
+				long? durationInMinutes = duration.HasValue ? new long?(System.Convert.ToInt64(duration.Value.TotalMinutes)) : new long?();
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.GuestsInfo guestInfo = new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.GuestsInfo((uint)delivery.EstimatedGuestsCount, delivery.SplitBetweenPersons);
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] array = array1;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo[] array6 = array2;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem[] array7 = array3;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem[] array9 = array4;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem[] array8 = array5;
-				IOrderType orderType = delivery.OrderType;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderType orderType1 = TransportOrdersConverter.FrontOut.Convert(orderType);
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderType orderType = TransportOrdersConverter.FrontOut.Convert(delivery.OrderType);
 				int? indexInCourierRoute = delivery.IndexInCourierRoute;
 				long unixTime = DateExtensions.ToUnixTime(DateTime.UtcNow);
 				int revision = delivery.Revision;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Common.TerminalGroup terminalGroup = TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup);
-				Guid? nullable2 = delivery.MovedToDeliveryId;
+				Guid? movedDeliveryId = delivery.MovedToDeliveryId;
 				Guid? stornedOrderId = delivery.StornedOrderId;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.IikoCard5Info iikoCard5Info = TransportOrdersConverter.FrontOut.Convert((IIikoCard51OrderInfo)delivery.IikoCard51Info);
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderRequest updateOrderRequest = new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderRequest(id, deliveryId, sourceId, external1, phone, phoneExtension, external2, resultSum, number, originName, external3,
-				external4, cancelInfo1, courierInfo1, expectedDeliverTime, createTime, confirmTime, printTime,
-				cookingFinishTime, billTime, sendTime, actualDeliverTime, deliveryCloseTime, comment, problem2, operator1,
-				conception2, marketingSource1, nullable1, guestInfo, array, array6, array7, array8, orderType1, indexInCourierRoute, unixTime, revision, terminalGroup, (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ExternalCourierServiceData)null, delivery.MovedFromDeliveryId, delivery.MovedFromTerminalGroupId, delivery.MovedToDeliveryId, delivery.MovedToTerminalGroupId, array9, (string)null, nullable2, dec, stornedOrderId, iikoCard5Info, executionData, delivery.Zone, new iikoTransport.OrdersService.Contracts.Front.Common.ClientDeliveryStatus?(TransportOrdersConverter.FrontOut.ConvertClientStatus(delivery.DeliveryStatus)), delivery.IsAsap, GetStatusTime(delivery.PackedTime, DeliveryStatus.Waiting), TransportOrdersConverter.FrontOut.GetPriceCategory(((IOrder)delivery).PriceCategory));
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderRequest updateOrderRequest = new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderRequest(id, deliveryId, sourceId, customer, phone, phoneExtension, deliveryPoint, resultSum, number, originName, status,
+				deliveryStatus, cancelInfo, courierInfo, expectedDeliverTime, createTime, confirmTime, printTime,
+				cookingFinishTime, billTime, sendTime, actualDeliverTime, deliveryCloseTime, comment, problem, operatorEmployee,
+				transportConception, marketingSource, durationInMinutes, guestInfo, items, combos, payments, discounts, orderType, indexInCourierRoute, unixTime, revision, terminalGroup, null, delivery.MovedFromDeliveryId, delivery.MovedFromTerminalGroupId, delivery.MovedToDeliveryId, delivery.MovedToTerminalGroupId, tips, null, movedDeliveryId, processedPaymentsSum, stornedOrderId, iikoCard5Info, executionData, delivery.Zone, TransportOrdersConverter.FrontOut.ConvertClientStatus(delivery.DeliveryStatus), delivery.IsAsap, GetStatusTime(delivery.PackedTime, DeliveryStatus.Waiting), TransportOrdersConverter.FrontOut.GetPriceCategory(((IOrder)delivery).PriceCategory));
 				StringBuilder stringBuilder = new StringBuilder();
 				if (delivery.MovedFromDeliveryId.HasValue)
 					stringBuilder.Append(string.Format("MovedFromDeliveryId = {0}, ", (object)delivery.MovedFromDeliveryId));
@@ -170,8 +156,8 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					stringBuilder.Append(string.Format("MovedToTerminalGroupId = {0}, ", (object)delivery.MovedToTerminalGroupId));
 				if (stringBuilder.Length > 0)
 					PluginContextEx.Log.Debug(string.Format("Delivery Id = {0}, {1}", (object)delivery.DeliveryId, (object)stringBuilder));
-				string str1 = updateOrderRequest.ExternalCourierServiceData != null ? "not null" : "null";
-				PluginContextEx.Log.Info(string.Format("UpdateOrderRequest orderId = {0}; deliver id = {1}; ecs = {2}", (object)((iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderBaseRequest)updateOrderRequest).Id, (object)updateOrderRequest.DeliveryId, (object)str1));
+				string ecsDataState = updateOrderRequest.ExternalCourierServiceData != null ? "not null" : "null";
+				PluginContextEx.Log.Info(string.Format("UpdateOrderRequest orderId = {0}; deliver id = {1}; ecs = {2}", (object)((iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderBaseRequest)updateOrderRequest).Id, (object)updateOrderRequest.DeliveryId, (object)ecsDataState));
 				return updateOrderRequest;
 
 				DateTime? GetStatusTime(DateTime? frontStatusTime, DeliveryStatus requiredStatusForTimeToExist)
@@ -464,12 +450,12 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				string comment = orderItem.Comment != null && !orderItem.Comment.Deleted ? orderItem.Comment.Comment : (string)null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = orderItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(orderItem.Size) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize)null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation comboInformation = combo != null ? new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation(combo.Id, combo.SourceActionId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupName) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] array1 = orderItem.AssignedModifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>((Func<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>)(m =>
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] modifiers = orderItem.AssignedModifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>((Func<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>)(m =>
 				{
 					ModifierDefaultInfo productModifierDefaultInfo = TransportOrdersConverter.FrontOut.GetProductModifierDefaultInfo(m, orderItem.Product, priceCategory);
 					return TransportOrdersConverter.FrontOut.Convert(m, orderItem.Amount, productModifierDefaultInfo.DefaultAmount, productModifierDefaultInfo.HideIfDefaultAmount, productModifierDefaultInfo.FreeOfChargeAmount);
 				})).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>();
-				return (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem)new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductOrderItem(TransportOrdersConverter.FrontOut.Convert(orderItem.Status), TransportOrdersConverter.FrontOut.ConvertDeletedInfo((IOrderRootItem)orderItem), orderItem.Amount, comment, orderItem.PrintTime, size, comboInformation, TransportOrdersConverter.FrontOut.Convert(orderItem.Product), array1, TransportOrdersConverter.FrontOut.Convert(orderItem.Codes), orderItem.Price, orderItem.Cost, orderItem.IsPricePredefined, orderItem.ResultSum, orderItem.TaxPercent, TransportOrdersConverter.FrontOut.GetChequeItemCategory(orderItem.Product.Type), new Guid?(orderItem.Id));
+				return (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem)new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductOrderItem(TransportOrdersConverter.FrontOut.Convert(orderItem.Status), TransportOrdersConverter.FrontOut.ConvertDeletedInfo((IOrderRootItem)orderItem), orderItem.Amount, comment, orderItem.PrintTime, size, comboInformation, TransportOrdersConverter.FrontOut.Convert(orderItem.Product), modifiers, TransportOrdersConverter.FrontOut.Convert(orderItem.Codes), orderItem.Price, orderItem.Cost, orderItem.IsPricePredefined, orderItem.ResultSum, orderItem.TaxPercent, TransportOrdersConverter.FrontOut.GetChequeItemCategory(orderItem.Product.Type), new Guid?(orderItem.Id));
 			}
 
 			public static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Product Convert(IProduct product)
@@ -504,7 +490,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (modifierOrderItem == null)
 					throw new ArgumentNullException("modifierOrderItem");
-				decimal number = modifierOrderItem.AmountIndependentOfParentAmount ? modifierOrderItem.Amount : Math.Round(modifierOrderItem.Amount / parentAmount);
+				decimal amount = modifierOrderItem.AmountIndependentOfParentAmount ? modifierOrderItem.Amount : Math.Round(modifierOrderItem.Amount / parentAmount);
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductGroup productGroup = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductGroup)null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ItemDeletedInfo itemDeletedInfo = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ItemDeletedInfo)null;
 				if (modifierOrderItem.ProductGroup != null)
@@ -516,15 +502,12 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					itemDeletedInfo = new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ItemDeletedInfo(TransportOrdersConverter.FrontOut.Convert((IDeletionMethod)modifierOrderItem.DeletionMethod));
 				}
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Product product = TransportOrdersConverter.FrontOut.Convert(modifierOrderItem.Product);
-				decimal number1 = number;
-				bool flag = modifierOrderItem.AmountIndependentOfParentAmount;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode[][] array = TransportOrdersConverter.FrontOut.Convert(modifierOrderItem.Codes);
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductGroup productGroup1 = productGroup;
+				bool amountIndependentOfParentAmount = modifierOrderItem.AmountIndependentOfParentAmount;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode[][] codes = TransportOrdersConverter.FrontOut.Convert(modifierOrderItem.Codes);
 				decimal price = modifierOrderItem.Price;
-				int num = modifierOrderItem.IsPricePredefined ? 1 : 0;
+				bool isPricePredefined = modifierOrderItem.IsPricePredefined;
 				decimal resultSum = modifierOrderItem.ResultSum;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ItemDeletedInfo deletedInfo = itemDeletedInfo;
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier(product, number1, flag, array, productGroup1, price, num != 0, modifierOrderItem.Cost, resultSum, deletedInfo, modifierOrderItem.TaxPercent, TransportOrdersConverter.FrontOut.GetChequeItemCategory(modifierOrderItem.Product.Type), new Guid?(modifierOrderItem.Id), defaultAmount, hideIfDefaultAmount, freeOfChargeAmount);
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier(product, amount, amountIndependentOfParentAmount, codes, productGroup, price, isPricePredefined, modifierOrderItem.Cost, resultSum, itemDeletedInfo, modifierOrderItem.TaxPercent, TransportOrdersConverter.FrontOut.GetChequeItemCategory(modifierOrderItem.Product.Type), new Guid?(modifierOrderItem.Id), defaultAmount, hideIfDefaultAmount, freeOfChargeAmount);
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode[][]
@@ -574,20 +557,20 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = orderItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(orderItem.Size) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize)null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation comboInformation = combo != null ? new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation(combo.Id, combo.SourceActionId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupName) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation)null;
 				decimal amount = orderItem.SecondaryComponent != null ? orderItem.Amount / 2M : orderItem.Amount;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundOrderItemComponent itemComponent1 = TransportOrdersConverter.FrontOut.Convert(
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundOrderItemComponent primaryComponent = TransportOrdersConverter.FrontOut.Convert(
 				 (IOrderCompoundItemComponent)orderItem.PrimaryComponent, amount, priceCategory);
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundOrderItemComponent itemComponent2 = orderItem.SecondaryComponent != null ? TransportOrdersConverter.FrontOut.Convert(
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundOrderItemComponent secondaryComponent = orderItem.SecondaryComponent != null ? TransportOrdersConverter.FrontOut.Convert(
 				 (IOrderCompoundItemComponent)orderItem.SecondaryComponent, amount, priceCategory) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundOrderItemComponent)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] array = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[])null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] commonModifiers = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[])null;
 				if (orderItem.PrimaryComponent.Product.Template != null)
-					array = orderItem.CommonModifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>((Func<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>)(m =>
+					commonModifiers = orderItem.CommonModifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>((Func<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>)(m =>
 					{
 						ModifierDefaultInfo commonModifierDefaultInfo = TransportOrdersConverter.FrontOut.GetCommonModifierDefaultInfo(m, orderItem.PrimaryComponent.Product, priceCategory);
 						return TransportOrdersConverter.FrontOut.Convert(m, orderItem.Amount, commonModifierDefaultInfo.DefaultAmount, commonModifierDefaultInfo.HideIfDefaultAmount, commonModifierDefaultInfo.FreeOfChargeAmount);
 					})).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>();
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundOrderItem(TransportOrdersConverter.FrontOut.Convert(orderItem.Status),
 					TransportOrdersConverter.FrontOut.ConvertDeletedInfo((IOrderRootItem)orderItem), orderItem.Amount, comment, orderItem.PrintTime,
-					size, comboInformation, itemComponent1, itemComponent2, array, TransportOrdersConverter.FrontOut.Convert(orderItem.Template));
+					size, comboInformation, primaryComponent, secondaryComponent, commonModifiers, TransportOrdersConverter.FrontOut.Convert(orderItem.Template));
 			}
 
 			private static ModifierDefaultInfo GetCommonModifierDefaultInfo(IOrderModifierItem modifier, IProduct orderItemProduct, IPriceCategory priceCategory)
@@ -636,30 +619,28 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					throw new ArgumentNullException("groupModifiers");
 				if (simpleModifiers == null)
 					throw new ArgumentNullException("simpleModifiers");
-				ITemplatedModifierParams modifierParams1 = modifierParams.SingleOrDefault<ITemplatedModifierParams>((Func<ITemplatedModifierParams, bool>)(x => object.Equals((object)x.ProductGroup, (object)modifier.ProductGroup) && object.Equals((object)x.Product, (object)modifier.Product)));
-				int? nullable1 = modifierParams1 != null ? new int?(modifierParams1.DefaultAmount) : new int?();
-				int? nullable2 = modifierParams1 != null ? new int?(modifierParams1.FreeOfChargeAmount) : new int?();
-				bool? nullable3 = new bool?();
+				ITemplatedModifierParams matchedParams = modifierParams.SingleOrDefault<ITemplatedModifierParams>((Func<ITemplatedModifierParams, bool>)(x => object.Equals((object)x.ProductGroup, (object)modifier.ProductGroup) && object.Equals((object)x.Product, (object)modifier.Product)));
+				int? defaultAmount = matchedParams != null ? new int?(matchedParams.DefaultAmount) : new int?();
+				int? freeOfChargeAmount = matchedParams != null ? new int?(matchedParams.FreeOfChargeAmount) : new int?();
+				bool? hideIfDefaultAmount = new bool?();
 				if (modifier.ProductGroup != null)
 				{
-					IGroupModifier iGroupModifier = groupModifiers.SingleOrDefault<IGroupModifier>((x => object.Equals((object)x.ProductGroup, (object)modifier.ProductGroup)));
-					IChildModifier iChildModifier = iGroupModifier?.Items.SingleOrDefault<IChildModifier>((Func<IChildModifier, bool>)(x => object.Equals((object)((IChildModifierBase)x).Product, (object)modifier.Product)));
-					nullable3 = iChildModifier?.HideIfDefaultAmount;
-					if (modifierParams1 == null)
+					IGroupModifier groupModifier = groupModifiers.SingleOrDefault<IGroupModifier>((x => object.Equals((object)x.ProductGroup, (object)modifier.ProductGroup)));
+					IChildModifier childModifier = groupModifier?.Items.SingleOrDefault<IChildModifier>((Func<IChildModifier, bool>)(x => object.Equals((object)((IChildModifierBase)x).Product, (object)modifier.Product)));
+					hideIfDefaultAmount = childModifier?.HideIfDefaultAmount;
+					if (matchedParams == null)
 					{
-						int? nullable4 = iChildModifier?.DefaultAmount;
-						nullable1 = nullable4;
-						int? nullable5 = iChildModifier?.FreeOfChargeAmount;
-						nullable2 = nullable5;
+						defaultAmount = childModifier?.DefaultAmount;
+						freeOfChargeAmount = childModifier?.FreeOfChargeAmount;
 					}
 				}
-				else if (modifierParams1 == null)
+				else if (matchedParams == null)
 				{
-					ISimpleModifier iSimpleModifier = simpleModifiers.SingleOrDefault<ISimpleModifier>((Func<ISimpleModifier, bool>)(x => object.Equals((object)((ISimpleModifierBase)x).Product, (object)modifier.Product)));
-					nullable1 = (int?)iSimpleModifier?.DefaultAmount;
-					nullable2 = (int?)iSimpleModifier?.FreeOfChargeAmount;
+					ISimpleModifier simpleModifier = simpleModifiers.SingleOrDefault<ISimpleModifier>((Func<ISimpleModifier, bool>)(x => object.Equals((object)((ISimpleModifierBase)x).Product, (object)modifier.Product)));
+					defaultAmount = simpleModifier?.DefaultAmount;
+					freeOfChargeAmount = simpleModifier?.FreeOfChargeAmount;
 				}
-				return new ModifierDefaultInfo(nullable1, nullable3, nullable2);
+				return new ModifierDefaultInfo(defaultAmount, hideIfDefaultAmount, freeOfChargeAmount);
 
 			}
 
@@ -676,19 +657,18 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (compoundItemComponent == null)
 					throw new ArgumentNullException("compoundItemComponent");
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] array = compoundItemComponent.Modifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>((Func<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>) (m =>
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] modifiers = compoundItemComponent.Modifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>((Func<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>) (m =>
 				{
 					ModifierDefaultInfo splittableModifierDefaultInfo = TransportOrdersConverter.FrontOut.GetSplittableModifierDefaultInfo(m, compoundItemComponent.Product, priceCategory);
 					return TransportOrdersConverter.FrontOut.Convert(m, componentsAmount, splittableModifierDefaultInfo.DefaultAmount, splittableModifierDefaultInfo.HideIfDefaultAmount, splittableModifierDefaultInfo.FreeOfChargeAmount);
 				})).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>();
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Product product = TransportOrdersConverter.FrontOut.Convert(compoundItemComponent.Product);
-				decimal number = componentsAmount;
 				bool isPricePredefined = compoundItemComponent.IsPricePredefined;
 				decimal resultSum = compoundItemComponent.ResultSum;
 				double taxPercent = compoundItemComponent.TaxPercent;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ChequeItemCategory orderItemCategory = TransportOrdersConverter.FrontOut.GetChequeItemCategory(compoundItemComponent.Product.Type);
-				Guid? nullable = new Guid?(compoundItemComponent.Id);
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundOrderItemComponent(product, array, compoundItemComponent.Price, number, compoundItemComponent.Cost, isPricePredefined, resultSum, taxPercent, orderItemCategory, nullable);
+				Guid? positionId = compoundItemComponent.Id;
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundOrderItemComponent(product, modifiers, compoundItemComponent.Price, componentsAmount, compoundItemComponent.Cost, isPricePredefined, resultSum, taxPercent, orderItemCategory, positionId);
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Address
@@ -771,7 +751,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (reserve == null)
 					throw new ArgumentNullException("reserve");
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table[] array1 = ((IEnumerable<Brarovo.Front.Api.Data.Organization.Sections.ITable>)reserve.Tables).Select<Brarovo.Front.Api.Data.Organization.Sections.ITable, iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table>((Func<Brarovo.Front.Api.Data.Organization.Sections.ITable, iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table>)(x =>
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table[] tables = ((IEnumerable<Brarovo.Front.Api.Data.Organization.Sections.ITable>)reserve.Tables).Select<Brarovo.Front.Api.Data.Organization.Sections.ITable, iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table>((Func<Brarovo.Front.Api.Data.Organization.Sections.ITable, iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table>)(x =>
 				{
 					Guid? restaurantSectionId = PluginContextEx.TablesInRestaurantSectionsCache.TryGetRestaurantSectionId(((IEntity)x).Id);
 					if (!restaurantSectionId.HasValue)
@@ -782,21 +762,20 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				Guid id = ((IEntity)reserve).Id;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderBaseRequest updateOrderBaseRequest = reserve.Order != null ? TransportOrdersConverter.FrontOut.ConvertReserveOrder(reserve.Order) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderBaseRequest)null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.RegularCustomer client = TransportOrdersConverter.FrontOut.Convert((IClient)reserve.Client);
-				int num1 = reserve.GuestsCount;
+				int guestsCount = reserve.GuestsCount;
 				string comment = reserve.Comment;
 				long totalMinutes = System.Convert.ToInt64(reserve.Duration.TotalMinutes);
-				int num2 = reserve.ShouldRemind ? 1 : 0;
+				bool shouldRemind = reserve.ShouldRemind;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.ReserveStatus status = TransportOrdersConverter.FrontOut.Convert(reserve.Status);
-				ReserveCancelReason? cancelReason1 = reserve.CancelReason;
-				iikoTransport.OrdersService.Contracts.Front.Common.ReserveCancelReason? cancelReason2 = cancelReason1.HasValue ? new iikoTransport.OrdersService.Contracts.Front.Common.ReserveCancelReason?(TransportOrdersConverter.FrontOut.Convert(cancelReason1.Value)) : new iikoTransport.OrdersService.Contracts.Front.Common.ReserveCancelReason?();
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table[] tables = array1;
+				ReserveCancelReason? cancelReason = reserve.CancelReason;
+				iikoTransport.OrdersService.Contracts.Front.Common.ReserveCancelReason? transportCancelReason = cancelReason.HasValue ? new iikoTransport.OrdersService.Contracts.Front.Common.ReserveCancelReason?(TransportOrdersConverter.FrontOut.Convert(cancelReason.Value)) : new iikoTransport.OrdersService.Contracts.Front.Common.ReserveCancelReason?();
 				DateTime estimatedStartTime = reserve.EstimatedStartTime;
 				DateTime guestsComingTime = reserve.GuestsComingTime;
 				long unixTime = DateExtensions.ToUnixTime(DateTime.UtcNow);
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Common.TerminalGroup terminalGroup = TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup);
-				IPhone iphone = ((IEnumerable<IPhone>)reserve.Client.Phones).FirstOrDefault<IPhone>((Func<IPhone, bool>)(p => p.IsMain));
-				string str = iphone != null ? iphone.Value : (string)null;
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateReserveRequest(entityId, id, updateOrderBaseRequest, client, num1, comment, totalMinutes, num2 != 0, status, cancelReason2, tables, estimatedStartTime, guestsComingTime, unixTime, terminalGroup, str, reserve.ActivityType);
+				IPhone mainPhone = ((IEnumerable<IPhone>)reserve.Client.Phones).FirstOrDefault<IPhone>((Func<IPhone, bool>)(p => p.IsMain));
+				string phone = mainPhone != null ? mainPhone.Value : (string)null;
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateReserveRequest(entityId, id, updateOrderBaseRequest, client, guestsCount, comment, totalMinutes, shouldRemind, status, transportCancelReason, tables, estimatedStartTime, guestsComingTime, unixTime, terminalGroup, phone, reserve.ActivityType);
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table Convert(
@@ -845,25 +824,25 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				if (reserveOrder == null)
 					throw new ArgumentNullException("reserveOrder");
 				IConception conception = PluginContextEx.Config.Conception;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception conception1 = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] array1 = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception transportConception = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] cookingItems = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				 Enumerable.Select<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				  Enumerable.OfType<IOrderCookingItem>((IEnumerable)reserveOrder.Items), (Func<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)(item => TransportOrdersConverter.FrontOut.Convert(item, Enumerable.SingleOrDefault<IOrderCombo>((IEnumerable<IOrderCombo>)reserveOrder.Combos, (Func<IOrderCombo, bool>)(c => c.OrderRootItemsByGroups.ContainsValue(item.Id))), reserveOrder.PriceCategory))));
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] orderItemArray = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				 Enumerable.Select<IOrderServiceItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				  Enumerable.OfType<IOrderServiceItem>((IEnumerable)reserveOrder.Items), new Func<IOrderServiceItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(TransportOrdersConverter.FrontOut.Convert)));
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] array2 = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(Enumerable.Concat<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>((IEnumerable<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)array1, (IEnumerable<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)orderItemArray));
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] items = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(Enumerable.Concat<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>((IEnumerable<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)cookingItems, (IEnumerable<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)orderItemArray));
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo[] orderComboArray = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(
 				 Enumerable.Select<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>((IEnumerable<IOrderCombo>)reserveOrder.Combos, new Func<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(TransportOrdersConverter.FrontOut.Convert)));
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem[] array3 = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(Enumerable.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>((IEnumerable<IPaymentItem>)reserveOrder.Payments, new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(TransportOrdersConverter.FrontOut.Convert)));
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem[] payments = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(Enumerable.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>((IEnumerable<IPaymentItem>)reserveOrder.Payments, new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(TransportOrdersConverter.FrontOut.Convert)));
 				IReadOnlyList<IAppliedDiscountItem> appliedDiscounts = reserveOrder.AppliedDiscounts;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem[] discounts = TransportOrdersConverter.FrontOut.Convert((IOrder)reserveOrder, (IReadOnlyList<IDiscountItem>)reserveOrder.Discounts, appliedDiscounts);
 				Guid entityId = reserveOrder.Id;
 				decimal resultSum = reserveOrder.ResultSum;
-				decimal dec = reserveOrder.ProcessedPaymentsSum;
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderBaseRequest(entityId, resultSum, reserveOrder.Number, reserveOrder.OriginName, TransportOrdersConverter.FrontOut.Convert(reserveOrder.Status), reserveOrder.BillTime, reserveOrder.CloseTime, conception1,
-					new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.GuestsInfo((uint)reserveOrder.EstimatedGuestsCount, false), array2,
-					orderComboArray, array3, discounts, reserveOrder.OrderType != null ? TransportOrdersConverter.FrontOut.Convert(reserveOrder.OrderType) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderType)null, DateExtensions.ToUnixTime(DateTime.UtcNow), reserveOrder.Revision, TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup), dec, reserveOrder.StornedOrderId, TransportOrdersConverter.FrontOut.Convert((IIikoCard51OrderInfo)reserveOrder.IikoCard51Info), (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ExecutionData)null);
+				decimal processedPaymentsSum = reserveOrder.ProcessedPaymentsSum;
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderBaseRequest(entityId, resultSum, reserveOrder.Number, reserveOrder.OriginName, TransportOrdersConverter.FrontOut.Convert(reserveOrder.Status), reserveOrder.BillTime, reserveOrder.CloseTime, transportConception,
+					new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.GuestsInfo((uint)reserveOrder.EstimatedGuestsCount, false), items,
+					orderComboArray, payments, discounts, reserveOrder.OrderType != null ? TransportOrdersConverter.FrontOut.Convert(reserveOrder.OrderType) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderType)null, DateExtensions.ToUnixTime(DateTime.UtcNow), reserveOrder.Revision, TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup), processedPaymentsSum, reserveOrder.StornedOrderId, TransportOrdersConverter.FrontOut.Convert((IIikoCard51OrderInfo)reserveOrder.IikoCard51Info), (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ExecutionData)null);
 			}
 
 			public static iikoTransport.OrdersService.Contracts.Front.Outcoming.CreateReserveErrorRequest
@@ -878,19 +857,19 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (order == null)
 					throw new ArgumentNullException("order");
-				Guid guid = TableOrders.OrderExternalIdHelper.GetExternalId(order);
+				Guid externalId = TableOrders.OrderExternalIdHelper.GetExternalId(order);
 				Brarovo.Front.Api.Data.Organization.IConception conception = PluginContextEx.Config.Conception;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception conception1 = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] array1 = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception transportConception = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] cookingItems = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				 Enumerable.Select<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				  Enumerable.OfType<IOrderCookingItem>((IEnumerable)order.Items), (Func<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)(i => TransportOrdersConverter.FrontOut.Convert(i, Enumerable.SingleOrDefault<IOrderCombo>((IEnumerable<IOrderCombo>)order.Combos, (Func<IOrderCombo, bool>)(c => c.OrderRootItemsByGroups.ContainsValue(i.Id))), order.PriceCategory))));
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] orderItemArray = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				 Enumerable.Select<IOrderServiceItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				  Enumerable.OfType<IOrderServiceItem>((IEnumerable)order.Items), new Func<IOrderServiceItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(TransportOrdersConverter.FrontOut.Convert)));
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] array2 = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(Enumerable.Concat<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>((IEnumerable<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)array1, (IEnumerable<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)orderItemArray));
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] items = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(Enumerable.Concat<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>((IEnumerable<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)cookingItems, (IEnumerable<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)orderItemArray));
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo[] orderComboArray = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(
 				 Enumerable.Select<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>((IEnumerable<IOrderCombo>)order.Combos, new Func<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(TransportOrdersConverter.FrontOut.Convert)));
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem[] array3 = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(Enumerable.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>((IEnumerable<IPaymentItem>)order.Payments, new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(TransportOrdersConverter.FrontOut.Convert)));
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem[] payments = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(Enumerable.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>((IEnumerable<IPaymentItem>)order.Payments, new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(TransportOrdersConverter.FrontOut.Convert)));
 				IReadOnlyList<IAppliedDiscountItem> appliedDiscounts = order.AppliedDiscounts;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem[] discounts = TransportOrdersConverter.FrontOut.Convert((IOrder)order, (IReadOnlyList<IDiscountItem>)order.Discounts, appliedDiscounts);
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem[] tipsPaymentItemArray = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>(
@@ -908,13 +887,12 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					clientPhone = phones != null ? Enumerable.LastOrDefault<IPhone>((IEnumerable<IPhone>)phones)?.Value : (string)null;
 				}
 				Guid entityId = order.Id;
-				Guid externalId = guid;
 				Guid[] tableIds = Enumerable.ToArray<Guid>(Enumerable.Select<Brarovo.Front.Api.Data.Organization.Sections.ITable, Guid>((IEnumerable<Brarovo.Front.Api.Data.Organization.Sections.ITable>)order.Tables, (Func<Brarovo.Front.Api.Data.Organization.Sections.ITable, Guid>)(x => x.Id)));
 				decimal resultSum = order.ResultSum;
-				decimal dec = order.ProcessedPaymentsSum;
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateTableOrderRequest(entityId, externalId, tableIds, resultSum, order.Number, order.OriginName, TransportOrdersConverter.FrontOut.Convert(order.Status), order.BillTime, order.CloseTime, conception1,
-					new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.GuestsInfo((uint)order.EstimatedGuestsCount, false), array2,
-					orderComboArray, array3, discounts, order.OrderType != null ? TransportOrdersConverter.FrontOut.Convert(order.OrderType) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderType)null, DateExtensions.ToUnixTime(DateTime.UtcNow), order.Revision, TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup), client != null ? TransportOrdersConverter.FrontOut.Convert((IClient)client) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.RegularCustomer)null, clientPhone, tipsPaymentItemArray, dec, order.StornedOrderId, new DateTime?(order.OpenTime), waiter, order.TabName, TransportOrdersConverter.FrontOut.GetSplitOrderBetweenCashRegisters(order), TransportOrdersConverter.FrontOut.Convert((IIikoCard51OrderInfo)order.IikoCard51Info), TransportOrdersConverter.FrontOut.GetPriceCategory(order.PriceCategory));
+				decimal processedPaymentsSum = order.ProcessedPaymentsSum;
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateTableOrderRequest(entityId, externalId, tableIds, resultSum, order.Number, order.OriginName, TransportOrdersConverter.FrontOut.Convert(order.Status), order.BillTime, order.CloseTime, transportConception,
+					new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.GuestsInfo((uint)order.EstimatedGuestsCount, false), items,
+					orderComboArray, payments, discounts, order.OrderType != null ? TransportOrdersConverter.FrontOut.Convert(order.OrderType) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderType)null, DateExtensions.ToUnixTime(DateTime.UtcNow), order.Revision, TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup), client != null ? TransportOrdersConverter.FrontOut.Convert((IClient)client) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.RegularCustomer)null, clientPhone, tipsPaymentItemArray, processedPaymentsSum, order.StornedOrderId, new DateTime?(order.OpenTime), waiter, order.TabName, TransportOrdersConverter.FrontOut.GetSplitOrderBetweenCashRegisters(order), TransportOrdersConverter.FrontOut.Convert((IIikoCard51OrderInfo)order.IikoCard51Info), TransportOrdersConverter.FrontOut.GetPriceCategory(order.PriceCategory));
 			}
 
 			public static iikoTransport.OrdersService.Contracts.Front.Common.PriceCategory GetPriceCategory(
@@ -947,10 +925,10 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (cookingItem == null)
 					throw new ArgumentNullException("cookingItem");
-				string str = cookingItem.Comment != null && !cookingItem.Comment.Deleted ? cookingItem.Comment.Comment : (string)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize external1 = cookingItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.Size) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemCourse external2 = TransportOrdersConverter.FrontOut.Convert(cookingItem.Course);
-				bool external3 = cookingItem.IsCookingStarted;
+				string comment = cookingItem.Comment != null && !cookingItem.Comment.Deleted ? cookingItem.Comment.Comment : (string)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = cookingItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.Size) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemCourse course = TransportOrdersConverter.FrontOut.Convert(cookingItem.Course);
+				bool isCookingStarted = cookingItem.IsCookingStarted;
 				DateTime printTime = cookingItem.PrintTime;
 				DateTime? estimatedCookingBeginTime = cookingItem.EstimatedCookingBeginTime;
 				DateTime? processing1BeginTime = cookingItem.Processing1BeginTime;
@@ -959,23 +937,21 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				DateTime? processing4BeginTime = cookingItem.Processing4BeginTime;
 				DateTime? processingCompleteTime = cookingItem.ProcessingCompleteTime;
 				DateTime? serveTime = cookingItem.ServeTime;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderItemProcessingStatus external4 = TransportOrdersConverter.FrontOut.Convert(cookingItem.ProcessingStatus);
-				TimeSpan? nullable1 = cookingItem.CookingTime;
-				Guid external5 = cookingItem.Kitchen.Id;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize external6 = external1;
-				int num1 = cookingItem.Deleted ? 1 : 0;
-				int external7 = (int)cookingItem.ServeGroupNumber;
-				string str1 = str;
-				Guid external8 = cookingItem.BaseOrderItemId;
-				decimal amount = (decimal)cookingItem.Amount;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Product external9 = TransportOrdersConverter.FrontOut.Convert(cookingItem.Product);
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderItemProcessingStatus processingStatus = TransportOrdersConverter.FrontOut.Convert(cookingItem.ProcessingStatus);
+				TimeSpan? cookingTime = cookingItem.CookingTime;
+				Guid kitchenId = cookingItem.Kitchen.Id;
+				bool deleted = cookingItem.Deleted;
+				int serveGroupNumber = cookingItem.ServeGroupNumber;
+				Guid baseOrderItemId = cookingItem.BaseOrderItemId;
+				decimal amount = cookingItem.Amount;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Product product = TransportOrdersConverter.FrontOut.Convert(cookingItem.Product);
 				IReadOnlyList<IKitchenOrderModifierItem> modifiers = cookingItem.Modifiers;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem[] external10 = (iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem[])null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem[] modifierItems = (iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem[])null;
 				if (modifiers != null)
-					external10 = modifiers.Select<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>(new Func<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>(TransportOrdersConverter.FrontOut.Convert)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>();
+					modifierItems = modifiers.Select<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>(new Func<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>(TransportOrdersConverter.FrontOut.Convert)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>();
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderProductItem(
-				 external2,
-				 external3,
+				 course,
+				 isCookingStarted,
 				 printTime,
 				 estimatedCookingBeginTime,
 				 processing1BeginTime,
@@ -984,17 +960,17 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				 processing4BeginTime,
 				 processingCompleteTime,
 				 serveTime,
-				 external4,
-				 nullable1,
-				 external5,
-				 external6,
-				 num1 != 0,
-				 external7,
-				 str1,
-				 external8,
+				 processingStatus,
+				 cookingTime,
+				 kitchenId,
+				 size,
+				 deleted,
+				 serveGroupNumber,
+				 comment,
+				 baseOrderItemId,
 				 amount,
-				 external9,
-				 external10);
+				 product,
+				 modifierItems);
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItem
@@ -1002,11 +978,11 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (cookingItem == null)
 					throw new ArgumentNullException("cookingItem");
-				string str = cookingItem.Comment != null && !cookingItem.Comment.Deleted ? cookingItem.Comment.Comment : (string)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize external = cookingItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.Size) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent itemComponent1 = TransportOrdersConverter.FrontOut.Convert(cookingItem.PrimaryComponent);
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent itemComponent2 = cookingItem.SecondaryComponent != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.SecondaryComponent) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent)null;
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItem(TransportOrdersConverter.FrontOut.Convert(cookingItem.Course), cookingItem.IsCookingStarted, cookingItem.PrintTime, cookingItem.EstimatedCookingBeginTime, cookingItem.Processing1BeginTime, cookingItem.Processing2BeginTime, cookingItem.Processing3BeginTime, cookingItem.Processing4BeginTime, cookingItem.ProcessingCompleteTime, cookingItem.ServeTime, TransportOrdersConverter.FrontOut.Convert(cookingItem.ProcessingStatus), cookingItem.CookingTime, cookingItem.Kitchen.Id, external, cookingItem.Deleted, (int)cookingItem.ServeGroupNumber, str, cookingItem.BaseOrderItemId, TransportOrdersConverter.FrontOut.Convert(cookingItem.Template), itemComponent1, itemComponent2, ((IEnumerable<IKitchenOrderModifierItem>)cookingItem.CommonModifiers).Select<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>((Func<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>)(m => TransportOrdersConverter.FrontOut.Convert(m))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>());
+				string comment = cookingItem.Comment != null && !cookingItem.Comment.Deleted ? cookingItem.Comment.Comment : (string)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = cookingItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.Size) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent primaryComponent = TransportOrdersConverter.FrontOut.Convert(cookingItem.PrimaryComponent);
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent secondaryComponent = cookingItem.SecondaryComponent != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.SecondaryComponent) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent)null;
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItem(TransportOrdersConverter.FrontOut.Convert(cookingItem.Course), cookingItem.IsCookingStarted, cookingItem.PrintTime, cookingItem.EstimatedCookingBeginTime, cookingItem.Processing1BeginTime, cookingItem.Processing2BeginTime, cookingItem.Processing3BeginTime, cookingItem.Processing4BeginTime, cookingItem.ProcessingCompleteTime, cookingItem.ServeTime, TransportOrdersConverter.FrontOut.Convert(cookingItem.ProcessingStatus), cookingItem.CookingTime, cookingItem.Kitchen.Id, size, cookingItem.Deleted, cookingItem.ServeGroupNumber, comment, cookingItem.BaseOrderItemId, TransportOrdersConverter.FrontOut.Convert(cookingItem.Template), primaryComponent, secondaryComponent, ((IEnumerable<IKitchenOrderModifierItem>)cookingItem.CommonModifiers).Select<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>((Func<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>)(m => TransportOrdersConverter.FrontOut.Convert(m))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>());
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent
@@ -1140,21 +1116,21 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (appliedDiscountItem == null)
 					throw new ArgumentNullException("appliedDiscountItem");
-				Guid[] array1 = (Guid[])null;
+				Guid[] selectivePositions = (Guid[])null;
 				IDiscountItem discount = appliedDiscountItem.Discount;
 				decimal discountSum = appliedDiscountItem.DiscountSum;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[] array2 = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[])null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[] selectivePositionsWithSum = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[])null;
 				if (discount.IsSelectivelyApplied)
 				{
 					ISelectiveDiscountItemSettings byDiscountItem = PluginContext.Operations.TryGetSelectiveDiscountItemSettings(delivery, discount);
 					if (byDiscountItem != null)
 					{
-						array1 = byDiscountItem.Products.Select<IOrderProductItem, Guid>((Func<IOrderProductItem, Guid>)(p => p.Id)).Union<Guid>(byDiscountItem.Modifiers.Select<IOrderModifierItem, Guid>((Func<IOrderModifierItem, Guid>)(m => m.Id))).Union<Guid>(byDiscountItem.CompoundItemComponents.Select<IOrderCompoundItemComponent, Guid>((Func<IOrderCompoundItemComponent, Guid>)(m => m.Id))).ToArray<Guid>();
-						array2 = appliedDiscountItem.DiscountSumByOrderItemId.Where<KeyValuePair<Guid, decimal>>((Func<KeyValuePair<Guid, decimal>, bool>)(kvp => ((IEnumerable<Guid>)array1).Contains<Guid>(kvp.Key))).Select<KeyValuePair<Guid, decimal>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>((Func<KeyValuePair<Guid, decimal>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>)(kvp => new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum(kvp.Key, kvp.Value))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>();
+						selectivePositions = byDiscountItem.Products.Select<IOrderProductItem, Guid>((Func<IOrderProductItem, Guid>)(p => p.Id)).Union<Guid>(byDiscountItem.Modifiers.Select<IOrderModifierItem, Guid>((Func<IOrderModifierItem, Guid>)(m => m.Id))).Union<Guid>(byDiscountItem.CompoundItemComponents.Select<IOrderCompoundItemComponent, Guid>((Func<IOrderCompoundItemComponent, Guid>)(m => m.Id))).ToArray<Guid>();
+						selectivePositionsWithSum = appliedDiscountItem.DiscountSumByOrderItemId.Where<KeyValuePair<Guid, decimal>>((Func<KeyValuePair<Guid, decimal>, bool>)(kvp => selectivePositions.Contains<Guid>(kvp.Key))).Select<KeyValuePair<Guid, decimal>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>((Func<KeyValuePair<Guid, decimal>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>)(kvp => new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum(kvp.Key, kvp.Value))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>();
 					}
 				}
 				PluginContextEx.Log.Info(string.Format("DiscountItem: Sum={0}, TypeName={1}, ", (object)discountSum, (object)discount.DiscountType.Name) + string.Format("IsSelectivelyApplied={0}", (object)discount.IsSelectivelyApplied));
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem(TransportOrdersConverter.FrontOut.Convert(discount.DiscountType), discountSum, array1, array2);
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem(TransportOrdersConverter.FrontOut.Convert(discount.DiscountType), discountSum, selectivePositions, selectivePositionsWithSum);
 			}
 
 			public static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem
@@ -1162,20 +1138,20 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (discountItem == null)
 					throw new ArgumentNullException("discountItem");
-				Guid[] array1 = (Guid[])null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[] array2 = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[])null;
-				int num = 0;
+				Guid[] selectivePositions = (Guid[])null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[] selectivePositionsWithSum = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[])null;
+				int zeroSum = 0;
 				if (discountItem.IsSelectivelyApplied)
 				{
 					ISelectiveDiscountItemSettings byDiscountItem = PluginContext.Operations.TryGetSelectiveDiscountItemSettings(delivery, discountItem);
 					if (byDiscountItem != null)
 					{
-						array1 = byDiscountItem.Products.Select<IOrderProductItem, Guid>((Func<IOrderProductItem, Guid>)(p => p.Id)).Union<Guid>(byDiscountItem.Modifiers.Select<IOrderModifierItem, Guid>((Func<IOrderModifierItem, Guid>)(m => m.Id))).Union<Guid>(byDiscountItem.CompoundItemComponents.Select<IOrderCompoundItemComponent, Guid>((Func<IOrderCompoundItemComponent, Guid>)(m => m.Id))).ToArray<Guid>();
-						array2 = ((IEnumerable<Guid>)array1).Select<Guid, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>((Func<Guid, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>)(positionId => new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum(positionId, (decimal)num))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>();
+						selectivePositions = byDiscountItem.Products.Select<IOrderProductItem, Guid>((Func<IOrderProductItem, Guid>)(p => p.Id)).Union<Guid>(byDiscountItem.Modifiers.Select<IOrderModifierItem, Guid>((Func<IOrderModifierItem, Guid>)(m => m.Id))).Union<Guid>(byDiscountItem.CompoundItemComponents.Select<IOrderCompoundItemComponent, Guid>((Func<IOrderCompoundItemComponent, Guid>)(m => m.Id))).ToArray<Guid>();
+						selectivePositionsWithSum = selectivePositions.Select<Guid, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>((Func<Guid, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>)(positionId => new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum(positionId, zeroSum))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>();
 					}
 				}
-				PluginContextEx.Log.Info(string.Format("DiscountItem: Sum={0}, TypeName={1}, ", (object)num, (object)discountItem.DiscountType.Name) + string.Format("IsSelectivelyApplied={0}", (object)discountItem.IsSelectivelyApplied));
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem(TransportOrdersConverter.FrontOut.Convert(discountItem.DiscountType), (decimal)num, array1, array2);
+				PluginContextEx.Log.Info(string.Format("DiscountItem: Sum={0}, TypeName={1}, ", (object)zeroSum, (object)discountItem.DiscountType.Name) + string.Format("IsSelectivelyApplied={0}", (object)discountItem.IsSelectivelyApplied));
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem(TransportOrdersConverter.FrontOut.Convert(discountItem.DiscountType), zeroSum, selectivePositions, selectivePositionsWithSum);
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Common.ClientDeliveryStatus
