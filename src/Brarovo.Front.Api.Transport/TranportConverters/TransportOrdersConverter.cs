@@ -38,7 +38,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					try
 					{
 						iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderRequest source = TransportOrdersConverter.FrontOut.Convert(delivery, (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ExecutionData)null);
-						PluginContextEx.Log.Info(string.Format("ResultSum after converting: {0} (id={1})", (object)source.Sum, (object)source.Id));
+						PluginContextEx.Log.Info(string.Format("ResultSum after converting: {0} (id={1})", source.Sum, source.Id));
 						updateOrderRequestList.Add(source);
 						long revision = delivery.Revision;
 						if (revision > maxRevision)
@@ -46,7 +46,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					}
 					catch (Exception ex)
 					{
-						PluginContextEx.Log.Error(string.Format("Error on Convert IDeliveryOrder with order id = {0}; error = {1}", (object)delivery.Id, (object)ex.Message));
+						PluginContextEx.Log.Error(string.Format("Error on Convert IDeliveryOrder with order id = {0}; error = {1}", delivery.Id, ex.Message));
 					}
 				}
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.SaveOrderUpdatesRequest(updateOrderRequestList.ToArray(), maxRevision);
@@ -63,7 +63,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				if (delivery.Address != null)
 				{
 					iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Address address = TransportOrdersConverter.FrontOut.Convert(delivery.Address);
-					iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Coordinates coordinates = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Coordinates)null;
+					iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Coordinates coordinates = null;
 					double? latitude = delivery.Latitude;
 					if (latitude.HasValue)
 					{
@@ -79,7 +79,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					}
 					deliveryPoint = new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DeliveryPoint(coordinates, address, delivery.Address.ExternalCartographyId, delivery.Address.AdditionalInfo);
 				}
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CancelInfo cancelInfo = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CancelInfo)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CancelInfo cancelInfo = null;
 				if (delivery.CancelCause != null)
 				{
 					DateTime? cancelTime = delivery.CancelTime;
@@ -90,14 +90,14 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					string cancelComment = delivery.CancelComment;
 					cancelInfo = new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CancelInfo(cancelTime1.Value, cause, cancelComment);
 				}
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CourierInfo courierInfo = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CourierInfo)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CourierInfo courierInfo = null;
 				if (delivery.Courier != null)
 					courierInfo = new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CourierInfo(TransportOrdersConverter.FrontOut.Convert((IUser)delivery.Courier), delivery.IsCourierSelectedManually);
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Problem problem = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Problem)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Problem problem = null;
 				if (delivery.HasProblem || !string.IsNullOrEmpty(delivery.ProblemComment))
 					problem = new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Problem(new bool?(delivery.HasProblem), delivery.ProblemComment);
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.MarketingSource marketingSource = delivery.MarketingSource != null ? TransportOrdersConverter.FrontOut.Convert(delivery.MarketingSource) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.MarketingSource)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception transportConception = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.MarketingSource marketingSource = delivery.MarketingSource != null ? TransportOrdersConverter.FrontOut.Convert(delivery.MarketingSource) : null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception transportConception = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] items = delivery.Items.Cast< IOrderCookingItem>().Select<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(i => TransportOrdersConverter.FrontOut.Convert(i, delivery.Combos.SingleOrDefault<IOrderCombo>((c => c.OrderRootItemsByGroups.ContainsValue(i.Id))), delivery.PriceCategory)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>();
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo[] combos = delivery.Combos.Select<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(new Func<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(TransportOrdersConverter.FrontOut.Convert)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>();
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem[] payments = delivery.Payments.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(TransportOrdersConverter.FrontOut.Convert)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>();
@@ -126,7 +126,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				DateTime? deliveryCloseTime = delivery.DeliveryCloseTime;
 				string comment = delivery.Comment;
 				IUser deliveryOperator = delivery.DeliveryOperator;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Employee operatorEmployee = deliveryOperator != null ? TransportOrdersConverter.FrontOut.Convert(deliveryOperator) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Employee)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Employee operatorEmployee = deliveryOperator != null ? TransportOrdersConverter.FrontOut.Convert(deliveryOperator) : null;
 				TimeSpan? duration = delivery.Duration;
 				long? durationInMinutes = duration.HasValue ? new long?(System.Convert.ToInt64(duration.Value.TotalMinutes)) : new long?();
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.GuestsInfo guestInfo = new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.GuestsInfo((uint)delivery.EstimatedGuestsCount, delivery.SplitBetweenPersons);
@@ -144,20 +144,20 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				transportConception, marketingSource, durationInMinutes, guestInfo, items, combos, payments, discounts, orderType, indexInCourierRoute, unixTime, revision, terminalGroup, null, delivery.MovedFromDeliveryId, delivery.MovedFromTerminalGroupId, delivery.MovedToDeliveryId, delivery.MovedToTerminalGroupId, tips, null, movedDeliveryId, processedPaymentsSum, stornedOrderId, iikoCard5Info, executionData, delivery.Zone, TransportOrdersConverter.FrontOut.ConvertClientStatus(delivery.DeliveryStatus), delivery.IsAsap, GetStatusTime(delivery.PackedTime, DeliveryStatus.Waiting), TransportOrdersConverter.FrontOut.GetPriceCategory(((IOrder)delivery).PriceCategory));
 				StringBuilder stringBuilder = new StringBuilder();
 				if (delivery.MovedFromDeliveryId.HasValue)
-					stringBuilder.Append(string.Format("MovedFromDeliveryId = {0}, ", (object)delivery.MovedFromDeliveryId));
+					stringBuilder.Append(string.Format("MovedFromDeliveryId = {0}, ", delivery.MovedFromDeliveryId));
 				Guid? movedToDeliveryId = delivery.MovedToDeliveryId;
 				if (movedToDeliveryId.HasValue)
-					stringBuilder.Append(string.Format("MovedToDeliveryId = {0}, ", (object)delivery.MovedToDeliveryId));
+					stringBuilder.Append(string.Format("MovedToDeliveryId = {0}, ", delivery.MovedToDeliveryId));
 				movedToDeliveryId = delivery.MovedFromTerminalGroupId;
 				if (movedToDeliveryId.HasValue)
-					stringBuilder.Append(string.Format("MovedFromTerminalGroupId = {0}, ", (object)delivery.MovedFromTerminalGroupId));
+					stringBuilder.Append(string.Format("MovedFromTerminalGroupId = {0}, ", delivery.MovedFromTerminalGroupId));
 				movedToDeliveryId = delivery.MovedToTerminalGroupId;
 				if (movedToDeliveryId.HasValue)
-					stringBuilder.Append(string.Format("MovedToTerminalGroupId = {0}, ", (object)delivery.MovedToTerminalGroupId));
+					stringBuilder.Append(string.Format("MovedToTerminalGroupId = {0}, ", delivery.MovedToTerminalGroupId));
 				if (stringBuilder.Length > 0)
-					PluginContextEx.Log.Debug(string.Format("Delivery Id = {0}, {1}", (object)delivery.DeliveryId, (object)stringBuilder));
+					PluginContextEx.Log.Debug(string.Format("Delivery Id = {0}, {1}", delivery.DeliveryId, stringBuilder));
 				string ecsDataState = updateOrderRequest.ExternalCourierServiceData != null ? "not null" : "null";
-				PluginContextEx.Log.Info(string.Format("UpdateOrderRequest orderId = {0}; deliver id = {1}; ecs = {2}", (object)((iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderBaseRequest)updateOrderRequest).Id, (object)updateOrderRequest.DeliveryId, (object)ecsDataState));
+				PluginContextEx.Log.Info(string.Format("UpdateOrderRequest orderId = {0}; deliver id = {1}; ecs = {2}", ((iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderBaseRequest)updateOrderRequest).Id, updateOrderRequest.DeliveryId, ecsDataState));
 				return updateOrderRequest;
 
 				DateTime? GetStatusTime(DateTime? frontStatusTime, DeliveryStatus requiredStatusForTimeToExist)
@@ -213,7 +213,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (clientName != null)
 					return (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Customer)new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.AnonymousCustomer(clientName);
-				return (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Customer)null;
+				return null;
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Common.OrderServiceType
@@ -300,7 +300,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					throw new ArgumentNullException("discounts");
 				if (appliedDiscountItems == null)
 					throw new ArgumentNullException("appliedDiscountItems");
-				PluginContextEx.Log.Info(string.Format("ResultSum={0}, convert {1} discounts and {2} appliedDiscountItems...", (object)delivery.ResultSum, (object)discounts.Count, (object)appliedDiscountItems.Count));
+				PluginContextEx.Log.Info(string.Format("ResultSum={0}, convert {1} discounts and {2} appliedDiscountItems...", delivery.ResultSum, discounts.Count, appliedDiscountItems.Count));
 				List<IDiscountType> appliedDiscountTypes = appliedDiscountItems.Select<IAppliedDiscountItem, IDiscountType>((Func<IAppliedDiscountItem, IDiscountType>)(applied => applied.Discount.DiscountType)).ToList<IDiscountType>();
 				IEnumerable<IDiscountItem> notAppliedDiscounts =
 				 discounts.Where<IDiscountItem>((Func<IDiscountItem, bool>)(d => !appliedDiscountTypes.Contains(d.DiscountType)));
@@ -354,7 +354,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					throw new ArgumentNullException("paymentItem");
 				if (paymentItem.IsPreliminary && paymentItem.AdditionalData is IikoCard51PaymentItemAdditionalData data)
 					return new iikoTransport.OrdersService.Contracts.Front.Common.IikoCardPaymentAdditionalData(data.Credential, TransportOrdersConverter.FrontOut.Convert(data.SearchScope));
-				return (iikoTransport.OrdersService.Contracts.Front.Common.PaymentAdditionalData)null;
+				return null;
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Common.IikoCardSearchScope Convert(IikoCard51SearchScope searchScope)
@@ -374,7 +374,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					case IikoCard51SearchScope.PreprocessingResult:
 						return iikoTransport.OrdersService.Contracts.Front.Common.IikoCardSearchScope.PreprocessingResult;
 					default:
-						throw new ArgumentException(string.Format("Front API IikoCard51SearchScope={0} is unknown.", (object)searchScope));
+						throw new ArgumentException(string.Format("Front API IikoCard51SearchScope={0} is unknown.", searchScope));
 				}
 			}
 
@@ -397,7 +397,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (orderCombo == null)
 					throw new ArgumentNullException("orderCombo");
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo(orderCombo.Id, orderCombo.Name, orderCombo.Amount, orderCombo.Price, orderCombo.SourceActionId, orderCombo.Size != null ? TransportOrdersConverter.FrontOut.Convert(orderCombo.Size) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize)null);
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo(orderCombo.Id, orderCombo.Name, orderCombo.Amount, orderCombo.Price, orderCombo.SourceActionId, orderCombo.Size != null ? TransportOrdersConverter.FrontOut.Convert(orderCombo.Size) : null);
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem
@@ -447,9 +447,9 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (orderItem == null)
 					throw new ArgumentNullException("orderItem");
-				string comment = orderItem.Comment != null && !orderItem.Comment.Deleted ? orderItem.Comment.Comment : (string)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = orderItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(orderItem.Size) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation comboInformation = combo != null ? new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation(combo.Id, combo.SourceActionId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupName) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation)null;
+				string comment = orderItem.Comment != null && !orderItem.Comment.Deleted ? orderItem.Comment.Comment : null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = orderItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(orderItem.Size) : null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation comboInformation = combo != null ? new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation(combo.Id, combo.SourceActionId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupName) : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] modifiers = orderItem.AssignedModifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>((Func<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>)(m =>
 				{
 					ModifierDefaultInfo productModifierDefaultInfo = TransportOrdersConverter.FrontOut.GetProductModifierDefaultInfo(m, orderItem.Product, priceCategory);
@@ -491,8 +491,8 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				if (modifierOrderItem == null)
 					throw new ArgumentNullException("modifierOrderItem");
 				decimal amount = modifierOrderItem.AmountIndependentOfParentAmount ? modifierOrderItem.Amount : Math.Round(modifierOrderItem.Amount / parentAmount);
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductGroup productGroup = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductGroup)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ItemDeletedInfo itemDeletedInfo = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ItemDeletedInfo)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductGroup productGroup = null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ItemDeletedInfo itemDeletedInfo = null;
 				if (modifierOrderItem.ProductGroup != null)
 					productGroup = TransportOrdersConverter.FrontOut.Convert(modifierOrderItem.ProductGroup);
 				if (modifierOrderItem.Deleted)
@@ -514,7 +514,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				Convert(IReadOnlyList<IReadOnlyList<OrderItemIdentifierCode>> codes)
 			{
 				if (codes == null)
-					return (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode[][])null;
+					return null;
 				return ((IEnumerable<IReadOnlyList<OrderItemIdentifierCode>>)codes).Select<IReadOnlyList<OrderItemIdentifierCode>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode[]>((Func<IReadOnlyList<OrderItemIdentifierCode>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode[]>)(innerList => ((IEnumerable<OrderItemIdentifierCode>)innerList).Select<OrderItemIdentifierCode, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode>((Func<OrderItemIdentifierCode, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode>)(code => TransportOrdersConverter.FrontOut.Convert(code))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode>())).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode[]>();
 			}
 
@@ -553,15 +553,15 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (orderItem == null)
 					throw new ArgumentNullException("orderItem");
-				string comment = orderItem.Comment != null && !orderItem.Comment.Deleted ? orderItem.Comment.Comment : (string)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = orderItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(orderItem.Size) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation comboInformation = combo != null ? new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation(combo.Id, combo.SourceActionId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupName) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation)null;
+				string comment = orderItem.Comment != null && !orderItem.Comment.Deleted ? orderItem.Comment.Comment : null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = orderItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(orderItem.Size) : null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation comboInformation = combo != null ? new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation(combo.Id, combo.SourceActionId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupName) : null;
 				decimal amount = orderItem.SecondaryComponent != null ? orderItem.Amount / 2M : orderItem.Amount;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundOrderItemComponent primaryComponent = TransportOrdersConverter.FrontOut.Convert(
 				 (IOrderCompoundItemComponent)orderItem.PrimaryComponent, amount, priceCategory);
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundOrderItemComponent secondaryComponent = orderItem.SecondaryComponent != null ? TransportOrdersConverter.FrontOut.Convert(
-				 (IOrderCompoundItemComponent)orderItem.SecondaryComponent, amount, priceCategory) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundOrderItemComponent)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] commonModifiers = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[])null;
+				 (IOrderCompoundItemComponent)orderItem.SecondaryComponent, amount, priceCategory) : null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] commonModifiers = null;
 				if (orderItem.PrimaryComponent.Product.Template != null)
 					commonModifiers = orderItem.CommonModifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>((Func<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>)(m =>
 					{
@@ -619,14 +619,14 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					throw new ArgumentNullException("groupModifiers");
 				if (simpleModifiers == null)
 					throw new ArgumentNullException("simpleModifiers");
-				ITemplatedModifierParams matchedParams = modifierParams.SingleOrDefault<ITemplatedModifierParams>((Func<ITemplatedModifierParams, bool>)(x => object.Equals((object)x.ProductGroup, (object)modifier.ProductGroup) && object.Equals((object)x.Product, (object)modifier.Product)));
+				ITemplatedModifierParams matchedParams = modifierParams.SingleOrDefault<ITemplatedModifierParams>((Func<ITemplatedModifierParams, bool>)(x => object.Equals(x.ProductGroup, modifier.ProductGroup) && object.Equals(x.Product, modifier.Product)));
 				int? defaultAmount = matchedParams != null ? new int?(matchedParams.DefaultAmount) : new int?();
 				int? freeOfChargeAmount = matchedParams != null ? new int?(matchedParams.FreeOfChargeAmount) : new int?();
 				bool? hideIfDefaultAmount = new bool?();
 				if (modifier.ProductGroup != null)
 				{
-					IGroupModifier groupModifier = groupModifiers.SingleOrDefault<IGroupModifier>((x => object.Equals((object)x.ProductGroup, (object)modifier.ProductGroup)));
-					IChildModifier childModifier = groupModifier?.Items.SingleOrDefault<IChildModifier>((Func<IChildModifier, bool>)(x => object.Equals((object)((IChildModifierBase)x).Product, (object)modifier.Product)));
+					IGroupModifier groupModifier = groupModifiers.SingleOrDefault<IGroupModifier>((x => object.Equals(x.ProductGroup, modifier.ProductGroup)));
+					IChildModifier childModifier = groupModifier?.Items.SingleOrDefault<IChildModifier>((Func<IChildModifier, bool>)(x => object.Equals(((IChildModifierBase)x).Product, modifier.Product)));
 					hideIfDefaultAmount = childModifier?.HideIfDefaultAmount;
 					if (matchedParams == null)
 					{
@@ -636,7 +636,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				}
 				else if (matchedParams == null)
 				{
-					ISimpleModifier simpleModifier = simpleModifiers.SingleOrDefault<ISimpleModifier>((Func<ISimpleModifier, bool>)(x => object.Equals((object)((ISimpleModifierBase)x).Product, (object)modifier.Product)));
+					ISimpleModifier simpleModifier = simpleModifiers.SingleOrDefault<ISimpleModifier>((Func<ISimpleModifier, bool>)(x => object.Equals(((ISimpleModifierBase)x).Product, modifier.Product)));
 					defaultAmount = simpleModifier?.DefaultAmount;
 					freeOfChargeAmount = simpleModifier?.FreeOfChargeAmount;
 				}
@@ -648,7 +648,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				Convert(ICompoundItemTemplate template)
 			{
 				if (template == null)
-					return (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundItemTemplate)null;
+					return null;
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundItemTemplate(template.Id, template.Name);
 			}
 
@@ -676,7 +676,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (address == null)
 					throw new ArgumentNullException("address");
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Address(TransportOrdersConverter.FrontOut.Convert(address.Street), address.Index, address.House, address.Building, address.Flat, address.Entrance, address.Floor, address.Doorphone, address.Region != null ? TransportOrdersConverter.FrontOut.Convert(address.Region) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Region)null, address.Line1, address.Line2);
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Address(TransportOrdersConverter.FrontOut.Convert(address.Street), address.Index, address.House, address.Building, address.Flat, address.Entrance, address.Floor, address.Doorphone, address.Region != null ? TransportOrdersConverter.FrontOut.Convert(address.Region) : null, address.Line1, address.Line2);
 			}
 
 			public static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Street
@@ -755,12 +755,12 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				{
 					Guid? restaurantSectionId = PluginContextEx.TablesInRestaurantSectionsCache.TryGetRestaurantSectionId(((IEntity)x).Id);
 					if (!restaurantSectionId.HasValue)
-						return (iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table)null;
+						return null;
 					return TransportOrdersConverter.FrontOut.Convert(x, restaurantSectionId.Value);
 				})).Where<iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table>((Func<iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table, bool>)(x => x != null)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table>();
 				Guid entityId = reserve.ExternalId != Guid.Empty ? reserve.ExternalId : ((IEntity)reserve).Id;
 				Guid id = ((IEntity)reserve).Id;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderBaseRequest updateOrderBaseRequest = reserve.Order != null ? TransportOrdersConverter.FrontOut.ConvertReserveOrder(reserve.Order) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderBaseRequest)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderBaseRequest updateOrderBaseRequest = reserve.Order != null ? TransportOrdersConverter.FrontOut.ConvertReserveOrder(reserve.Order) : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.RegularCustomer client = TransportOrdersConverter.FrontOut.Convert((IClient)reserve.Client);
 				int guestsCount = reserve.GuestsCount;
 				string comment = reserve.Comment;
@@ -774,7 +774,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				long unixTime = DateExtensions.ToUnixTime(DateTime.UtcNow);
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Common.TerminalGroup terminalGroup = TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup);
 				IPhone mainPhone = ((IEnumerable<IPhone>)reserve.Client.Phones).FirstOrDefault<IPhone>((Func<IPhone, bool>)(p => p.IsMain));
-				string phone = mainPhone != null ? mainPhone.Value : (string)null;
+				string phone = mainPhone != null ? mainPhone.Value : null;
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateReserveRequest(entityId, id, updateOrderBaseRequest, client, guestsCount, comment, totalMinutes, shouldRemind, status, transportCancelReason, tables, estimatedStartTime, guestsComingTime, unixTime, terminalGroup, phone, reserve.ActivityType);
 			}
 
@@ -824,7 +824,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				if (reserveOrder == null)
 					throw new ArgumentNullException("reserveOrder");
 				IConception conception = PluginContextEx.Config.Conception;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception transportConception = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception transportConception = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] cookingItems = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				 Enumerable.Select<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				  Enumerable.OfType<IOrderCookingItem>((IEnumerable)reserveOrder.Items), (Func<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)(item => TransportOrdersConverter.FrontOut.Convert(item, Enumerable.SingleOrDefault<IOrderCombo>((IEnumerable<IOrderCombo>)reserveOrder.Combos, (Func<IOrderCombo, bool>)(c => c.OrderRootItemsByGroups.ContainsValue(item.Id))), reserveOrder.PriceCategory))));
@@ -842,7 +842,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				decimal processedPaymentsSum = reserveOrder.ProcessedPaymentsSum;
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderBaseRequest(entityId, resultSum, reserveOrder.Number, reserveOrder.OriginName, TransportOrdersConverter.FrontOut.Convert(reserveOrder.Status), reserveOrder.BillTime, reserveOrder.CloseTime, transportConception,
 					new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.GuestsInfo((uint)reserveOrder.EstimatedGuestsCount, false), items,
-					orderComboArray, payments, discounts, reserveOrder.OrderType != null ? TransportOrdersConverter.FrontOut.Convert(reserveOrder.OrderType) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderType)null, DateExtensions.ToUnixTime(DateTime.UtcNow), reserveOrder.Revision, TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup), processedPaymentsSum, reserveOrder.StornedOrderId, TransportOrdersConverter.FrontOut.Convert((IIikoCard51OrderInfo)reserveOrder.IikoCard51Info), (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ExecutionData)null);
+					orderComboArray, payments, discounts, reserveOrder.OrderType != null ? TransportOrdersConverter.FrontOut.Convert(reserveOrder.OrderType) : null, DateExtensions.ToUnixTime(DateTime.UtcNow), reserveOrder.Revision, TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup), processedPaymentsSum, reserveOrder.StornedOrderId, TransportOrdersConverter.FrontOut.Convert((IIikoCard51OrderInfo)reserveOrder.IikoCard51Info), (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ExecutionData)null);
 			}
 
 			public static iikoTransport.OrdersService.Contracts.Front.Outcoming.CreateReserveErrorRequest
@@ -859,7 +859,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					throw new ArgumentNullException("order");
 				Guid externalId = TableOrders.OrderExternalIdHelper.GetExternalId(order);
 				Brarovo.Front.Api.Data.Organization.IConception conception = PluginContextEx.Config.Conception;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception transportConception = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception transportConception = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] cookingItems = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				 Enumerable.Select<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				  Enumerable.OfType<IOrderCookingItem>((IEnumerable)order.Items), (Func<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)(i => TransportOrdersConverter.FrontOut.Convert(i, Enumerable.SingleOrDefault<IOrderCombo>((IEnumerable<IOrderCombo>)order.Combos, (Func<IOrderCombo, bool>)(c => c.OrderRootItemsByGroups.ContainsValue(i.Id))), order.PriceCategory))));
@@ -874,17 +874,17 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem[] discounts = TransportOrdersConverter.FrontOut.Convert((IOrder)order, (IReadOnlyList<IDiscountItem>)order.Discounts, appliedDiscounts);
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem[] tipsPaymentItemArray = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>(
 				 Enumerable.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>((IEnumerable<IPaymentItem>)order.Donations, new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>(TransportOrdersConverter.FrontOut.ConvertTips)));
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Employee waiter = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Employee)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Employee waiter = null;
 				if (order.Waiter != null)
 					waiter = TransportOrdersConverter.FrontOut.Convert(order.Waiter);
-				IClient client = (IClient)null;
-				string clientPhone = (string)null;
+				IClient client = null;
+				string clientPhone = null;
 				if (order.CustomerIds != null && order.CustomerIds.Count == 1)
 				{
 					Guid id = Enumerable.Single<Guid>((IEnumerable<Guid>)order.CustomerIds);
 					client = PluginContext.Operations.TryGetClientById(id);
 					IReadOnlyList<IPhone> phones = client?.Phones;
-					clientPhone = phones != null ? Enumerable.LastOrDefault<IPhone>((IEnumerable<IPhone>)phones)?.Value : (string)null;
+					clientPhone = phones != null ? Enumerable.LastOrDefault<IPhone>((IEnumerable<IPhone>)phones)?.Value : null;
 				}
 				Guid entityId = order.Id;
 				Guid[] tableIds = Enumerable.ToArray<Guid>(Enumerable.Select<Brarovo.Front.Api.Data.Organization.Sections.ITable, Guid>((IEnumerable<Brarovo.Front.Api.Data.Organization.Sections.ITable>)order.Tables, (Func<Brarovo.Front.Api.Data.Organization.Sections.ITable, Guid>)(x => x.Id)));
@@ -892,14 +892,14 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				decimal processedPaymentsSum = order.ProcessedPaymentsSum;
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateTableOrderRequest(entityId, externalId, tableIds, resultSum, order.Number, order.OriginName, TransportOrdersConverter.FrontOut.Convert(order.Status), order.BillTime, order.CloseTime, transportConception,
 					new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.GuestsInfo((uint)order.EstimatedGuestsCount, false), items,
-					orderComboArray, payments, discounts, order.OrderType != null ? TransportOrdersConverter.FrontOut.Convert(order.OrderType) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderType)null, DateExtensions.ToUnixTime(DateTime.UtcNow), order.Revision, TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup), client != null ? TransportOrdersConverter.FrontOut.Convert((IClient)client) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.RegularCustomer)null, clientPhone, tipsPaymentItemArray, processedPaymentsSum, order.StornedOrderId, new DateTime?(order.OpenTime), waiter, order.TabName, TransportOrdersConverter.FrontOut.GetSplitOrderBetweenCashRegisters(order), TransportOrdersConverter.FrontOut.Convert((IIikoCard51OrderInfo)order.IikoCard51Info), TransportOrdersConverter.FrontOut.GetPriceCategory(order.PriceCategory));
+					orderComboArray, payments, discounts, order.OrderType != null ? TransportOrdersConverter.FrontOut.Convert(order.OrderType) : null, DateExtensions.ToUnixTime(DateTime.UtcNow), order.Revision, TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup), client != null ? TransportOrdersConverter.FrontOut.Convert((IClient)client) : null, clientPhone, tipsPaymentItemArray, processedPaymentsSum, order.StornedOrderId, new DateTime?(order.OpenTime), waiter, order.TabName, TransportOrdersConverter.FrontOut.GetSplitOrderBetweenCashRegisters(order), TransportOrdersConverter.FrontOut.Convert((IIikoCard51OrderInfo)order.IikoCard51Info), TransportOrdersConverter.FrontOut.GetPriceCategory(order.PriceCategory));
 			}
 
 			public static iikoTransport.OrdersService.Contracts.Front.Common.PriceCategory GetPriceCategory(
 				IPriceCategory source)
 			{
 				if (source == null)
-					return (iikoTransport.OrdersService.Contracts.Front.Common.PriceCategory)null;
+					return null;
 				return new iikoTransport.OrdersService.Contracts.Front.Common.PriceCategory(source.Id, source.Name);
 			}
 
@@ -908,8 +908,8 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (order == null)
 					throw new ArgumentNullException("order");
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateKitchenOrderRequest(order.Id, transportOrderId, order.Number, order.Table.Id, order.Waiter != null ? TransportOrdersConverter.FrontOut.Convert(order.Waiter) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Employee)null, Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCookingItem>(
-				 Enumerable.Select<IKitchenOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCookingItem>(order.Items, new Func<IKitchenOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCookingItem>(TransportOrdersConverter.FrontOut.Convert))), order.BaseOrderId, order.OrderType != null ? TransportOrdersConverter.FrontOut.Convert(order.OrderType) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderType)null, order.IsTopCookingPriority, order.CookingPriority, TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup), stornedOrderId, new int?(order.Revision));
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateKitchenOrderRequest(order.Id, transportOrderId, order.Number, order.Table.Id, order.Waiter != null ? TransportOrdersConverter.FrontOut.Convert(order.Waiter) : null, Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCookingItem>(
+				 Enumerable.Select<IKitchenOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCookingItem>(order.Items, new Func<IKitchenOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCookingItem>(TransportOrdersConverter.FrontOut.Convert))), order.BaseOrderId, order.OrderType != null ? TransportOrdersConverter.FrontOut.Convert(order.OrderType) : null, order.IsTopCookingPriority, order.CookingPriority, TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup), stornedOrderId, new int?(order.Revision));
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCookingItem
@@ -925,8 +925,8 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (cookingItem == null)
 					throw new ArgumentNullException("cookingItem");
-				string comment = cookingItem.Comment != null && !cookingItem.Comment.Deleted ? cookingItem.Comment.Comment : (string)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = cookingItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.Size) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize)null;
+				string comment = cookingItem.Comment != null && !cookingItem.Comment.Deleted ? cookingItem.Comment.Comment : null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = cookingItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.Size) : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemCourse course = TransportOrdersConverter.FrontOut.Convert(cookingItem.Course);
 				bool isCookingStarted = cookingItem.IsCookingStarted;
 				DateTime printTime = cookingItem.PrintTime;
@@ -946,7 +946,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				decimal amount = cookingItem.Amount;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Product product = TransportOrdersConverter.FrontOut.Convert(cookingItem.Product);
 				IReadOnlyList<IKitchenOrderModifierItem> modifiers = cookingItem.Modifiers;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem[] modifierItems = (iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem[])null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem[] modifierItems = null;
 				if (modifiers != null)
 					modifierItems = modifiers.Select<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>(new Func<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>(TransportOrdersConverter.FrontOut.Convert)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>();
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderProductItem(
@@ -978,10 +978,10 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (cookingItem == null)
 					throw new ArgumentNullException("cookingItem");
-				string comment = cookingItem.Comment != null && !cookingItem.Comment.Deleted ? cookingItem.Comment.Comment : (string)null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = cookingItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.Size) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize)null;
+				string comment = cookingItem.Comment != null && !cookingItem.Comment.Deleted ? cookingItem.Comment.Comment : null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = cookingItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.Size) : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent primaryComponent = TransportOrdersConverter.FrontOut.Convert(cookingItem.PrimaryComponent);
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent secondaryComponent = cookingItem.SecondaryComponent != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.SecondaryComponent) : (iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent)null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent secondaryComponent = cookingItem.SecondaryComponent != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.SecondaryComponent) : null;
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItem(TransportOrdersConverter.FrontOut.Convert(cookingItem.Course), cookingItem.IsCookingStarted, cookingItem.PrintTime, cookingItem.EstimatedCookingBeginTime, cookingItem.Processing1BeginTime, cookingItem.Processing2BeginTime, cookingItem.Processing3BeginTime, cookingItem.Processing4BeginTime, cookingItem.ProcessingCompleteTime, cookingItem.ServeTime, TransportOrdersConverter.FrontOut.Convert(cookingItem.ProcessingStatus), cookingItem.CookingTime, cookingItem.Kitchen.Id, size, cookingItem.Deleted, cookingItem.ServeGroupNumber, comment, cookingItem.BaseOrderItemId, TransportOrdersConverter.FrontOut.Convert(cookingItem.Template), primaryComponent, secondaryComponent, ((IEnumerable<IKitchenOrderModifierItem>)cookingItem.CommonModifiers).Select<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>((Func<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>)(m => TransportOrdersConverter.FrontOut.Convert(m))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>());
 			}
 
@@ -1096,7 +1096,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.IikoCard5Info
 				Convert(IIikoCard51OrderInfo source)
 			{
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.IikoCard5Info(source.Coupon?.Number, ((IEnumerable<Guid>)source.AppliedManualConditions).Any<Guid>() ? ((IEnumerable<Guid>)source.AppliedManualConditions).ToArray<Guid>() : (Guid[])null);
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.IikoCard5Info(source.Coupon?.Number, ((IEnumerable<Guid>)source.AppliedManualConditions).Any<Guid>() ? ((IEnumerable<Guid>)source.AppliedManualConditions).ToArray<Guid>() : null);
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ItemDeletedInfo
@@ -1105,7 +1105,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				if (item == null)
 					throw new ArgumentNullException("item");
 				if (!item.Deleted)
-					return (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ItemDeletedInfo)null;
+					return null;
 				if (item.DeletionMethod != null)
 					return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ItemDeletedInfo(TransportOrdersConverter.FrontOut.Convert((IDeletionMethod)item.DeletionMethod));
 				throw new ApplicationException("IOrderRootItem.DeletionMethod can't be null if IOrderRootItem.Deleted == true");
@@ -1116,10 +1116,10 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (appliedDiscountItem == null)
 					throw new ArgumentNullException("appliedDiscountItem");
-				Guid[] selectivePositions = (Guid[])null;
+				Guid[] selectivePositions = null;
 				IDiscountItem discount = appliedDiscountItem.Discount;
 				decimal discountSum = appliedDiscountItem.DiscountSum;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[] selectivePositionsWithSum = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[])null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[] selectivePositionsWithSum = null;
 				if (discount.IsSelectivelyApplied)
 				{
 					ISelectiveDiscountItemSettings byDiscountItem = PluginContext.Operations.TryGetSelectiveDiscountItemSettings(delivery, discount);
@@ -1129,7 +1129,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 						selectivePositionsWithSum = appliedDiscountItem.DiscountSumByOrderItemId.Where<KeyValuePair<Guid, decimal>>((Func<KeyValuePair<Guid, decimal>, bool>)(kvp => selectivePositions.Contains<Guid>(kvp.Key))).Select<KeyValuePair<Guid, decimal>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>((Func<KeyValuePair<Guid, decimal>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>)(kvp => new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum(kvp.Key, kvp.Value))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>();
 					}
 				}
-				PluginContextEx.Log.Info(string.Format("DiscountItem: Sum={0}, TypeName={1}, ", (object)discountSum, (object)discount.DiscountType.Name) + string.Format("IsSelectivelyApplied={0}", (object)discount.IsSelectivelyApplied));
+				PluginContextEx.Log.Info(string.Format("DiscountItem: Sum={0}, TypeName={1}, ", discountSum, discount.DiscountType.Name) + string.Format("IsSelectivelyApplied={0}", discount.IsSelectivelyApplied));
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem(TransportOrdersConverter.FrontOut.Convert(discount.DiscountType), discountSum, selectivePositions, selectivePositionsWithSum);
 			}
 
@@ -1138,8 +1138,8 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (discountItem == null)
 					throw new ArgumentNullException("discountItem");
-				Guid[] selectivePositions = (Guid[])null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[] selectivePositionsWithSum = (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[])null;
+				Guid[] selectivePositions = null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum[] selectivePositionsWithSum = null;
 				int zeroSum = 0;
 				if (discountItem.IsSelectivelyApplied)
 				{
@@ -1150,7 +1150,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 						selectivePositionsWithSum = selectivePositions.Select<Guid, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>((Func<Guid, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>)(positionId => new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum(positionId, zeroSum))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>();
 					}
 				}
-				PluginContextEx.Log.Info(string.Format("DiscountItem: Sum={0}, TypeName={1}, ", (object)zeroSum, (object)discountItem.DiscountType.Name) + string.Format("IsSelectivelyApplied={0}", (object)discountItem.IsSelectivelyApplied));
+				PluginContextEx.Log.Info(string.Format("DiscountItem: Sum={0}, TypeName={1}, ", zeroSum, discountItem.DiscountType.Name) + string.Format("IsSelectivelyApplied={0}", discountItem.IsSelectivelyApplied));
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem(TransportOrdersConverter.FrontOut.Convert(discountItem.DiscountType), zeroSum, selectivePositions, selectivePositionsWithSum);
 			}
 
