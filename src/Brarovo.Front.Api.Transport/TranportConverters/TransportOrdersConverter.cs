@@ -301,14 +301,14 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				if (appliedDiscountItems == null)
 					throw new ArgumentNullException("appliedDiscountItems");
 				PluginContextEx.Log.Info(string.Format("ResultSum={0}, convert {1} discounts and {2} appliedDiscountItems...", delivery.ResultSum, discounts.Count, appliedDiscountItems.Count));
-				List<IDiscountType> appliedDiscountTypes = appliedDiscountItems.Select<IAppliedDiscountItem, IDiscountType>((Func<IAppliedDiscountItem, IDiscountType>)(applied => applied.Discount.DiscountType)).ToList<IDiscountType>();
+				List<IDiscountType> appliedDiscountTypes = appliedDiscountItems.Select<IAppliedDiscountItem, IDiscountType>(applied => applied.Discount.DiscountType).ToList<IDiscountType>();
 				IEnumerable<IDiscountItem> notAppliedDiscounts =
-				 discounts.Where<IDiscountItem>((Func<IDiscountItem, bool>)(d => !appliedDiscountTypes.Contains(d.DiscountType)));
+				 discounts.Where<IDiscountItem>(d => !appliedDiscountTypes.Contains(d.DiscountType));
 				PluginContextEx.Log.Info("Adding applied discount items...");
-				List<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem> discountItems = appliedDiscountItems.Select<IAppliedDiscountItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem>((Func<IAppliedDiscountItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem>)(d => TransportOrdersConverter.FrontOut.ConvertAppliedDiscounts(delivery, d))).ToList<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem>();
+				List<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem> discountItems = appliedDiscountItems.Select<IAppliedDiscountItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem>(d => TransportOrdersConverter.FrontOut.ConvertAppliedDiscounts(delivery, d)).ToList<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem>();
 				PluginContextEx.Log.Info("Adding zero discounts...");
 				discountItems.AddRange(
-				 notAppliedDiscounts.Select<IDiscountItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem>((Func<IDiscountItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem>)(dt => TransportOrdersConverter.FrontOut.ConvertZeroDiscounts(delivery, dt))));
+				 notAppliedDiscounts.Select<IDiscountItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem>(dt => TransportOrdersConverter.FrontOut.ConvertZeroDiscounts(delivery, dt)));
 				return discountItems.ToArray();
 			}
 
@@ -449,12 +449,12 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					throw new ArgumentNullException("orderItem");
 				string comment = orderItem.Comment != null && !orderItem.Comment.Deleted ? orderItem.Comment.Comment : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = orderItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(orderItem.Size) : null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation comboInformation = combo != null ? new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation(combo.Id, combo.SourceActionId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupName) : null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] modifiers = orderItem.AssignedModifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>((Func<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>)(m =>
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation comboInformation = combo != null ? new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation(combo.Id, combo.SourceActionId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>(cg => cg.Value == orderItem.Id).Key.GroupId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>(cg => cg.Value == orderItem.Id).Key.GroupName) : null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] modifiers = orderItem.AssignedModifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>(m =>
 				{
 					ModifierDefaultInfo productModifierDefaultInfo = TransportOrdersConverter.FrontOut.GetProductModifierDefaultInfo(m, orderItem.Product, priceCategory);
 					return TransportOrdersConverter.FrontOut.Convert(m, orderItem.Amount, productModifierDefaultInfo.DefaultAmount, productModifierDefaultInfo.HideIfDefaultAmount, productModifierDefaultInfo.FreeOfChargeAmount);
-				})).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>();
+				}).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>();
 				return (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem)new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductOrderItem(TransportOrdersConverter.FrontOut.Convert(orderItem.Status), TransportOrdersConverter.FrontOut.ConvertDeletedInfo((IOrderRootItem)orderItem), orderItem.Amount, comment, orderItem.PrintTime, size, comboInformation, TransportOrdersConverter.FrontOut.Convert(orderItem.Product), modifiers, TransportOrdersConverter.FrontOut.Convert(orderItem.Codes), orderItem.Price, orderItem.Cost, orderItem.IsPricePredefined, orderItem.ResultSum, orderItem.TaxPercent, TransportOrdersConverter.FrontOut.GetChequeItemCategory(orderItem.Product.Type), new Guid?(orderItem.Id));
 			}
 
@@ -515,7 +515,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (codes == null)
 					return null;
-				return ((IEnumerable<IReadOnlyList<OrderItemIdentifierCode>>)codes).Select<IReadOnlyList<OrderItemIdentifierCode>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode[]>((Func<IReadOnlyList<OrderItemIdentifierCode>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode[]>)(innerList => ((IEnumerable<OrderItemIdentifierCode>)innerList).Select<OrderItemIdentifierCode, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode>((Func<OrderItemIdentifierCode, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode>)(code => TransportOrdersConverter.FrontOut.Convert(code))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode>())).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode[]>();
+				return codes.Select<IReadOnlyList<OrderItemIdentifierCode>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode[]>(innerList => innerList.Select<OrderItemIdentifierCode, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode>(code => TransportOrdersConverter.FrontOut.Convert(code)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode>()).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode[]>();
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode
@@ -555,7 +555,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					throw new ArgumentNullException("orderItem");
 				string comment = orderItem.Comment != null && !orderItem.Comment.Deleted ? orderItem.Comment.Comment : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = orderItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(orderItem.Size) : null;
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation comboInformation = combo != null ? new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation(combo.Id, combo.SourceActionId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>((Func<KeyValuePair<ComboGroupIdAndName, Guid>, bool>)(cg => cg.Value == orderItem.Id)).Key.GroupName) : null;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation comboInformation = combo != null ? new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ComboItemInformation(combo.Id, combo.SourceActionId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>(cg => cg.Value == orderItem.Id).Key.GroupId, combo.OrderRootItemsByGroups.Single<KeyValuePair<ComboGroupIdAndName, Guid>>(cg => cg.Value == orderItem.Id).Key.GroupName) : null;
 				decimal amount = orderItem.SecondaryComponent != null ? orderItem.Amount / 2M : orderItem.Amount;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundOrderItemComponent primaryComponent = TransportOrdersConverter.FrontOut.Convert(
 				 (IOrderCompoundItemComponent)orderItem.PrimaryComponent, amount, priceCategory);
@@ -563,11 +563,11 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				 (IOrderCompoundItemComponent)orderItem.SecondaryComponent, amount, priceCategory) : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] commonModifiers = null;
 				if (orderItem.PrimaryComponent.Product.Template != null)
-					commonModifiers = orderItem.CommonModifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>((Func<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>)(m =>
+					commonModifiers = orderItem.CommonModifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>(m =>
 					{
 						ModifierDefaultInfo commonModifierDefaultInfo = TransportOrdersConverter.FrontOut.GetCommonModifierDefaultInfo(m, orderItem.PrimaryComponent.Product, priceCategory);
 						return TransportOrdersConverter.FrontOut.Convert(m, orderItem.Amount, commonModifierDefaultInfo.DefaultAmount, commonModifierDefaultInfo.HideIfDefaultAmount, commonModifierDefaultInfo.FreeOfChargeAmount);
-					})).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>();
+					}).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>();
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CompoundOrderItem(TransportOrdersConverter.FrontOut.Convert(orderItem.Status),
 					TransportOrdersConverter.FrontOut.ConvertDeletedInfo((IOrderRootItem)orderItem), orderItem.Amount, comment, orderItem.PrintTime,
 					size, comboInformation, primaryComponent, secondaryComponent, commonModifiers, TransportOrdersConverter.FrontOut.Convert(orderItem.Template));
@@ -619,14 +619,14 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					throw new ArgumentNullException("groupModifiers");
 				if (simpleModifiers == null)
 					throw new ArgumentNullException("simpleModifiers");
-				ITemplatedModifierParams matchedParams = modifierParams.SingleOrDefault<ITemplatedModifierParams>((Func<ITemplatedModifierParams, bool>)(x => object.Equals(x.ProductGroup, modifier.ProductGroup) && object.Equals(x.Product, modifier.Product)));
+				ITemplatedModifierParams matchedParams = modifierParams.SingleOrDefault<ITemplatedModifierParams>(x => object.Equals(x.ProductGroup, modifier.ProductGroup) && object.Equals(x.Product, modifier.Product));
 				int? defaultAmount = matchedParams != null ? new int?(matchedParams.DefaultAmount) : new int?();
 				int? freeOfChargeAmount = matchedParams != null ? new int?(matchedParams.FreeOfChargeAmount) : new int?();
 				bool? hideIfDefaultAmount = new bool?();
 				if (modifier.ProductGroup != null)
 				{
 					IGroupModifier groupModifier = groupModifiers.SingleOrDefault<IGroupModifier>((x => object.Equals(x.ProductGroup, modifier.ProductGroup)));
-					IChildModifier childModifier = groupModifier?.Items.SingleOrDefault<IChildModifier>((Func<IChildModifier, bool>)(x => object.Equals(((IChildModifierBase)x).Product, modifier.Product)));
+					IChildModifier childModifier = groupModifier?.Items.SingleOrDefault<IChildModifier>(x => object.Equals(((IChildModifierBase)x).Product, modifier.Product));
 					hideIfDefaultAmount = childModifier?.HideIfDefaultAmount;
 					if (matchedParams == null)
 					{
@@ -636,7 +636,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				}
 				else if (matchedParams == null)
 				{
-					ISimpleModifier simpleModifier = simpleModifiers.SingleOrDefault<ISimpleModifier>((Func<ISimpleModifier, bool>)(x => object.Equals(((ISimpleModifierBase)x).Product, modifier.Product)));
+					ISimpleModifier simpleModifier = simpleModifiers.SingleOrDefault<ISimpleModifier>(x => object.Equals(((ISimpleModifierBase)x).Product, modifier.Product));
 					defaultAmount = simpleModifier?.DefaultAmount;
 					freeOfChargeAmount = simpleModifier?.FreeOfChargeAmount;
 				}
@@ -657,11 +657,11 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (compoundItemComponent == null)
 					throw new ArgumentNullException("compoundItemComponent");
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] modifiers = compoundItemComponent.Modifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>((Func<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>) (m =>
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier[] modifiers = compoundItemComponent.Modifiers.Select<IOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>(m =>
 				{
 					ModifierDefaultInfo splittableModifierDefaultInfo = TransportOrdersConverter.FrontOut.GetSplittableModifierDefaultInfo(m, compoundItemComponent.Product, priceCategory);
 					return TransportOrdersConverter.FrontOut.Convert(m, componentsAmount, splittableModifierDefaultInfo.DefaultAmount, splittableModifierDefaultInfo.HideIfDefaultAmount, splittableModifierDefaultInfo.FreeOfChargeAmount);
-				})).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>();
+				}).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>();
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Product product = TransportOrdersConverter.FrontOut.Convert(compoundItemComponent.Product);
 				bool isPricePredefined = compoundItemComponent.IsPricePredefined;
 				decimal resultSum = compoundItemComponent.ResultSum;
@@ -751,13 +751,13 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (reserve == null)
 					throw new ArgumentNullException("reserve");
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table[] tables = ((IEnumerable<Brarovo.Front.Api.Data.Organization.Sections.ITable>)reserve.Tables).Select<Brarovo.Front.Api.Data.Organization.Sections.ITable, iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table>((Func<Brarovo.Front.Api.Data.Organization.Sections.ITable, iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table>)(x =>
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table[] tables = reserve.Tables.Select<Brarovo.Front.Api.Data.Organization.Sections.ITable, iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table>(x =>
 				{
 					Guid? restaurantSectionId = PluginContextEx.TablesInRestaurantSectionsCache.TryGetRestaurantSectionId(((IEntity)x).Id);
 					if (!restaurantSectionId.HasValue)
 						return null;
 					return TransportOrdersConverter.FrontOut.Convert(x, restaurantSectionId.Value);
-				})).Where<iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table>((Func<iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table, bool>)(x => x != null)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table>();
+				}).Where<iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table>(x => x != null).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Reserve.Table>();
 				Guid entityId = reserve.ExternalId != Guid.Empty ? reserve.ExternalId : ((IEntity)reserve).Id;
 				Guid id = ((IEntity)reserve).Id;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateOrderBaseRequest updateOrderBaseRequest = reserve.Order != null ? TransportOrdersConverter.FrontOut.ConvertReserveOrder(reserve.Order) : null;
@@ -773,7 +773,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				DateTime guestsComingTime = reserve.GuestsComingTime;
 				long unixTime = DateExtensions.ToUnixTime(DateTime.UtcNow);
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Common.TerminalGroup terminalGroup = TransportOrdersConverter.FrontOut.Convert(PluginContextEx.Config.TerminalGroup);
-				IPhone mainPhone = ((IEnumerable<IPhone>)reserve.Client.Phones).FirstOrDefault<IPhone>((Func<IPhone, bool>)(p => p.IsMain));
+				IPhone mainPhone = reserve.Client.Phones.FirstOrDefault<IPhone>(p => p.IsMain);
 				string phone = mainPhone != null ? mainPhone.Value : null;
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateReserveRequest(entityId, id, updateOrderBaseRequest, client, guestsCount, comment, totalMinutes, shouldRemind, status, transportCancelReason, tables, estimatedStartTime, guestsComingTime, unixTime, terminalGroup, phone, reserve.ActivityType);
 			}
@@ -827,14 +827,14 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception transportConception = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] cookingItems = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				 Enumerable.Select<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
-				  Enumerable.OfType<IOrderCookingItem>((IEnumerable)reserveOrder.Items), (Func<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)(item => TransportOrdersConverter.FrontOut.Convert(item, Enumerable.SingleOrDefault<IOrderCombo>((IEnumerable<IOrderCombo>)reserveOrder.Combos, (Func<IOrderCombo, bool>)(c => c.OrderRootItemsByGroups.ContainsValue(item.Id))), reserveOrder.PriceCategory))));
+				  Enumerable.OfType<IOrderCookingItem>(reserveOrder.Items), item => TransportOrdersConverter.FrontOut.Convert(item, Enumerable.SingleOrDefault<IOrderCombo>(reserveOrder.Combos, c => c.OrderRootItemsByGroups.ContainsValue(item.Id)), reserveOrder.PriceCategory)));
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] orderItemArray = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				 Enumerable.Select<IOrderServiceItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
-				  Enumerable.OfType<IOrderServiceItem>((IEnumerable)reserveOrder.Items), new Func<IOrderServiceItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(TransportOrdersConverter.FrontOut.Convert)));
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] items = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(Enumerable.Concat<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>((IEnumerable<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)cookingItems, (IEnumerable<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)orderItemArray));
+				  Enumerable.OfType<IOrderServiceItem>(reserveOrder.Items), new Func<IOrderServiceItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(TransportOrdersConverter.FrontOut.Convert)));
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] items = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(Enumerable.Concat<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(cookingItems, orderItemArray));
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo[] orderComboArray = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(
-				 Enumerable.Select<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>((IEnumerable<IOrderCombo>)reserveOrder.Combos, new Func<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(TransportOrdersConverter.FrontOut.Convert)));
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem[] payments = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(Enumerable.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>((IEnumerable<IPaymentItem>)reserveOrder.Payments, new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(TransportOrdersConverter.FrontOut.Convert)));
+				 Enumerable.Select<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(reserveOrder.Combos, new Func<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(TransportOrdersConverter.FrontOut.Convert)));
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem[] payments = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(Enumerable.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(reserveOrder.Payments, new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(TransportOrdersConverter.FrontOut.Convert)));
 				IReadOnlyList<IAppliedDiscountItem> appliedDiscounts = reserveOrder.AppliedDiscounts;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem[] discounts = TransportOrdersConverter.FrontOut.Convert((IOrder)reserveOrder, (IReadOnlyList<IDiscountItem>)reserveOrder.Discounts, appliedDiscounts);
 				Guid entityId = reserveOrder.Id;
@@ -862,18 +862,18 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception transportConception = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] cookingItems = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				 Enumerable.Select<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
-				  Enumerable.OfType<IOrderCookingItem>((IEnumerable)order.Items), (Func<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)(i => TransportOrdersConverter.FrontOut.Convert(i, Enumerable.SingleOrDefault<IOrderCombo>((IEnumerable<IOrderCombo>)order.Combos, (Func<IOrderCombo, bool>)(c => c.OrderRootItemsByGroups.ContainsValue(i.Id))), order.PriceCategory))));
+				  Enumerable.OfType<IOrderCookingItem>(order.Items), i => TransportOrdersConverter.FrontOut.Convert(i, Enumerable.SingleOrDefault<IOrderCombo>(order.Combos, c => c.OrderRootItemsByGroups.ContainsValue(i.Id)), order.PriceCategory)));
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] orderItemArray = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
 				 Enumerable.Select<IOrderServiceItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(
-				  Enumerable.OfType<IOrderServiceItem>((IEnumerable)order.Items), new Func<IOrderServiceItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(TransportOrdersConverter.FrontOut.Convert)));
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] items = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(Enumerable.Concat<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>((IEnumerable<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)cookingItems, (IEnumerable<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>)orderItemArray));
+				  Enumerable.OfType<IOrderServiceItem>(order.Items), new Func<IOrderServiceItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(TransportOrdersConverter.FrontOut.Convert)));
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] items = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(Enumerable.Concat<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(cookingItems, orderItemArray));
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo[] orderComboArray = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(
-				 Enumerable.Select<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>((IEnumerable<IOrderCombo>)order.Combos, new Func<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(TransportOrdersConverter.FrontOut.Convert)));
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem[] payments = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(Enumerable.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>((IEnumerable<IPaymentItem>)order.Payments, new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(TransportOrdersConverter.FrontOut.Convert)));
+				 Enumerable.Select<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(order.Combos, new Func<IOrderCombo, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderCombo>(TransportOrdersConverter.FrontOut.Convert)));
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem[] payments = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(Enumerable.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(order.Payments, new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PaymentItem>(TransportOrdersConverter.FrontOut.Convert)));
 				IReadOnlyList<IAppliedDiscountItem> appliedDiscounts = order.AppliedDiscounts;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.DiscountItem[] discounts = TransportOrdersConverter.FrontOut.Convert((IOrder)order, (IReadOnlyList<IDiscountItem>)order.Discounts, appliedDiscounts);
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem[] tipsPaymentItemArray = Enumerable.ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>(
-				 Enumerable.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>((IEnumerable<IPaymentItem>)order.Donations, new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>(TransportOrdersConverter.FrontOut.ConvertTips)));
+				 Enumerable.Select<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>(order.Donations, new Func<IPaymentItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.TipsPaymentItem>(TransportOrdersConverter.FrontOut.ConvertTips)));
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Employee waiter = null;
 				if (order.Waiter != null)
 					waiter = TransportOrdersConverter.FrontOut.Convert(order.Waiter);
@@ -881,13 +881,13 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				string clientPhone = null;
 				if (order.CustomerIds != null && order.CustomerIds.Count == 1)
 				{
-					Guid id = Enumerable.Single<Guid>((IEnumerable<Guid>)order.CustomerIds);
+					Guid id = Enumerable.Single<Guid>(order.CustomerIds);
 					client = PluginContext.Operations.TryGetClientById(id);
 					IReadOnlyList<IPhone> phones = client?.Phones;
-					clientPhone = phones != null ? Enumerable.LastOrDefault<IPhone>((IEnumerable<IPhone>)phones)?.Value : null;
+					clientPhone = phones != null ? Enumerable.LastOrDefault<IPhone>(phones)?.Value : null;
 				}
 				Guid entityId = order.Id;
-				Guid[] tableIds = Enumerable.ToArray<Guid>(Enumerable.Select<Brarovo.Front.Api.Data.Organization.Sections.ITable, Guid>((IEnumerable<Brarovo.Front.Api.Data.Organization.Sections.ITable>)order.Tables, (Func<Brarovo.Front.Api.Data.Organization.Sections.ITable, Guid>)(x => x.Id)));
+				Guid[] tableIds = Enumerable.ToArray<Guid>(Enumerable.Select<Brarovo.Front.Api.Data.Organization.Sections.ITable, Guid>(order.Tables, x => x.Id));
 				decimal resultSum = order.ResultSum;
 				decimal processedPaymentsSum = order.ProcessedPaymentsSum;
 				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.UpdateTableOrderRequest(entityId, externalId, tableIds, resultSum, order.Number, order.OriginName, TransportOrdersConverter.FrontOut.Convert(order.Status), order.BillTime, order.CloseTime, transportConception,
@@ -982,7 +982,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductSize size = cookingItem.Size != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.Size) : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent primaryComponent = TransportOrdersConverter.FrontOut.Convert(cookingItem.PrimaryComponent);
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent secondaryComponent = cookingItem.SecondaryComponent != null ? TransportOrdersConverter.FrontOut.Convert(cookingItem.SecondaryComponent) : null;
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItem(TransportOrdersConverter.FrontOut.Convert(cookingItem.Course), cookingItem.IsCookingStarted, cookingItem.PrintTime, cookingItem.EstimatedCookingBeginTime, cookingItem.Processing1BeginTime, cookingItem.Processing2BeginTime, cookingItem.Processing3BeginTime, cookingItem.Processing4BeginTime, cookingItem.ProcessingCompleteTime, cookingItem.ServeTime, TransportOrdersConverter.FrontOut.Convert(cookingItem.ProcessingStatus), cookingItem.CookingTime, cookingItem.Kitchen.Id, size, cookingItem.Deleted, cookingItem.ServeGroupNumber, comment, cookingItem.BaseOrderItemId, TransportOrdersConverter.FrontOut.Convert(cookingItem.Template), primaryComponent, secondaryComponent, ((IEnumerable<IKitchenOrderModifierItem>)cookingItem.CommonModifiers).Select<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>((Func<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>)(m => TransportOrdersConverter.FrontOut.Convert(m))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>());
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItem(TransportOrdersConverter.FrontOut.Convert(cookingItem.Course), cookingItem.IsCookingStarted, cookingItem.PrintTime, cookingItem.EstimatedCookingBeginTime, cookingItem.Processing1BeginTime, cookingItem.Processing2BeginTime, cookingItem.Processing3BeginTime, cookingItem.Processing4BeginTime, cookingItem.ProcessingCompleteTime, cookingItem.ServeTime, TransportOrdersConverter.FrontOut.Convert(cookingItem.ProcessingStatus), cookingItem.CookingTime, cookingItem.Kitchen.Id, size, cookingItem.Deleted, cookingItem.ServeGroupNumber, comment, cookingItem.BaseOrderItemId, TransportOrdersConverter.FrontOut.Convert(cookingItem.Template), primaryComponent, secondaryComponent, cookingItem.CommonModifiers.Select<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>(m => TransportOrdersConverter.FrontOut.Convert(m)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>());
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent
@@ -990,7 +990,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (compoundItemComponent == null)
 					throw new ArgumentNullException("compoundItemComponent");
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent(TransportOrdersConverter.FrontOut.Convert(compoundItemComponent.Product), (decimal)compoundItemComponent.Amount, ((IEnumerable<IKitchenOrderModifierItem>)compoundItemComponent.Modifiers).Select<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>((Func<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>)(m => TransportOrdersConverter.FrontOut.Convert(m))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>());
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItemComponent(TransportOrdersConverter.FrontOut.Convert(compoundItemComponent.Product), (decimal)compoundItemComponent.Amount, compoundItemComponent.Modifiers.Select<IKitchenOrderModifierItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>(m => TransportOrdersConverter.FrontOut.Convert(m)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem>());
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderModifierItem
@@ -1096,7 +1096,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.IikoCard5Info
 				Convert(IIikoCard51OrderInfo source)
 			{
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.IikoCard5Info(source.Coupon?.Number, ((IEnumerable<Guid>)source.AppliedManualConditions).Any<Guid>() ? ((IEnumerable<Guid>)source.AppliedManualConditions).ToArray<Guid>() : null);
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.IikoCard5Info(source.Coupon?.Number, source.AppliedManualConditions.Any<Guid>() ? source.AppliedManualConditions.ToArray<Guid>() : null);
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ItemDeletedInfo
@@ -1125,8 +1125,8 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					ISelectiveDiscountItemSettings byDiscountItem = PluginContext.Operations.TryGetSelectiveDiscountItemSettings(delivery, discount);
 					if (byDiscountItem != null)
 					{
-						selectivePositions = byDiscountItem.Products.Select<IOrderProductItem, Guid>((Func<IOrderProductItem, Guid>)(p => p.Id)).Union<Guid>(byDiscountItem.Modifiers.Select<IOrderModifierItem, Guid>((Func<IOrderModifierItem, Guid>)(m => m.Id))).Union<Guid>(byDiscountItem.CompoundItemComponents.Select<IOrderCompoundItemComponent, Guid>((Func<IOrderCompoundItemComponent, Guid>)(m => m.Id))).ToArray<Guid>();
-						selectivePositionsWithSum = appliedDiscountItem.DiscountSumByOrderItemId.Where<KeyValuePair<Guid, decimal>>((Func<KeyValuePair<Guid, decimal>, bool>)(kvp => selectivePositions.Contains<Guid>(kvp.Key))).Select<KeyValuePair<Guid, decimal>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>((Func<KeyValuePair<Guid, decimal>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>)(kvp => new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum(kvp.Key, kvp.Value))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>();
+						selectivePositions = byDiscountItem.Products.Select<IOrderProductItem, Guid>(p => p.Id).Union<Guid>(byDiscountItem.Modifiers.Select<IOrderModifierItem, Guid>(m => m.Id)).Union<Guid>(byDiscountItem.CompoundItemComponents.Select<IOrderCompoundItemComponent, Guid>(m => m.Id)).ToArray<Guid>();
+						selectivePositionsWithSum = appliedDiscountItem.DiscountSumByOrderItemId.Where<KeyValuePair<Guid, decimal>>(kvp => selectivePositions.Contains<Guid>(kvp.Key)).Select<KeyValuePair<Guid, decimal>, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>(kvp => new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum(kvp.Key, kvp.Value)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>();
 					}
 				}
 				PluginContextEx.Log.Info(string.Format("DiscountItem: Sum={0}, TypeName={1}, ", discountSum, discount.DiscountType.Name) + string.Format("IsSelectivelyApplied={0}", discount.IsSelectivelyApplied));
@@ -1146,8 +1146,8 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					ISelectiveDiscountItemSettings byDiscountItem = PluginContext.Operations.TryGetSelectiveDiscountItemSettings(delivery, discountItem);
 					if (byDiscountItem != null)
 					{
-						selectivePositions = byDiscountItem.Products.Select<IOrderProductItem, Guid>((Func<IOrderProductItem, Guid>)(p => p.Id)).Union<Guid>(byDiscountItem.Modifiers.Select<IOrderModifierItem, Guid>((Func<IOrderModifierItem, Guid>)(m => m.Id))).Union<Guid>(byDiscountItem.CompoundItemComponents.Select<IOrderCompoundItemComponent, Guid>((Func<IOrderCompoundItemComponent, Guid>)(m => m.Id))).ToArray<Guid>();
-						selectivePositionsWithSum = selectivePositions.Select<Guid, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>((Func<Guid, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>)(positionId => new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum(positionId, zeroSum))).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>();
+						selectivePositions = byDiscountItem.Products.Select<IOrderProductItem, Guid>(p => p.Id).Union<Guid>(byDiscountItem.Modifiers.Select<IOrderModifierItem, Guid>(m => m.Id)).Union<Guid>(byDiscountItem.CompoundItemComponents.Select<IOrderCompoundItemComponent, Guid>(m => m.Id)).ToArray<Guid>();
+						selectivePositionsWithSum = selectivePositions.Select<Guid, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>(positionId => new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum(positionId, zeroSum)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.PositionWithSum>();
 					}
 				}
 				PluginContextEx.Log.Info(string.Format("DiscountItem: Sum={0}, TypeName={1}, ", zeroSum, discountItem.DiscountType.Name) + string.Format("IsSelectivelyApplied={0}", discountItem.IsSelectivelyApplied));
