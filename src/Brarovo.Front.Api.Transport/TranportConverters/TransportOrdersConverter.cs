@@ -95,7 +95,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					courierInfo = new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CourierInfo(TransportOrdersConverter.FrontOut.Convert((IUser)delivery.Courier), delivery.IsCourierSelectedManually);
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Problem problem = null;
 				if (delivery.HasProblem || !string.IsNullOrEmpty(delivery.ProblemComment))
-					problem = new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Problem(new bool?(delivery.HasProblem), delivery.ProblemComment);
+					problem = new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Problem(delivery.HasProblem, delivery.ProblemComment);
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.MarketingSource marketingSource = delivery.MarketingSource != null ? TransportOrdersConverter.FrontOut.Convert(delivery.MarketingSource) : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Conception transportConception = conception != null ? TransportOrdersConverter.FrontOut.Convert(conception) : null;
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem[] items = delivery.Items.Cast< IOrderCookingItem>().Select<IOrderCookingItem, iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>(i => TransportOrdersConverter.FrontOut.Convert(i, delivery.Combos.SingleOrDefault<IOrderCombo>((c => c.OrderRootItemsByGroups.ContainsValue(i.Id))), delivery.PriceCategory)).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem>();
@@ -165,8 +165,8 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					if (frontStatusTime.HasValue)
 						return frontStatusTime;
 					if (delivery.DeliveryStatus != requiredStatusForTimeToExist)
-						return new DateTime?();
-					return new DateTime?(DateTime.Now);
+						return null;
+					return DateTime.Now;
 				}
 			}
 
@@ -455,7 +455,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					ModifierDefaultInfo productModifierDefaultInfo = TransportOrdersConverter.FrontOut.GetProductModifierDefaultInfo(m, orderItem.Product, priceCategory);
 					return TransportOrdersConverter.FrontOut.Convert(m, orderItem.Amount, productModifierDefaultInfo.DefaultAmount, productModifierDefaultInfo.HideIfDefaultAmount, productModifierDefaultInfo.FreeOfChargeAmount);
 				}).ToArray<iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier>();
-				return (iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem)new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductOrderItem(TransportOrdersConverter.FrontOut.Convert(orderItem.Status), TransportOrdersConverter.FrontOut.ConvertDeletedInfo((IOrderRootItem)orderItem), orderItem.Amount, comment, orderItem.PrintTime, size, comboInformation, TransportOrdersConverter.FrontOut.Convert(orderItem.Product), modifiers, TransportOrdersConverter.FrontOut.Convert(orderItem.Codes), orderItem.Price, orderItem.Cost, orderItem.IsPricePredefined, orderItem.ResultSum, orderItem.TaxPercent, TransportOrdersConverter.FrontOut.GetChequeItemCategory(orderItem.Product.Type), new Guid?(orderItem.Id));
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.ProductOrderItem(TransportOrdersConverter.FrontOut.Convert(orderItem.Status), TransportOrdersConverter.FrontOut.ConvertDeletedInfo((IOrderRootItem)orderItem), orderItem.Amount, comment, orderItem.PrintTime, size, comboInformation, TransportOrdersConverter.FrontOut.Convert(orderItem.Product), modifiers, TransportOrdersConverter.FrontOut.Convert(orderItem.Codes), orderItem.Price, orderItem.Cost, orderItem.IsPricePredefined, orderItem.ResultSum, orderItem.TaxPercent, TransportOrdersConverter.FrontOut.GetChequeItemCategory(orderItem.Product.Type), orderItem.Id);
 			}
 
 			public static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.Product Convert(IProduct product)
@@ -507,7 +507,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 				decimal price = modifierOrderItem.Price;
 				bool isPricePredefined = modifierOrderItem.IsPricePredefined;
 				decimal resultSum = modifierOrderItem.ResultSum;
-				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier(product, amount, amountIndependentOfParentAmount, codes, productGroup, price, isPricePredefined, modifierOrderItem.Cost, resultSum, itemDeletedInfo, modifierOrderItem.TaxPercent, TransportOrdersConverter.FrontOut.GetChequeItemCategory(modifierOrderItem.Product.Type), new Guid?(modifierOrderItem.Id), defaultAmount, hideIfDefaultAmount, freeOfChargeAmount);
+				return new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemModifier(product, amount, amountIndependentOfParentAmount, codes, productGroup, price, isPricePredefined, modifierOrderItem.Cost, resultSum, itemDeletedInfo, modifierOrderItem.TaxPercent, TransportOrdersConverter.FrontOut.GetChequeItemCategory(modifierOrderItem.Product.Type), modifierOrderItem.Id, defaultAmount, hideIfDefaultAmount, freeOfChargeAmount);
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItemIdentifierCode[][]
