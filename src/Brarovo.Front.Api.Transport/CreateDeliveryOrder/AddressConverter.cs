@@ -170,9 +170,9 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder {
                 sb.Insert(0, comment.Trim() + delimiter);
             }
 
-            var str = sb.ToString().TrimWithEllipsis(500) ?? string.Empty;
+            var additionalInfo = sb.ToString().TrimWithEllipsis(500) ?? string.Empty;
 
-            return str.Length > 0 ? str : null;
+            return additionalInfo.Length > 0 ? additionalInfo : null;
         }
 
 

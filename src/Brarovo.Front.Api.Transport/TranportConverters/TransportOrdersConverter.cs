@@ -85,10 +85,9 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 					DateTime? cancelTime = delivery.CancelTime;
 					if (!cancelTime.HasValue)
 						throw new ApplicationException("delivery.CancelTime can't be null when delivery.CancelCause is not null");
-					DateTime? cancelTime1 = delivery.CancelTime;
 					iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CancelCause cause = TransportOrdersConverter.FrontOut.Convert((IDeliveryCancelCause)delivery.CancelCause);
 					string cancelComment = delivery.CancelComment;
-					cancelInfo = new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CancelInfo(cancelTime1.Value, cause, cancelComment);
+					cancelInfo = new iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CancelInfo(cancelTime.Value, cause, cancelComment);
 				}
 				iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.CourierInfo courierInfo = null;
 				if (delivery.Courier != null)
@@ -735,10 +734,10 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			public static iikoTransport.OrdersService.Contracts.Front.Outcoming.Errors.ErrorCode Convert(
 				Exceptions.ErrorCode errorCode)
 			{
-				int num = (int)errorCode;
+				int code = (int)errorCode;
 				try
 				{
-					return (iikoTransport.OrdersService.Contracts.Front.Outcoming.Errors.ErrorCode)num;
+					return (iikoTransport.OrdersService.Contracts.Front.Outcoming.Errors.ErrorCode)code;
 				}
 				catch (Exception)
 				{
@@ -1062,19 +1061,19 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.SplitOrderBetweenCashRegisters?
 				GetSplitOrderBetweenCashRegisters(IOrder order)
 			{
-				iikoTransport.OrdersService.Contracts.Front.Outcoming.SplitOrderBetweenCashRegisters? nullable1;
+				iikoTransport.OrdersService.Contracts.Front.Outcoming.SplitOrderBetweenCashRegisters? split;
 				try
 				{
 					if (order.Status == OrderStatus.New || order.Status == OrderStatus.Bill)
-						nullable1 = new iikoTransport.OrdersService.Contracts.Front.Outcoming.SplitOrderBetweenCashRegisters?(TransportOrdersConverter.FrontOut.Convert(PluginContext.Operations.NeedToSplitOrderBeforePayment(order).CheckSplitRequiredResult));
+						split = TransportOrdersConverter.FrontOut.Convert(PluginContext.Operations.NeedToSplitOrderBeforePayment(order).CheckSplitRequiredResult);
 					else
-						nullable1 = new iikoTransport.OrdersService.Contracts.Front.Outcoming.SplitOrderBetweenCashRegisters?();
+						split = null;
 				}
 				catch (Exception)
 				{
-					nullable1 = new iikoTransport.OrdersService.Contracts.Front.Outcoming.SplitOrderBetweenCashRegisters?();
+					split = null;
 				}
-				return nullable1;
+				return split;
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.SplitOrderBetweenCashRegisters
