@@ -90,7 +90,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder {
             if (!string.IsNullOrWhiteSpace(addressDto.Line1)) {
                 var line1AddressAdditionalInfo = CreateAddressAdditionalInfo(addressDto, additionalFieldsConversionProblem, deliveryPoint.Comment);
 
-                var wrapperStr = new AddressWrapper(
+                var wrapper = new AddressWrapper(
                     street: StreetSearcher.EmptyStreet.Value,
                     house: DefaultHouse,
                     building: null,
@@ -106,7 +106,7 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder {
                     longitude: coordinatesDto?.Longitude,
                     line1: addressDto.Line1);
                 
-                return new AddressConvertResult(wrapperStr, additionalFieldsConversionProblem);
+                return new AddressConvertResult(wrapper, additionalFieldsConversionProblem);
             }
 
             PluginContextEx.Log.Info($"Start street search.");

@@ -48,14 +48,14 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 
                 MessagesQueueManager.UploadReserveUpdate(reserve, log.CorrelationId);
 
-                var tableIds = reserve.Tables.Select(table => table.Number).ToArray();
+                var tableNumbers = reserve.Tables.Select(table => table.Number).ToArray();
                 if (reserve.Order != null)
                 {
-                    OrderOperationsNotifier.PostCreateBanquetNotificationToFront(reserve.Order.Number, reserve.EstimatedStartTime, tableIds);
+                    OrderOperationsNotifier.PostCreateBanquetNotificationToFront(reserve.Order.Number, reserve.EstimatedStartTime, tableNumbers);
                 }
                 else
                 {
-                    OrderOperationsNotifier.PostCreateReserveNotificationToFront(reserve.EstimatedStartTime, tableIds);
+                    OrderOperationsNotifier.PostCreateReserveNotificationToFront(reserve.EstimatedStartTime, tableNumbers);
                 }
             }
             catch (OrderValidationException ex)

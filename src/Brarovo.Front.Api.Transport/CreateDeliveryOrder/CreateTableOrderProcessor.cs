@@ -50,8 +50,8 @@ namespace Brarovo.Front.Api.Transport.CreateDeliveryOrder
 
                 MessagesQueueManager.UploadTableOrderUpdate(order, log.CorrelationId);
 
-                var tableIds = order.Tables.Select(table => table.Number).ToArray();
-                OrderOperationsNotifier.PostCreateOrderNotificationToFront(order.Number, tableIds);
+                var tableNumbers = order.Tables.Select(table => table.Number).ToArray();
+                OrderOperationsNotifier.PostCreateOrderNotificationToFront(order.Number, tableNumbers);
             }
             catch (OrderValidationException ex)
             {

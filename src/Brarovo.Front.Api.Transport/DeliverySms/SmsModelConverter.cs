@@ -25,7 +25,7 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
 
             var order = ConvertOrder(delivery, splitDeliveries);
             var client =    delivery.Client != null ? ConvertCustomer(delivery.Client) : null;
-            var couriar =   delivery.Courier != null ? ConvertUser(delivery.Courier) : null;
+            var courier =   delivery.Courier != null ? ConvertUser(delivery.Courier) : null;
             var deliveryOperator = delivery.DeliveryOperator != null ? ConvertUser(delivery.DeliveryOperator) : null;
             var status = ConvertDeliveryStatus(delivery.DeliveryStatus);
             var address =   delivery.Address != null ? ConvertAddress(delivery.Address) : null;
@@ -36,7 +36,7 @@ namespace Brarovo.Front.Api.Transport.DeliverySms
                 order: order,
                 customer: client,
                 number: delivery.Number,
-                courier: couriar,
+                courier: courier,
                 deliveryOperator: deliveryOperator,
                 status: status,
                 phone: delivery.Phone,

@@ -599,12 +599,12 @@ namespace Brarovo.Front.Api.Transport.MessagesQueue {
             }
 
             Guid correlationId = Guid.NewGuid();
-            var remainigAmountItems = remainingAmounts
+            var remainingAmountItems = remainingAmounts
                 .Where((remainingAmount) => remainingAmount.Key.Product.IsActive)
                 .Select(x => StopListItem.CreateRemaining(TransportProductsConverter.Convert(x.Key), x.Value.remainingAmount, x.Value.changeDateTime?.ToUniversalTime()))
                 .ToArray();
 
-            StopListUpdateRequest stopListUpdateRequest = new StopListUpdateRequest(true, remainigAmountItems, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+            StopListUpdateRequest stopListUpdateRequest = new StopListUpdateRequest(true, remainingAmountItems, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
             string jsonMessage = stopListUpdateRequest.ToJson();
             Message message = new Message(jsonMessage, "Products/UpdateStopLists", correlationId, null, "");
 

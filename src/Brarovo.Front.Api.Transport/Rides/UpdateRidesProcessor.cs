@@ -54,7 +54,7 @@ namespace Brarovo.Front.Api.Transport.Rides
                         var credentials = PluginContext.Operations.GetCredentials();
                         foreach (var orderId in change.OrderIds)
                         {
-                            SetOrderDeliveried(orderId, credentials);
+                            SetOrderDelivered(orderId, credentials);
                         }
                     }
                 }
@@ -97,7 +97,7 @@ namespace Brarovo.Front.Api.Transport.Rides
             return trimmedPhone;
         }
 
-        private void SetOrderDeliveried(Guid orderId, ICredentials credentials)
+        private void SetOrderDelivered(Guid orderId, ICredentials credentials)
         {
             var deliveryOrder = PluginContext.Operations.GetRequiredDeliveryOrder(orderId);
             var edit = PluginContext.Operations.CreateEditSession();

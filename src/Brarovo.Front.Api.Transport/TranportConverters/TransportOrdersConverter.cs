@@ -404,7 +404,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (orderItem == null)
 					throw new ArgumentNullException("orderItem");
-				return !(orderItem is IOrderProductItem orderProductItem) ? TransportOrdersConverter.FrontOut.ConvertCompoundOrderitem((IOrderCompoundItem)orderItem, combo, priceCategory) : TransportOrdersConverter.FrontOut.ConvertProductOrderItem(orderProductItem, combo, priceCategory);
+				return !(orderItem is IOrderProductItem orderProductItem) ? TransportOrdersConverter.FrontOut.ConvertCompoundOrderItem((IOrderCompoundItem)orderItem, combo, priceCategory) : TransportOrdersConverter.FrontOut.ConvertProductOrderItem(orderProductItem, combo, priceCategory);
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem
@@ -548,7 +548,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.Order.OrderItem
-				ConvertCompoundOrderitem(IOrderCompoundItem orderItem, IOrderCombo combo, IPriceCategory priceCategory)
+				ConvertCompoundOrderItem(IOrderCompoundItem orderItem, IOrderCombo combo, IPriceCategory priceCategory)
 			{
 				if (orderItem == null)
 					throw new ArgumentNullException("orderItem");
@@ -916,7 +916,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			{
 				if (orderItem == null)
 					throw new ArgumentNullException("orderItem");
-				return !(orderItem is IKitchenOrderProductItem cookingItem) ? (iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCookingItem)TransportOrdersConverter.FrontOut.ConvertCompoundOrderitem((IKitchenOrderCompoundItem)orderItem) : TransportOrdersConverter.FrontOut.ConvertProductOrderItem(cookingItem);
+				return !(orderItem is IKitchenOrderProductItem cookingItem) ? (iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCookingItem)TransportOrdersConverter.FrontOut.ConvertCompoundOrderItem((IKitchenOrderCompoundItem)orderItem) : TransportOrdersConverter.FrontOut.ConvertProductOrderItem(cookingItem);
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderProductItem
@@ -973,7 +973,7 @@ namespace Brarovo.Front.Api.Transport.TranportConverters
 			}
 
 			private static iikoTransport.OrdersService.Contracts.Front.Outcoming.KitchenOrder.KitchenOrderCompoundItem
-				ConvertCompoundOrderitem(IKitchenOrderCompoundItem cookingItem)
+				ConvertCompoundOrderItem(IKitchenOrderCompoundItem cookingItem)
 			{
 				if (cookingItem == null)
 					throw new ArgumentNullException("cookingItem");

@@ -33,8 +33,8 @@ namespace Brarovo.Front.Api.Transport.Users
             this.logger = logger;
             resources = PluginContext.Notifications.UserChanged.Subscribe(e => this.OnUserChanged(e.Entity));
             
-            var opendUsersInfo = PluginContext.Operations.CalculateDeliveryTerminalWorkload().CourierWorkload.Select(cw => cw.Courier).Where(c => c.IsSessionOpen);
-            foreach (var user in opendUsersInfo)
+            var openedUsers = PluginContext.Operations.CalculateDeliveryTerminalWorkload().CourierWorkload.Select(cw => cw.Courier).Where(c => c.IsSessionOpen);
+            foreach (var user in openedUsers)
             {
                 OpenSession(user);
             }
